@@ -1,0 +1,131 @@
+using Microsoft.EntityFrameworkCore;
+using SmartManagement.Application.Dto;
+using SmartManagement.Application.Ports;
+using SmartManagement.Domain.Entities;
+using SmartManagement.Domain.Enums;
+using SmartManagement.Infrastructure.Mapping;
+using SmartManagement.Infrastructure.Models;
+
+namespace SmartManagement.Infrastructure.Repositories;
+
+/// <summary>
+/// Requetes de consultation : listes paginees multi-criteres et jointure des libelles de reference.
+/// Calculs (TVA, retenue) fondes sur les totaux figes des lignes, jamais recalcules.
+/// </summary>
+public sealed class BrowseRepository : IBrowseRepository
+{
+    private readonly SmartManagementDbContext context;
+    private readonly ICompanyScopeProvider companyScope;
+
+    public BrowseRepository(SmartManagementDbContext context, ICompanyScopeProvider companyScope)
+    {
+        this.context = context;
+        this.companyScope = companyScope;
+    }
+
+    public async Task<PagedResult<Product>> GetProductsAsync(PageRequest page, ProductStatus? status, CancellationToken cancellationToken = default)
+    {
+        var products = context.Set<ProductEntity>().AsNoTracking();
+        if (status.HasValue)
+        {
+            var filter = status.Value;
+            products = products.Where(product => product.Status == filter);
+        }
+
+        var count = await products.CountAsync(cancellationToken).ConfigureAwait(false);
+        var rows = await products.OrderBy(product => product.Id).Skip(page.Skip).Take(page.Size).ToListAsync(cancellationToken).ConfigureAwait(false);
+
+        // Libelles de famille resolus en UNE requete des identifiants distincts (pas de N+1)
+        var familyIds = rows.Where(product => product.FamilyId.HasValue).Select(product => product.FamilyId!.Value).Distinct().ToArray();
+        var families = await context.Set<ReferenceDataEntity>().AsNoTracking()
+            .Where(family => familyIds.Contains(family.Id)).ToDictionaryAsync(family => family.Id, family => family.Description ?? family.Code, cancellationToken).ConfigureAwait(false);
+
+        var items = rows.Select(product => EntityMappers.ToDomain(product) with { FamilyLabel = product.FamilyId is { } id && families.TryGetValue(id, out var label) ? label : null }).ToList();
+        return new PagedResult<Product>(items, count, PageNumber(page, count), page.Size);
+    }
+
+    public async Task<PagedResult<Third>> GetThirdsAsync(PageRequest page, ThirdType type, CancellationToken cancellationToken = default)
+    {
+        var thirds = context.Set<ThirdEntity>().AsNoTracking().Where(third => third.Type == type);
+        var count = await thirds.CountAsync(cancellationToken).ConfigureAwait(false);
+        var rows = await thirds.OrderBy(third => third.Id).Skip(page.Skip).Take(page.Size).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var parentIds = rows.Where(third => third.ParentId.HasValue).Select(third => third.ParentId!.Value).Distinct().ToArray();
+        var names = await context.Set<ThirdEntity>().AsNoTracking()
+            .Where(third => parentIds.Contains(third.Id)).ToDictionaryAsync(third => third.Id, third => third.Name, cancellationToken).ConfigureAwait(false);
+        var items = rows.Select(third => EntityMappers.ToDomain(third) with { ParentName = third.ParentId is { } id && names.TryGetValue(id, out var name) ? name : null }).ToList();
+        return new PagedResult<Third>(items, count, PageNumber(page, count), page.Size);
+    }
+
+    /// <summary>
+    /// Liste avec filtres durs : type, statut et exercice (facture). La rubrique est resolue en join
+    /// et les totaux sont projetes jusqu'au resultat, soit une seule requete pour toute la page.
+    /// </summary>
+    public async Task<PagedResult<CommercialDocumentSummaryDto>> GetDocumentsAsync(PageRequest page, ThirdType side, DocumentType? type, DocumentStatus? status, Guid? exerciceId, CancellationToken cancellationToken = default)
+    {
+        // Totaux projetes jusqu'au resultat (pas d'agregat imbrique non traduisible) : TVA et retenue
+        // figees a l'echeancier. Montant retenu = net - TVA * retenue.
+        var documents = context.Set<CommercialDocumentEntity>().AsNoTracking().Where(document => document.ThirdType == side);
+
+        // Liste de documents types : inclut evite sur une unique colonne int indexee.
+        if (type.HasValue)
+        {
+            documents = documents.Where(document => document.DocumentType == type.Value);
+        }
+        else if (side == ThirdType.Customer)
+        {
+            var types = new[] { (int)DocumentType.Invoice, (int)DocumentType.CreditNote, (int)DocumentType.Quote, (int)DocumentType.Return };
+            documents = documents.Where(document => types.Contains((int)document.DocumentType));
+        }
+        else if (side == ThirdType.Supplier)
+        {
+            var types = new[] { (int)DocumentType.Invoice, (int)DocumentType.CreditNote, (int)DocumentType.PurchaseRequest, (int)DocumentType.PurchaseOrder, (int)DocumentType.Return };
+            documents = documents.Where(document => types.Contains((int)document.DocumentType));
+        }
+
+        if (status is { } documentStatus)
+        {
+            documents = documents.Where(document => document.Status == documentStatus);
+        }
+
+        // Filtre dur par exercice : uniquement les factures du ou des exercices choisis
+        // (par defaut l'exercice comptable courant ; bascule via Exercice N/N-1 cote interface)
+        if (exerciceId.HasValue)
+        {
+            var allowedExercices = companyScope.Exercices.Where(exercice => exercice.Id == exerciceId.Value).ToList();
+            documents = documents.Where(document => allowedExercices.Any(exercice => document.Date >= exercice.Start && document.Date <= exercice.End));
+        }
+
+        var count = await documents.CountAsync(cancellationToken).ConfigureAwait(false);
+        var source = await documents.OrderByDescending(document => document.Date).Skip(page.Skip).Take(page.Size)
+            .Select(document => new
+            {
+                document.Id,
+                DocumentType = (int)document.DocumentType,
+                Status = (int)document.Status,
+                document.Number,
+                document.Reference,
+                document.Date,
+                document.ThirdId,
+                ThirdName = document.Third.Name,
+                ParentNumber = document.Parent == null ? null : document.Parent.Number,
+                WithoutTaxAmount = document.Lines.Sum(line => line.TotalWithoutTax),
+                VatAmount = document.Lines.Sum(line => line.VatAmount),
+                TotalAmount = document.Lines.Sum(line => line.TotalWithoutTax + line.VatAmount),
+                RetentionRate = context.Set<DocumentDepositEntity>().Where(deposit => deposit.DocumentId == document.Id).Sum(deposit => (decimal?)deposit.ExpectedAmount) == null
+                    ? 0
+                    : Math.Round(context.Set<DocumentDepositEntity>().Where(deposit => deposit.DocumentId == document.Id).Sum(deposit => deposit.ExpectedAmount) / Math.Max(1, document.Lines.Sum(line => line.TotalWithoutTax)) * 100, 4, MidpointRounding.AwayFromZero),
+                document.CreatedAt,
+                ExerciceId = companyScope.Exercices.Where(exercice => document.Date >= exercice.Start && document.Date <= exercice.End).OrderByDescending(exercice => exercice.Start).Select(exercice => exercice.Id).FirstOrDefault(),
+                ExerciceLabel = companyScope.Exercices.Where(exercice => document.Date >= exercice.Start && document.Date <= exercice.End).OrderByDescending(exercice => exercice.Start).Select(exercice => exercice.Label).FirstOrDefault(),
+                SourceIds = context.Set<DocumentLineEntity>().Where(line => line.DocumentId == document.Id && line.OriginLineId != null).Select(line => line.OriginLine!.DocumentId).Distinct().ToArray()
+            })
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+        var sourceIds = source.SelectMany(row => row.SourceIds).Distinct().ToArray();
+        var sourceNumbers = await context.Set<CommercialDocumentEntity>().AsNoTracking().Where(document => sourceIds.Contains(document.Id)).ToDictionaryAsync(document => document.Id, document => document.Number, cancellationToken).ConfigureAwait(false);
+        var items = source.Select(row => new CommercialDocumentSummaryDto(row.Id, (DocumentType)row.DocumentType, (DocumentStatus)row.Status, row.Number, row.Reference, DateOnly.FromDateTime(row.Date), row.ThirdId, row.ThirdName, row.SourceIds.Length > 0 ? string.Join(", ", row.SourceIds.Select(id => sourceNumbers[id])) : row.ParentNumber, row.WithoutTaxAmount, row.VatAmount, row.TotalAmount, row.TotalAmount - Math.Round(row.VatAmount * row.RetentionRate / 100m, 2, MidpointRounding.AwayFromZero), row.CreatedAt, row.ExerciceId, row.ExerciceLabel)).ToList();
+        return new PagedResult<CommercialDocumentSummaryDto>(items, count, PageNumber(page, count), page.Size);
+    }
+
+    private static int PageNumber(PageRequest page, int count) => Math.Min(page.Number, Math.Max(1, (int)Math.Ceiling(count / (double)page.Size)));
+
+}

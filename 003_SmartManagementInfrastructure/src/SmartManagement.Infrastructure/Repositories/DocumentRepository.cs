@@ -1,0 +1,185 @@
+using Microsoft.EntityFrameworkCore;
+using SmartManagement.Application.Dto;
+using SmartManagement.Application.Ports;
+using SmartManagement.Domain.Entities;
+using SmartManagement.Domain.Enums;
+using SmartManagement.Infrastructure.Mapping;
+using SmartManagement.Infrastructure.Persistence;
+
+namespace SmartManagement.Infrastructure.Repositories;
+
+public sealed class DocumentRepository : IDocumentRepository
+{
+    private readonly SmartManagementDbContext _context;
+    private readonly ICompanyScopeProvider _companyScope;
+
+    public DocumentRepository(SmartManagementDbContext context, ICompanyScopeProvider companyScope)
+    {
+        _context = context;
+        _companyScope = companyScope;
+    }
+
+    public async Task<CommercialDocument?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
+    {
+        var entity = await _context.CommercialDocuments.AsNoTracking()
+            .Include(x => x.Lines)
+            .Include(x => x.Taxes)
+            .Include(x => x.Charges)
+            .AsSplitQuery()
+            .FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
+            .ConfigureAwait(false);
+
+        return entity is null ? null : EntityMappers.ToDomain(entity);
+    }
+
+    public async Task<string?> GetNumberAsync(Guid id, CancellationToken cancellationToken = default)
+    {
+        var number = await _context.CommercialDocuments.AsNoTracking()
+            .Where(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId)
+            .Select(x => x.Number)
+            .FirstOrDefaultAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        return number;
+    }
+
+    public async Task<IReadOnlyList<CommercialDocumentSummaryDto>> ListSummariesAsync(ThirdType side, CancellationToken cancellationToken = default)
+    {
+        var rows = await _context.CommercialDocuments.AsNoTracking()
+            .Where(x => x.Side == (int)side)
+            .OrderByDescending(x => x.Date)
+            .ThenByDescending(x => x.Number)
+            .Select(x => new
+            {
+                x.Id,
+                x.DocumentType,
+                x.Status,
+                x.Number,
+                x.Reference,
+                x.Date,
+                x.ThirdId,
+                x.ThirdName,
+                x.ParentId,
+                x.ParentNumber,
+                x.WithoutTaxAmount,
+                x.VatAmount,
+                x.TotalAmount,
+                x.RetentionRate,
+                x.CreatedAt,
+                x.ExerciceId,
+                x.ExerciceLabel,
+                SourceIds = x.Sources.Select(s => s.SourceDocumentId).ToArray()
+            })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        // Resolve the numbers of the source documents.
+        var sourceIds = rows.SelectMany(x => x.SourceIds).Distinct().ToArray();
+        var sourceNumbers = sourceIds.Length == 0
+            ? []
+            : await _context.CommercialDocuments
+                .Where(x => sourceIds.Contains(x.Id))
+                .ToDictionaryAsync(x => x.Id, x => x.Number, cancellationToken)
+                .ConfigureAwait(false);
+
+        return [.. rows.Select(x =>
+        {
+            // The liquid (after-tax) amount is what the parties actually exchange:
+            // a retention at source is withheld, never received.
+            var withheld = Math.Round(x.VatAmount * x.RetentionRate / 100m, 2, MidpointRounding.AwayFromZero);
+            return new CommercialDocumentSummaryDto(
+            x.Id,
+            (DocumentType)x.DocumentType,
+            (DocumentStatus)x.Status,
+            x.Number,
+            x.Reference,
+            DateOnly.FromDateTime(x.Date),
+            x.ThirdId,
+            x.ThirdName,
+            x.SourceIds.Length == 0 ? x.ParentNumber : string.Join(", ", x.SourceIds.Select(id => sourceNumbers[id])),
+            x.WithoutTaxAmount,
+            x.VatAmount,
+            x.TotalAmount,
+            x.TotalAmount - withheld,
+            x.CreatedAt,
+            x.ExerciceId,
+            x.ExerciceLabel);
+        })];
+    }
+
+    public async Task<IReadOnlyList<CommercialDocument>> ListByTypeAndThirdAsync(IEnumerable<DocumentType> types, Guid thirdId, CancellationToken cancellationToken = default)
+    {
+        var typeInts = types.Select(t => (int)t).ToList();
+        var entities = await _context.CommercialDocuments.AsNoTracking()
+            .Include(x => x.Lines)
+            .Include(x => x.Taxes)
+            .Include(x => x.Charges)
+            .AsSplitQuery()
+            .Where(x => typeInts.Contains(x.DocumentType) && x.ThirdId == thirdId)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        return [.. entities.Select(x => EntityMappers.ToDomain(x))];
+    }
+
+    public async Task<int> CountPendingAsync(Guid exerciceId, CancellationToken cancellationToken = default)
+    {
+        var statuses = PendingStatusValues();
+        return await _context.CommercialDocuments.AsNoTracking()
+            .CountAsync(x => x.CompanyId == _companyScope.CurrentCompanyId && x.ExerciceId == exerciceId && statuses.Contains(x.Status), cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    public async Task<IReadOnlyList<CommercialDocument>> ListPendingAsync(Guid exerciceId, CancellationToken cancellationToken = default)
+    {
+        var statuses = PendingStatusValues();
+        var entities = await _context.CommercialDocuments.AsNoTracking()
+            .Include(x => x.Lines)
+            .Include(x => x.Taxes)
+            .Include(x => x.Charges)
+            .AsSplitQuery()
+            .Where(x => x.CompanyId == _companyScope.CurrentCompanyId && x.ExerciceId == exerciceId && statuses.Contains(x.Status))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        return [.. entities.Select(x => EntityMappers.ToDomain(x))];
+    }
+
+    private static List<int> PendingStatusValues() =>
+        CommercialDocument.PendingStatuses.Select(s => (int)s).ToList();
+
+    public Task SaveAsync(CommercialDocument document, CancellationToken cancellationToken = default)
+        => SaveAsync([document], cancellationToken);
+
+    public async Task SaveAsync(IReadOnlyList<CommercialDocument> documents, CancellationToken cancellationToken = default)
+    {
+        foreach (var document in documents)
+        {
+            await DocumentPersistence.TrackAsync(_context, document, cancellationToken).ConfigureAwait(false);
+        }
+        await _context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task DeleteAsync(Guid id, IReadOnlyList<CommercialDocument> updatedParents, CancellationToken cancellationToken = default)
+    {
+        foreach (var parent in updatedParents)
+        {
+            await DocumentPersistence.TrackAsync(_context, parent, cancellationToken).ConfigureAwait(false);
+        }
+
+        var entity = await _context.CommercialDocuments.Include(x => x.Lines)
+            .Include(x => x.Taxes).Include(x => x.Charges)
+            .AsSplitQuery().FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId, cancellationToken).ConfigureAwait(false);
+        if (entity is null)
+        {
+            return;
+        }
+
+        var attachments = await _context.DocumentAttachments
+            .Where(a => a.DocumentId == id)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        _context.DocumentAttachments.RemoveRange(attachments);
+
+        _context.CommercialDocuments.Remove(entity);
+        await _context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,14 @@
+namespace SmartManagement.Domain.Enums;
+
+public enum DocumentType
+{
+    Quotation,
+    CustomerOrder,
+    GoodDelivery,
+    CustomerInvoice,
+    CustomerCreditNote,
+    SupplierOrder,
+    GoodReceipt,
+    SupplierInvoice,
+    SupplierCreditNote
+}

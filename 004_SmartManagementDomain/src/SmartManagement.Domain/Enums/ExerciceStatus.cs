@@ -1,0 +1,7 @@
+namespace SmartManagement.Domain.Enums;
+
+public enum ExerciceStatus
+{
+    Open,
+    Closed
+}

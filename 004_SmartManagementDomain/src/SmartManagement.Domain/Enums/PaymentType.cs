@@ -1,0 +1,9 @@
+namespace SmartManagement.Domain.Enums;
+
+public enum PaymentType
+{
+    CustomerPayment,
+    CustomerAdvance,
+    SupplierPayment,
+    SupplierAdvance
+}

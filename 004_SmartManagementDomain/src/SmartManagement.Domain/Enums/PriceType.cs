@@ -1,0 +1,8 @@
+namespace SmartManagement.Domain.Enums;
+
+public enum PriceType
+{
+    Ttc,
+    WithoutTax,
+    Margin
+}

@@ -1,0 +1,9 @@
+namespace SmartManagement.Domain.Enums;
+
+public enum StockMovementType
+{
+    In = 1,
+    Out,
+    Transfer,
+    Adjustment
+}

@@ -1,0 +1,8 @@
+namespace SmartManagement.Domain.Enums;
+
+public enum ThirdType
+{
+    Customer = 1,
+    Supplier,
+    Other
+}

@@ -1,0 +1,3 @@
+namespace SmartManagement.Domain.Exceptions;
+
+public sealed class DomainException(string message) : Exception(message);

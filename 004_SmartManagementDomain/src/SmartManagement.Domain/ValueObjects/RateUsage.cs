@@ -1,0 +1,8 @@
+namespace SmartManagement.Domain.ValueObjects;
+
+public enum RateUsage
+{
+    None,
+    Optional,
+    Required
+}

@@ -1,0 +1,3 @@
+namespace SmartManagement.Domain.ValueObjects;
+
+public sealed record VatDetail(decimal Rate, decimal BaseAmount, decimal VatAmount);

@@ -1,0 +1,3 @@
+namespace SmartManagement.Application.Commands;
+
+public sealed record CreateUserCommand(string UserName, string Password, Guid RoleId);

@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace SmartManagement.Application.Commands;
+
+public sealed record ImportProductsCommand(
+    IReadOnlyList<ProductImportLine> Lines,
+    bool DryRun = false,
+    DateTime? StockDate = null);

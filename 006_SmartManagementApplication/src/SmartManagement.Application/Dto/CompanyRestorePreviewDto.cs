@@ -1,0 +1,7 @@
+namespace SmartManagement.Application.Dto;
+
+public sealed record CompanyRestorePreviewDto(
+    CompanyBackupInfoDto Backup,
+    Guid? ReplacedCompanyId,
+    string? ReplacedCompanyName,
+    string? ReplacedCompanyCode);

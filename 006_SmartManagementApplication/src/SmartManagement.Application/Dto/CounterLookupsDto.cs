@@ -1,0 +1,5 @@
+namespace SmartManagement.Application.Dto;
+
+public sealed record CounterLookupsDto(
+    IReadOnlyList<LookupItemDto> PaymentMethods,
+    DocumentThirdDto CounterCustomer);

@@ -1,0 +1,3 @@
+namespace SmartManagement.Application.Dto;
+
+public sealed record DatabaseRestoreDto(DatabaseBackupDto SafetyBackup);

@@ -1,0 +1,7 @@
+namespace SmartManagement.Application.Dto;
+
+public sealed record DocumentAttachmentContentDto(
+    Guid Id,
+    string FileName,
+    string ContentType,
+    byte[] Content);

@@ -1,0 +1,6 @@
+namespace SmartManagement.Application.Ports;
+
+public interface ICompanyScopeSelector
+{
+    void Select(Guid companyId);
+}

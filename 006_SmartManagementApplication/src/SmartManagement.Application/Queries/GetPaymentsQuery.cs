@@ -1,0 +1,4 @@
+namespace SmartManagement.Application.Queries;
+
+/// <summary>Lista los cobros, opcionalmente filtrando por tercero (cliente).</summary>
+public sealed record GetPaymentsQuery(Guid? ThirdId = null);

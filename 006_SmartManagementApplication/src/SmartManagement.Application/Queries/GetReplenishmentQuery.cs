@@ -1,0 +1,5 @@
+using SmartManagement.Application.Dto;
+
+namespace SmartManagement.Application.Queries;
+
+public sealed record GetReplenishmentQuery;

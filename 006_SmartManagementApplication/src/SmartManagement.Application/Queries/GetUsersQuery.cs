@@ -1,0 +1,3 @@
+namespace SmartManagement.Application.Queries;
+
+public sealed record GetUsersQuery;

@@ -1,0 +1,3 @@
+namespace SmartManagement.Application.Security;
+
+public sealed record LoginRequest(string UserName, string Password);

@@ -1,0 +1,3 @@
+namespace SmartManagement.Application.Security;
+
+public sealed record ModuleAccess(SecurityModule Module, AccessRight Rights);

@@ -1,0 +1,7 @@
+namespace SmartManagement.Application.Dto;
+
+public sealed record VatDeductionSupplierDto(
+    Guid Id,
+    string Name,
+    string TaxIdentifier,
+    string Ice);

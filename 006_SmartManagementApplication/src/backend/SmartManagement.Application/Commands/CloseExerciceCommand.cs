@@ -1,0 +1,10 @@
+using SmartManagement.Application.Dto;
+
+namespace SmartManagement.Application.Commands;
+
+public sealed record CloseExerciceCommand(
+    Guid Id,
+    bool CarryOverPending = false,
+    string? NextLabel = null,
+    DateTime? NextEndDate = null
+) : ICommand<ExerciceChangeDto>;
