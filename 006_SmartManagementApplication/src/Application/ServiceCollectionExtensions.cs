@@ -17,7 +17,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IHandler<BrowseDocumentsQuery, Dto.PagedResult<Dto.CommercialDocumentSummaryDto>>, BrowseDocumentsQueryHandler>();
         services.AddScoped<IHandler<SearchProductsQuery, IReadOnlyList<Dto.DocumentProductDto>>, SearchProductsQueryHandler>();
         services.AddScoped<IHandler<SearchThirdsQuery, IReadOnlyList<Dto.DocumentThirdDto>>, SearchThirdsQueryHandler>();
-        services.AddScoped<IHandler<GetThirdByIdQuery, Dto.ThirdDto>, GetThirdByIdQueryHandler>();
+        services.AddScoped<IHandler<GetThirdByIdQuery, Dto.ThirdDto?>, GetThirdByIdQueryHandler>();
         services.AddScoped<IHandler<CreateCompanyCommand, Dto.CompanyDto>, CreateCompanyCommandHandler>();
         services.AddScoped<IHandler<UpdateCompanyCommand, Dto.CompanyDto>, UpdateCompanyCommandHandler>();
         services.AddScoped<IHandler<GetCompaniesQuery, IReadOnlyList<Dto.CompanyDto>>, GetCompaniesQueryHandler>();
@@ -43,14 +43,14 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IHandler<TransferCommercialDocumentCommand, Dto.CommercialDocumentDto>, TransferCommercialDocumentCommandHandler>();
         services.AddScoped<IHandler<GroupCommercialDocumentsCommand, Dto.CommercialDocumentDto>, GroupCommercialDocumentsCommandHandler>();
         services.AddScoped<IHandler<GetCommercialDocumentsQuery, IReadOnlyList<Dto.CommercialDocumentSummaryDto>>, GetCommercialDocumentsQueryHandler>();
-        services.AddScoped<IHandler<GetCommercialDocumentQuery, Dto.CommercialDocumentDto>, GetCommercialDocumentQueryHandler>();
+        services.AddScoped<IHandler<GetCommercialDocumentQuery, Dto.CommercialDocumentDto?>, GetCommercialDocumentQueryHandler>();
         services.AddScoped<IHandler<GetDocumentCardLookupsQuery, Dto.DocumentCardLookupsDto>, GetDocumentCardLookupsQueryHandler>();
         services.AddScoped<IHandler<GetDocumentPaymentsQuery, Dto.DocumentPaymentsDto>, GetDocumentPaymentsQueryHandler>();
         services.AddScoped<IHandler<GetDocumentHistoryQuery, IReadOnlyList<Dto.DocumentHistoryItemDto>>, GetDocumentHistoryQueryHandler>();
         services.AddScoped<IHandler<AddDocumentAttachmentCommand, Dto.DocumentAttachmentDto>, AddDocumentAttachmentCommandHandler>();
         services.AddScoped<IHandler<DeleteDocumentAttachmentCommand, bool>, DeleteDocumentAttachmentCommandHandler>();
         services.AddScoped<IHandler<GetDocumentAttachmentsQuery, IReadOnlyList<Dto.DocumentAttachmentDto>>, GetDocumentAttachmentsQueryHandler>();
-        services.AddScoped<IHandler<GetDocumentAttachmentContentQuery, Dto.DocumentAttachmentContentDto>, GetDocumentAttachmentContentQueryHandler>();
+        services.AddScoped<IHandler<GetDocumentAttachmentContentQuery, Dto.DocumentAttachmentContentDto?>, GetDocumentAttachmentContentQueryHandler>();
         services.AddScoped<IHandler<GetReferenceDataItemsQuery, IReadOnlyList<Dto.ReferenceDataItemDto>>, GetReferenceDataItemsQueryHandler>();
         services.AddScoped<IHandler<SaveReferenceDataItemCommand, Dto.ReferenceDataItemDto>, SaveReferenceDataItemCommandHandler>();
         services.AddScoped<IHandler<DeleteReferenceDataItemCommand, bool>, DeleteReferenceDataItemCommandHandler>();
@@ -89,7 +89,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IHandler<AllocatePaymentCommand, Dto.PaymentDto>, AllocatePaymentCommandHandler>();
         services.AddScoped<IHandler<CancelPaymentAllocationCommand, Dto.PaymentDto>, CancelPaymentAllocationCommandHandler>();
         services.AddScoped<IHandler<GetPaymentsQuery, IReadOnlyList<Dto.PaymentDto>>, GetPaymentsQueryHandler>();
-        services.AddScoped<IHandler<GetPaymentByIdQuery, Dto.PaymentDto>, GetPaymentByIdQueryHandler>();
+        services.AddScoped<IHandler<GetPaymentByIdQuery, Dto.PaymentDto?>, GetPaymentByIdQueryHandler>();
         services.AddScoped<IHandler<GetOpenItemsQuery, IReadOnlyList<Dto.OpenItemDto>>, GetOpenItemsQueryHandler>();
         services.AddScoped<IHandler<GetDocumentLinesReportQuery, IReadOnlyList<Dto.DocumentLineReportRowDto>>, GetDocumentLinesReportQueryHandler>();
         services.AddScoped<IHandler<GetInvoicesReportQuery, IReadOnlyList<Dto.InvoiceReportRowDto>>, GetInvoicesReportQueryHandler>();
@@ -108,7 +108,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IHandler<GetCounterLookupsQuery, Dto.CounterLookupsDto>, GetCounterLookupsQueryHandler>();
         services.AddScoped<IHandler<RecordCounterSaleCommand, Dto.CounterSaleDto>, RecordCounterSaleCommandHandler>();
         services.AddScoped<IHandler<GlobalSearchQuery, IReadOnlyList<Dto.GlobalSearchResultDto>>, GlobalSearchQueryHandler>();
-        services.AddScoped<IHandler<GetProductByIdQuery, Dto.ProductDto>, GetProductByIdQueryHandler>();
+        services.AddScoped<IHandler<GetProductByIdQuery, Dto.ProductDto?>, GetProductByIdQueryHandler>();
         services.AddScoped<IHandler<GetAuditLogQuery, IReadOnlyList<Dto.AuditEntryDto>>, GetAuditLogQueryHandler>();
         services.AddScoped<IHandler<GetPromotionsQuery, Dto.PromotionsDto>, GetPromotionsQueryHandler>();
         services.AddScoped<IHandler<SavePromotionCommand, Dto.PromotionDto>, SavePromotionCommandHandler>();

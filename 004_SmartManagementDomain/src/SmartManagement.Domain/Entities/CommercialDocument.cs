@@ -1,4 +1,3 @@
-using SmartManagement.Domain.Common;
 using SmartManagement.Domain.Enums;
 using SmartManagement.Domain.Exceptions;
 using SmartManagement.Domain.ValueObjects;
@@ -514,12 +513,12 @@ public sealed class CommercialDocument : CompanyScopedAggregateRoot
             throw new DomainException("Sélectionnez au moins deux pièces distinctes.");
 
         var first = sources[0];
-        if (first.Type is not (DocumentType.Order or DocumentType.DeliveryNote or DocumentType.PurchaseOrder or DocumentType.ReceptionNote))
+        if (first.Type is not (DocumentType.CustomerOrder or DocumentType.GoodDelivery or DocumentType.SupplierOrder or DocumentType.GoodReceipt))
             throw new DomainException("Le regroupement en facture est réservé aux commandes et aux bons de livraison ou de réception.");
 
         var invoiceType = first.Type.Side() == ThirdType.Customer
-            ? DocumentType.Invoice
-            : DocumentType.FinancialInvoice;
+            ? DocumentType.CustomerInvoice
+            : DocumentType.SupplierInvoice;
 
         if (sources.Any(s => s.CompanyId != first.CompanyId || s.ThirdId != first.ThirdId || s.Type != first.Type))
             throw new DomainException("Les pièces doivent appartenir au même dossier, au même tiers et être du même type.");
@@ -544,8 +543,8 @@ public sealed class CommercialDocument : CompanyScopedAggregateRoot
 
         var first = sources[0];
         var invoiceType = first.Type.Side() == ThirdType.Customer
-            ? DocumentType.Invoice
-            : DocumentType.FinancialInvoice;
+            ? DocumentType.CustomerInvoice
+            : DocumentType.SupplierInvoice;
 
         var next = new CommercialDocument(first.CompanyId, invoiceType, number, date, first.ThirdId, exerciceId)
         {

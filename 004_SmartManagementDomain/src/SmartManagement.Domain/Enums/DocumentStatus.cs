@@ -15,5 +15,8 @@ public enum DocumentStatus
     /// <summary>Effet client refusé (impayé) par le tiré.</summary>
     Rejected,
     /// <summary>Avoir remboursé en espèces plutôt que par imputation sur une facture.</summary>
-    Refunded
+    Refunded,
+    /// <summary>Facture soldée entièrement par des avoirs imputés.</summary>
+    PaidByCredit,
+    Invoiced
 }

@@ -111,7 +111,7 @@ public static class DocumentTypeRules
         DocumentType.Quotation => [DocumentStatus.Draft, DocumentStatus.Validated, DocumentStatus.Accepted,
             DocumentStatus.Rejected, DocumentStatus.Transferred, DocumentStatus.Cancelled],
         DocumentType.CustomerInvoice or DocumentType.SupplierInvoice => [DocumentStatus.Draft, DocumentStatus.Validated,
-            DocumentStatus.PartiallyPaid, DocumentStatus.Paid, DocumentStatus.Refunded, DocumentStatus.Cancelled],
+            DocumentStatus.PartiallyPaid, DocumentStatus.Paid, DocumentStatus.PaidByCredit, DocumentStatus.Refunded, DocumentStatus.Cancelled],
         DocumentType.CustomerCreditNote or DocumentType.SupplierCreditNote => [DocumentStatus.Draft,
             DocumentStatus.Validated, DocumentStatus.Paid, DocumentStatus.Cancelled],
         _ => [DocumentStatus.Draft, DocumentStatus.Validated, DocumentStatus.Transferred, DocumentStatus.Cancelled]

@@ -5,5 +5,6 @@ public enum PaymentType
     CustomerPayment,
     CustomerAdvance,
     SupplierPayment,
-    SupplierAdvance
+    SupplierAdvance,
+    CustomerRefund
 }

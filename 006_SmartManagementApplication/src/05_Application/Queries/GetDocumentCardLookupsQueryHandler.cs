@@ -41,7 +41,7 @@ public sealed class GetDocumentCardLookupsQueryHandler : IHandler<GetDocumentCar
         var taxTypes = await _lookups.ListRatedReferenceDataAsync("OtherTax", cancellationToken);
         var chargeTypes = await _lookups.ListRatedReferenceDataAsync("OtherCharge", cancellationToken);
         List<PromotionDto> activePromotions;
-        if (query.Side == ThirdType.Client)
+        if (query.Side == ThirdType.Customer)
         {
             var today = DateOnly.FromDateTime(DateTime.Today);
             var promotions = await _promotions.ListAsync(null, cancellationToken);

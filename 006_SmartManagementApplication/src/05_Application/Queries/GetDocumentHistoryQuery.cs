@@ -39,10 +39,10 @@ public sealed class GetDocumentHistoryQueryHandler
 
     private static int Rank(DocumentType type) => type switch
     {
-        DocumentType.Quote => 0,
-        DocumentType.DeliveryNote or DocumentType.PurchaseReceipt => 1,
-        DocumentType.Invoice or DocumentType.PurchaseInvoice => 2,
-        DocumentType.Credit or DocumentType.PurchaseCredit => 3,
+        DocumentType.Quotation => 0,
+        DocumentType.GoodDelivery or DocumentType.GoodReceipt => 1,
+        DocumentType.CustomerInvoice or DocumentType.SupplierInvoice => 2,
+        DocumentType.CustomerCreditNote or DocumentType.SupplierCreditNote => 3,
         _ => 4
     };
 }

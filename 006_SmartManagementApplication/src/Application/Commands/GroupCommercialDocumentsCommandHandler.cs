@@ -53,7 +53,7 @@ public sealed class GroupCommercialDocumentsCommandHandler(
         var exercice = await DocumentSupport.ResolveExerciceAsync(
             exercices, companyScope.CurrentCompanyId, date, cancellationToken);
 
-        var target = DocumentTypeRules.Side(sources[0].Type) == ThirdType.Client ? DocumentType.InvoiceSale : DocumentType.InvoicePurchase;
+        var target = DocumentTypeRules.Side(sources[0].Type) == ThirdType.Customer ? DocumentType.CustomerInvoice : DocumentType.SupplierInvoice;
         var reference = await DocumentSupport.ReserveNumberAsync(numberingPolicies, companyScope.CurrentCompanyId, target, cancellationToken);
 
         var group = CommercialDocument.GroupIntoInvoice(sources, reference, date, exercice.Id);

@@ -21,14 +21,14 @@ public sealed class CreateProductCommandHandler(IProductStockRepository stockRep
         var requestedCode = CodeSupport.Clean(command.Code);
         if (requestedCode is not null)
         {
-            await CodeSupport.EnsureAllowedAsync(numberingPolicyRepository, companyScope.CurrentCompanyId, Domain.Enums.NumberingType.Article, "ART", requestedCode, cancellationToken);
+            await CodeSupport.EnsureAllowedAsync(numberingPolicyRepository, companyScope.CurrentCompanyId, Domain.Enums.NumberingType.Product, "ART", requestedCode, cancellationToken);
             var companyProducts = products is null ? [] : await products.ListAsync(cancellationToken);
             var existing = companyProducts.FirstOrDefault(p => string.Equals(p.Code, requestedCode, StringComparison.OrdinalIgnoreCase));
             if (existing is not null) throw new DomainException($"Le code « {requestedCode} » est déjà utilisé par l'article {existing.Designation}.");
         }
         else
         {
-            var policy = await numberingPolicyRepository.GetByDocumentTypeAsync(Domain.Enums.NumberingType.Article, cancellationToken) ?? new NumberingPolicy(companyScope.CurrentCompanyId, Domain.Enums.NumberingType.Article, "ART", 1);
+            var policy = await numberingPolicyRepository.GetByDocumentTypeAsync(Domain.Enums.NumberingType.Product, cancellationToken) ?? new NumberingPolicy(companyScope.CurrentCompanyId, Domain.Enums.NumberingType.Product, "ART", 1);
             requestedCode = policy.NextNumber();
             policy.Advance(); await numberingPolicyRepository.SaveAsync(policy, cancellationToken);
         }

@@ -53,7 +53,7 @@ public sealed class DeleteCommercialDocumentCommandHandler(
         {
             var source = await _documents.GetByIdAsync(parentId, cancellationToken);
             var chainedOn = source is not null
-                && source.Status is DocumentStatus.Converted or DocumentStatus.Invoiced
+                && source.Status is DocumentStatus.Transferred or DocumentStatus.Invoiced
                 && source.CompanyId == _companyScope.CurrentCompanyId
                 && !await _documents.HasOtherChildrenAsync(parentId, document.Id, cancellationToken);
             if (chainedOn)

@@ -54,7 +54,7 @@ public sealed class ImportProductsCommandHandler(
         // Numérotation des articles : seuls les codes explicitement fournis sont conservés ; un code au
         // format de la numérotation automatique est remplacé par un nouveau numéro.
         var numbering = await CodeSupport.PolicyAsync(
-            numberingPolicyRepository, companyScope.CurrentCompanyId, NumberingType.Article, "ART", cancellationToken);
+            numberingPolicyRepository, companyScope.CurrentCompanyId, NumberingType.Product, "ART", cancellationToken);
         var policy = numbering;
         foreach (var row in rows.Where(row => row.Action == ProductImportAction.Create && row.Code is not null && policy.IsGeneratedFormat(row.Code)))
         {
@@ -109,9 +109,9 @@ public sealed class ImportProductsCommandHandler(
             applied,
             Created: rows.Count(row => row.Action == ProductImportAction.Create),
             Updated: rows.Count(row => row.Action == ProductImportAction.Update),
-            Errors: rows.Count(row => row.Action == ProductImportAction.Error),
-            rows.Count(row => row.Action != ProductImportAction.Error && row.Messages.Count > 0),
-            NewReferenceData: planner.NewReferenceDataLabels,
+            Rejected: rows.Count(row => row.Action == ProductImportAction.Error),
+            StockEntries: rows.Count(row => row.Action == ProductImportAction.Create && row.OpeningStock is not null),
+            CreatedReferenceData: planner.NewReferenceDataLabels,
             Lines: rows.Select(row => new ProductImportLineResultDto(
                 row.Line.RowNumber, row.Action,
                 row.Existing?.Code ?? row.Code, row.Existing?.Designation ?? row.Designation, row.Messages)).ToList());
@@ -240,7 +240,7 @@ public sealed class ImportProductsCommandHandler(
             _families = new ReferenceList("ProductFamily", "Famille", snapshot.ReferenceData);
             _units = new ReferenceList("Unit", "Unité", snapshot.ReferenceData, addMissing: false);
             _packagings = new ReferenceList("Packaging", "Conditionnement", snapshot.ReferenceData);
-            _vatRates = snapshot.ReferenceData.Where(v => v.Type == "VatRate").OrderBy(v => v.Code).ToList();
+            _vatRates = snapshot.ReferenceData.Where(v => v.Type == "Vat").OrderBy(v => v.Code).ToList();
         }
 
         /// <summary>Ajouts de paramétrage retenus pour l'import.</summary>
@@ -327,7 +327,7 @@ public sealed class ImportProductsCommandHandler(
             var category = ParseCategory(line.Type, errors);
             var customerId = FindCustomer(line.Customer, errors);
             if (category is null && customerId is not null)
-                category = ProductCategory.Custom;
+                category = ProductCategory.Customized;
 
             var hasStockManagement = ParseYesNo(line.StockManagement, errors);
             var vat = FindVat(line.VatRate, errors);
@@ -406,7 +406,7 @@ public sealed class ImportProductsCommandHandler(
             var line = row.Line;
             var categoryValue = category ?? ProductCategory.Standard;
             var stockManaged = hasStockManagement ?? true;
-            if (categoryValue == ProductCategory.Custom && customerId is null)
+            if (categoryValue == ProductCategory.Customized && customerId is null)
                 errors.Add("Un article personnalisé doit indiquer le client pour lequel il est fabriqué.");
             if (line.MinimumStock is { } minimum && line.MaximumStock is { } maximum && minimum > maximum)
                 errors.Add("Le stock minimum ne peut pas dépasser le stock maximum.");
@@ -459,7 +459,7 @@ public sealed class ImportProductsCommandHandler(
                 product.SetClassification(categoryValue, customerId, familyId, unitId, packagingId);
                 product.SetPackagingQuantity(line.PackagingQuantity);
                 product.SetAccounting(purchaseAccount, salesAccount);
-                product.SetPricing(PriceType.WithoutTaxPrice, line.BuyingPrice ?? 0m, 0m,
+                product.SetPricing(PriceType.WithoutTax, line.BuyingPrice ?? 0m, 0m,
                     line.SellingPrice ?? 0m, vat?.Id, vat?.Rate ?? 0m);
                 product.SetStockManagement(stockManaged, line.MinimumStock, line.MaximumStock);
                 product.ReplaceWarehouses(warehouseIds);
@@ -477,8 +477,8 @@ public sealed class ImportProductsCommandHandler(
         {
             var line = row.Line;
             var categoryValue = category ?? product.Category;
-            var customer = categoryValue == ProductCategory.Custom ? customerId ?? product.CustomerId : null;
-            if (categoryValue == ProductCategory.Custom && customer is null)
+            var customer = categoryValue == ProductCategory.Customized ? customerId ?? product.CustomerId : null;
+            if (categoryValue == ProductCategory.Customized && customer is null)
                 errors.Add("Un article personnalisé doit indiquer le client pour lequel il est fabriqué.");
             var stockManaged = hasStockManagement ?? product.HasStockManagement;
             if (!stockManaged && product.HasStockManagement && product.Stock != 0)
@@ -512,12 +512,12 @@ public sealed class ImportProductsCommandHandler(
                     var vatRate = vat?.Rate ?? _vatRates.FirstOrDefault(v => v.Id == product.VatId)?.Rate ?? 0m;
                     var prices = product.Prices;
                     var (priceType, priceValue) = line.SellingPrice is { } sellingPrice
-                        ? (PriceType.WithoutTaxPrice, sellingPrice)
+                        ? (PriceType.WithoutTax, sellingPrice)
                         : product.PriceType switch
                         {
-                            PriceType.WithTaxPrice => (PriceType.WithTaxPrice, prices.Price),
+                            PriceType.Ttc => (PriceType.Ttc, prices.Price),
                             PriceType.Margin => (PriceType.Margin, prices.Margin ?? 0m),
-                            _ => (PriceType.WithoutTaxPrice, prices.WithoutTaxPrice)
+                            _ => (PriceType.WithoutTax, prices.WithoutTaxPrice)
                         };
                     product.SetPricing(priceType, line.BuyingPrice ?? prices.BuyingPrice, prices.LogisticsPrice,
                         priceValue, vatId, vatRate);
@@ -549,7 +549,7 @@ public sealed class ImportProductsCommandHandler(
             if (normalized.Length == 0) return null;
             if (normalized.StartsWith("standard")) return ProductCategory.Standard;
             if (normalized.StartsWith("perso") || normalized.StartsWith("sur mesure") || normalized.StartsWith("specifique"))
-                return ProductCategory.Custom;
+                return ProductCategory.Customized;
             errors.Add("Type « " + text!.Trim() + " » inconnu : indiquez Standard ou Personnalisé.");
             return null;
         }

@@ -38,7 +38,7 @@ internal static class ThirdSupport
     /// <summary>The numbering policy backing each master-data party kind.</summary>
     public static (NumberingType Type, string Prefix) Numbering(ThirdType type) => type switch
     {
-        ThirdType.Client => (NumberingType.Client, "CLI"),
+        ThirdType.Customer => (NumberingType.Customer, "CLI"),
         ThirdType.Supplier => (NumberingType.Supplier, "FRS"),
         _ => throw new DomainException($"Third type '{type}' cannot be numbered."),
     };

@@ -22,7 +22,7 @@ internal static class InvoiceMentions
 
     public static void EnsureSellerIdentifiers(Company company, CommercialDocument document)
     {
-        if (company is null || (document.Type != DocumentType.Invoice && document.Type != DocumentType.CreditNote)) return;
+        if (company is null || (document.Type != DocumentType.CustomerInvoice && document.Type != DocumentType.CustomerCreditNote)) return;
         var missing = MissingSellerIdentifiers(company);
         if (missing.Count > 0)
             throw new DomainException(

@@ -16,7 +16,7 @@ internal static class PaymentSupport
         ThirdType side,
         CancellationToken cancellationToken)
     {
-        var type = side == ThirdType.Customer ? NumberingType.ClientPayment : NumberingType.SupplierPayment;
+        var type = side == ThirdType.Customer ? NumberingType.CustomerPayment : NumberingType.SupplierPayment;
         var policy = await policies.GetByDocumentTypeAsync(type, cancellationToken)
             ?? new NumberingPolicy(companyId, type, side == ThirdType.Customer ? "REG" : "REGF", 1);
         var number = policy.NextNumber();

@@ -90,7 +90,7 @@ public sealed class RecordCounterSaleCommandHandler(
         // Counter sales get fiscal numbers too — they are ordinary commercial
         // invoices, only paid on the spot.
         var invoice = BuildInvoice(
-            await DocumentSupport.ReserveNumberAsync(policies, companyId, DocumentType.Invoice, cancellationToken),
+            await DocumentSupport.ReserveNumberAsync(policies, companyId, DocumentType.CustomerInvoice, cancellationToken),
             companyId, today, command, third, exercice, lines);
         invoice.SetCreatedBy(companyScope.CurrentUserId);
         invoice.Validate(); // stock leaves with the invoice, exactly like a normal one
@@ -107,7 +107,7 @@ public sealed class RecordCounterSaleCommandHandler(
         {
             paymentNumber = await PaymentSupport.ReserveNumberAsync(policies, companyId, ThirdType.Customer, cancellationToken);
             var payment = new Payment(
-                companyId, PaymentType.ClientPayment, paymentNumber, today,
+                companyId, PaymentType.CustomerPayment, paymentNumber, today,
                 third.Id, exercice.Id, method.Id, paid, false);
             payment.SetDetails(command.Reference, Label);
             payment.Validate(); // journal-ready, like every validated settlement
@@ -150,7 +150,7 @@ public sealed class RecordCounterSaleCommandHandler(
         string number, Guid companyId, DateOnly today, RecordCounterSaleCommand command, Third third, Exercice exercice,
         IReadOnlyList<CommercialDocumentLine> lines)
     {
-        var invoice = new CommercialDocument(companyId, DocumentType.Invoice, number, today, third.Id, exercice.Id);
+        var invoice = new CommercialDocument(companyId, DocumentType.CustomerInvoice, number, today, third.Id, exercice.Id);
         invoice.SetDetails(command.Reference ?? Label, null, null, null, null, Label);
         invoice.ReplaceLines(lines);
         return invoice;

@@ -26,10 +26,10 @@ public sealed class RecordPaymentReminderCommandHandler(
 
         var reminder = new PaymentReminder(
             companyId: companyScope.CurrentCompanyId, thirdId: third.Id,
-            level: command.Level, sentOn: DateOnly.FromDateTime(DateTime.Today),
-            channel: command.Channel, amountDue: command.Amount,
+            level: command.Level, date: DateOnly.FromDateTime(DateTime.Today),
+            channel: command.Channel, amount: command.Amount,
             documentIds: command.DocumentIds, recipient: command.Recipient,
-            userId: companyScope.CurrentUserId);
+            createdBy: companyScope.CurrentUserId);
         await reminders.AddAsync(reminder, cancellationToken);
         return true;
     }

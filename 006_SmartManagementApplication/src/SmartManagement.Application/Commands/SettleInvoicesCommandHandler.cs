@@ -49,7 +49,7 @@ public sealed class SettleInvoicesCommandHandler : IHandler<SettleInvoicesComman
         var exercice = await DocumentSupport.ResolveExerciceAsync(_exercices, companyId, command.Date, cancellationToken);
         var number = await PaymentSupport.ReserveNumberAsync(_policies, companyId, command.Side, cancellationToken);
         var advance = selected.Count == 0;
-        var type = command.Side == ThirdType.Customer ? advance ? PaymentType.CustomerReceipt : PaymentType.CustomerSettlement : advance ? PaymentType.SupplierPayment : PaymentType.SupplierSettlement;
+        var type = command.Side == ThirdType.Customer ? advance ? PaymentType.CustomerAdvance : PaymentType.CustomerPayment : advance ? PaymentType.SupplierAdvance : PaymentType.SupplierPayment;
         var payment = new Payment(companyId, type, number, command.Date, command.ThirdId, exercice.Id, command.PaymentMethodId, distribution.Amount, advance);
         payment.SetDetails(command.Reference, command.Notes);
         payment.SetInstrumentDetails(command.BankName, command.AccountHolder, command.DueDate);

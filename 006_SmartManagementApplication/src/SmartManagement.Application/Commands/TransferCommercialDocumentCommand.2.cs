@@ -53,8 +53,8 @@ public sealed class TransferCommercialDocumentCommandHandler : IHandler<Transfer
         // on consomme le reste produit par produit en respectant l'ordre des lignes du bon.
         IReadOnlyList<SmartManagement.Domain.ValueObjects.CommercialDocumentLine>? carriedLines = null;
         var derivesFromOrder = _reports is not null
-            && (source.Type is DocumentType.Order or DocumentType.PurchaseOrder)
-            && (command.Target is DocumentType.DeliveryNote or DocumentType.Receipt);
+            && (source.Type is DocumentType.CustomerOrder or DocumentType.SupplierOrder)
+            && (command.Target is DocumentType.GoodDelivery or DocumentType.GoodReceipt);
         if (derivesFromOrder)
         {
             var backlog = (await _reports!.GetOrderBacklogAsync(new ReportFilter(DocumentTypeRules.Side(source.Type), null, null, source.ThirdId, null, null), false, cancellationToken))
@@ -75,7 +75,7 @@ public sealed class TransferCommercialDocumentCommandHandler : IHandler<Transfer
             carriedLines = lines;
             if (carriedLines.Count == 0)
             {
-                throw new SmartManagement.Domain.Exceptions.DomainException($"Tout ce qui a été commandé sur {source.Number} est déjà {(command.Target == DocumentType.DeliveryNote ? "livré" : "réceptionné")}.");
+                throw new SmartManagement.Domain.Exceptions.DomainException($"Tout ce qui a été commandé sur {source.Number} est déjà {(command.Target == DocumentType.GoodDelivery ? "livré" : "réceptionné")}.");
             }
         }
 

@@ -1,13 +1,6 @@
 namespace SmartManagement.Application.Dto;
 
-public sealed record DashboardMonthFiguresDto(
-    decimal Sales,
-    decimal Purchases,
-    int InvoiceCount,
-    decimal LinesRevenue,
-    decimal CostAmount,
-    decimal Collected,
-    decimal Disbursed);
+// DashboardMonthFiguresDto : voir backoffice/.../Dashboard/DashboardDto.cs (avec année, mois et marge).
 
 /// <summary>Indicateurs calculés sur une période : marge (CA lignes − coût),
 /// taux de marge (null sans CA lignes) et panier moyen (null sans

@@ -18,13 +18,7 @@ public sealed record StockMovementResultDto(
     decimal Amount,
     DateTime MovementDate);
 
-public sealed record StockMovementDto(
-    Guid Id,
-    DateTime Date,
-    StockMovementType Type,
-    string Reference,
-    string? Description,
-    Guid? SourceDocumentId);
+// StockMovementDto : voir Application/Dto/StockMovementDto.cs (la forme complète, avec FromEntity).
 
 /// <summary>
 /// Ligne de sortie pour la page Mouvements de stock — combine MovementStock +

@@ -5,7 +5,7 @@ namespace SmartManagement.Application.Mapping;
 
 public static class ProductMapping
 {
-    public static ProductDto ToDto(Product product)
+    public static ProductDto ToDto(this Product product)
         => new(product.Id, product.CompanyId, product.Code, product.Reference, product.Designation,
             product.Description, product.BarCode, product.ImagePath, product.Status, product.Category,
             product.CustomerId, product.FamilyId, product.UnitId, product.PackagingId, product.PriceType,

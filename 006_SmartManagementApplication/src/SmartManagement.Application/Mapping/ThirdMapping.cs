@@ -5,7 +5,7 @@ namespace SmartManagement.Application.Mapping;
 
 public static class ThirdMapping
 {
-    public static ThirdDto ToDto(Third third)
+    public static ThirdDto ToDto(this Third third)
         => new(third.Id, third.CompanyId, third.Type, third.Code, third.Name, third.Category, third.ParentId,
             third.FamilyId, third.LegalStatusId, third.Ice, third.TaxIdentifier, third.TradeRegister,
             third.PatentNumber, third.CnssNumber, third.Capital, third.BankId, third.BankAccount,

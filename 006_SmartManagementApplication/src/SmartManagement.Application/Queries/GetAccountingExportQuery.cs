@@ -144,7 +144,7 @@ public sealed class GetAccountingExportQueryHandler(IAccountingExportRepository 
         AccountingAccounts accounts,
         IReadOnlyDictionary<Guid, AccountingThirdDto> thirds)
     {
-        bool customer = payment.Type is PaymentType.CustomerReceipt or PaymentType.CustomerDownPayment;
+        bool customer = payment.Type is PaymentType.CustomerPayment or PaymentType.CustomerAdvance;
         thirds.TryGetValue(payment.ThirdId, out AccountingThirdDto? third);
 
         string journal = payment.IsCash ? accounts.CashJournal : accounts.BankJournal;
@@ -177,7 +177,7 @@ public sealed class GetAccountingExportQueryHandler(IAccountingExportRepository 
     private static string Short(DocumentType type) => type switch
     {
         DocumentType.CustomerInvoice => "Facture",
-        DocumentType.CreditNote => "Avoir",
+        DocumentType.CustomerCreditNote => "Avoir",
         DocumentType.SupplierInvoice => "Facture fourn.",
         DocumentType.SupplierCreditNote => "Avoir fourn.",
         _ => type.ToString(),

@@ -84,10 +84,10 @@ public sealed class GetDashboardQueryHandler(
         var (openOrderCount, openOrderAmount) = await _dashboard.GetOpenCustomerOrdersAsync(cancellationToken);
 
         return new DashboardSalesDto(
-            ThisMonth: thisMonth,
-            ExerciseToDate: exercise,
+            MonthRevenue: thisMonth,
+            ExerciceRevenue: exercise,
             ExerciceLabel: exercice?.Label,
-            Receivable: due.Sum(r => r.RemainingAmount),
+            Receivables: due.Sum(r => r.RemainingAmount),
             OverdueCount: overdue.Count,
             OverdueAmount: overdue.Sum(r => r.RemainingAmount),
             OpenOrderCount: openOrderCount,

@@ -27,13 +27,13 @@ public sealed class GetOpenItemsQueryHandler : IHandler<GetOpenItemsQuery, IRead
     public async Task<IReadOnlyList<OpenItemDto>> HandleAsync(GetOpenItemsQuery query, CancellationToken cancellationToken = default)
     {
         // Documentos por cobrar (facturas y notas de venta) del tercero.
-        var sales = new[] { DocumentType.Invoice, DocumentType.SalesNote };
+        var sales = new[] { DocumentType.CustomerInvoice };
         var invoices = await _documentRepository.ListByTypeAndThirdAsync(sales, query.ThirdId, cancellationToken);
 
         // Imputaciones de cobros (no anulados) de la empresa actual, por documento.
         var payments = await _paymentRepository.ListByThirdAsync(query.ThirdId, cancellationToken);
         var allocatedPerDoc = payments
-            .Where(p => p.CompanyId == _companyScope.CurrentCompanyId && p.Status != PaymentStatus.Voided)
+            .Where(p => p.CompanyId == _companyScope.CurrentCompanyId && p.Status != PaymentStatus.Cancelled)
             .SelectMany(p => p.Allocations)
             .GroupBy(a => a.DocumentId)
             .ToDictionary(g => g.Key, g => g.Sum(a => a.Amount));

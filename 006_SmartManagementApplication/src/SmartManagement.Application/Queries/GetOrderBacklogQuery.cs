@@ -12,5 +12,5 @@ public sealed class GetOrderBacklogQueryHandler : IHandler<GetOrderBacklogQuery,
     public GetOrderBacklogQueryHandler(IReportRepository reports) => _reports = reports;
 
     public Task<IReadOnlyList<OrderBacklogRowDto>> HandleAsync(GetOrderBacklogQuery query, CancellationToken cancellationToken = default)
-        => _reports.GetOrderBacklogAsync(query.Filter, cancelledOnly: false, cancellationToken);
+        => _reports.GetOrderBacklogAsync(query.Filter, includeDrafts: false, cancellationToken);
 }

@@ -34,7 +34,7 @@ public sealed class GetReminderCandidatesQueryHandler : IHandler<GetReminderCand
             InvoicesReportScope.Outstanding,
             cancellationToken);
         var overdue = invoices
-            .Where(i => i.DocumentType == DocumentType.SalesInvoice && i.DueDate < asOf)
+            .Where(i => i.DocumentType == DocumentType.CustomerInvoice && i.DueDate < asOf)
             .ToList();
         if (overdue.Count == 0)
             return [];

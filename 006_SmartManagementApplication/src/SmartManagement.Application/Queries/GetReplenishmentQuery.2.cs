@@ -22,7 +22,7 @@ public sealed class GetReplenishmentQueryHandler : IHandler<GetReplenishmentQuer
         if (candidates.Count == 0)
             return new ReplenishmentDto([], suppliers);
 
-        var backlog = await _reports.GetOrderBacklogAsync(new ReportFilter(ThirdType.Supplier), includeLines: true, cancellationToken);
+        var backlog = await _reports.GetOrderBacklogAsync(new ReportFilter(ThirdType.Supplier), includeDrafts: true, cancellationToken);
         var onOrder = backlog.GroupBy(row => row.ProductId)
             .ToDictionary(group => group.Key, group => group.Sum(row => row.Remaining));
 

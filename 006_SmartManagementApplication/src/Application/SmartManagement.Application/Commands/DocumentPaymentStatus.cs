@@ -45,5 +45,5 @@ internal static class DocumentPaymentStatus
     /// <summary>A receipt settles a sales invoice, a disbursement settles a purchase invoice.
     /// This is what keeps a supplier payout off the customer ledger (and the reverse).</summary>
     public static bool Matches(PaymentType paymentType, DocumentType documentType)
-        => (paymentType is PaymentType.Receipt or PaymentType.CustomerRefund) == (DocumentTypeRules.Side(documentType) is ThirdType.Customer);
+        => (paymentType is PaymentType.CustomerPayment or PaymentType.CustomerRefund) == (DocumentTypeRules.Side(documentType) is ThirdType.Customer);
 }

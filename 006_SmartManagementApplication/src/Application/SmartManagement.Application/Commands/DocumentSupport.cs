@@ -59,7 +59,7 @@ internal static class DocumentSupport
                 line.DiscountRate,
                 vatId,
                 vatRate,
-                unitCost: product.Cmup > 0 ? product.Cmup : product.Prices.CostPrice));
+                CostPrice: product.Cmup > 0 ? product.Cmup : product.Prices.CostPrice));
         }
 
         return built;

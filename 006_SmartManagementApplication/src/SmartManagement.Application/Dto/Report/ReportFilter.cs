@@ -8,4 +8,5 @@ public sealed record ReportFilter(
     DateOnly? To = null,
     Guid? ThirdId = null,
     Guid? ProductId = null,
-    Guid? CommercialId = null);
+    Guid? CommercialId = null,
+    DateOnly? AsOf = null);

@@ -49,7 +49,7 @@ public sealed class GetVatDeductionsQueryHandler : IHandler<GetVatDeductionsQuer
         foreach (Guid id in allocations.Select(a => a.DocumentId).Distinct())
         {
             CommercialDocument? invoice = await documents.GetByIdAsync(id, cancellationToken);
-            if (invoice is not null && invoice.Type == DocumentType.PurchaseInvoice)
+            if (invoice is not null && invoice.Type == DocumentType.SupplierInvoice)
             {
                 invoices[id] = invoice;
             }

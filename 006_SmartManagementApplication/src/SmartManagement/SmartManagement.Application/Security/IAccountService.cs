@@ -1,5 +1,3 @@
-using SmartManagement.Application.Dto.Account;
-
 namespace SmartManagement.Application.Security;
 
 public interface IAccountService

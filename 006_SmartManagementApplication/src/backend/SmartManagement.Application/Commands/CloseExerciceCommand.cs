@@ -1,4 +1,5 @@
 using SmartManagement.Application.Dto;
+using SmartManagement.Application.Messaging;
 
 namespace SmartManagement.Application.Commands;
 
