@@ -5,5 +5,6 @@ namespace SmartManagement.Infrastructure.Migrations
     /// <inheritdoc />
     public partial class InitialCreate : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -158,6 +158,10 @@ public sealed class DocumentRepository : IDocumentRepository
         await _context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    public Task<bool> HasOtherChildrenAsync(Guid parentId, Guid exceptId, CancellationToken cancellationToken = default)
+        => _context.CommercialDocuments.AsNoTracking()
+            .AnyAsync(x => x.Id != exceptId && (x.ParentId == parentId || x.SourceIds.Contains(parentId)), cancellationToken);
+
     public async Task DeleteAsync(Guid id, IReadOnlyList<CommercialDocument> updatedParents, CancellationToken cancellationToken = default)
     {
         foreach (var parent in updatedParents)

@@ -20,6 +20,8 @@ public sealed class SmartManagementDbContext : DbContext
 
     public DbSet<ProductPriceTierEntity> ProductPriceTiers => Set<ProductPriceTierEntity>();
 
+    public DbSet<ProductWarehouseEntity> ProductWarehouses => Set<ProductWarehouseEntity>();
+
     public DbSet<WarehouseEntity> Warehouses => Set<WarehouseEntity>();
 
     public DbSet<PaymentTermEntity> PaymentTerms => Set<PaymentTermEntity>();
@@ -70,6 +72,9 @@ public sealed class SmartManagementDbContext : DbContext
 
     public DbSet<AddressEntity> Addresses => Set<AddressEntity>();
 
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        => configurationBuilder.Properties<decimal>().HavePrecision(18, 4);
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         base.OnModelCreating(modelBuilder);
@@ -77,6 +82,8 @@ public sealed class SmartManagementDbContext : DbContext
         modelBuilder.ApplyConfiguration(new ThirdEntityTypeConfiguration());
         modelBuilder.ApplyConfiguration(new ProductEntityTypeConfiguration());
         modelBuilder.ApplyConfiguration(new ProductPriceTierEntityTypeConfiguration());
+        modelBuilder.ApplyConfiguration(new ProductWarehouseEntityTypeConfiguration());
+        modelBuilder.ApplyConfiguration(new PermissionEntityTypeConfiguration());
         modelBuilder.ApplyConfiguration(new WarehouseEntityTypeConfiguration());
         modelBuilder.ApplyConfiguration(new PaymentTermEntityTypeConfiguration());
         modelBuilder.ApplyConfiguration(new PaymentMethodEntityTypeConfiguration());

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using SmartManagement.Application.Dto;
 using SmartManagement.Application.Ports;
 using SmartManagement.Domain.Enums;
-using SmartManagement.Domain.Types;
 using SmartManagement.Infrastructure.Models;
 
 namespace SmartManagement.Infrastructure.Repositories;
@@ -34,7 +33,7 @@ public sealed class DashboardRepository : IDashboardRepository {
       r.Number, DateOnly.FromDateTime(r.Date), r.Name, r.WithoutTaxAmount)).ToList();
   }
 
-  public async Task<(int Count, decimal WithoutTaxAmount)> GetOpenCustomerOrdersAsync(
+  public async Task<(int Count, decimal Amount)> GetOpenCustomerOrdersAsync(
     CancellationToken cancellationToken = default) {
     var aggregate = await _context.CommercialDocuments.AsNoTracking()
       .Where(d => d.CompanyId == _companyScope.CurrentCompanyId &&
