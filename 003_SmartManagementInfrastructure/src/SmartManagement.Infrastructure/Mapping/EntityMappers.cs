@@ -59,6 +59,7 @@ internal static class EntityMappers
             .Select(a => a.ToDomain()!));
 
         third.SetActiveStatus(e.IsActive);
+        third.RestoreAudit(e.CreatedAt, e.UpdatedAt, e.CreatedBy, e.UpdatedBy);
 
         return third;
     }
@@ -393,7 +394,7 @@ internal static class EntityMappers
         };
 
     public static Role ToDomain(this RoleEntity e, IEnumerable<string> permissions) =>
-        new(e.CompanyId, e.Name, [.. permissions]);
+        new(e.Id, e.CompanyId, e.Name, [.. permissions]);
 
     public static RoleEntity ToEntity(this Role d) => new()
     {
@@ -403,7 +404,7 @@ internal static class EntityMappers
     };
 
     public static User ToDomain(this UserEntity e) =>
-        new(e.CompanyId, e.UserName, e.PasswordHash, e.RoleId);
+        new(e.Id, e.CompanyId, e.UserName, e.PasswordHash, e.RoleId);
 
     public static UserEntity ToEntity(this User e) => new()
     {

@@ -65,7 +65,7 @@ public sealed class CompanyRepository(SmartManagementDbContext context) : ICompa
                     companyId: company.Id,
                     code: "ENT-PRINCIPAL",
                     name: "Entrepôt principal",
-                    address: addrStr);
+                    location: addrStr);
                 warehouse.SetDefault(true);
 
                 await _context.Warehouses.AddAsync(EntityMappers.ToEntity(warehouse), cancellationToken);

@@ -45,11 +45,17 @@ public sealed class DocumentRepository : IDocumentRepository
 
     public async Task<IReadOnlyList<CommercialDocumentSummaryDto>> ListSummariesAsync(ThirdType side, CancellationToken cancellationToken = default)
     {
-        var rows = await _context.CommercialDocuments.AsNoTracking()
-            .Where(x => x.Side == (int)side)
-            .OrderByDescending(x => x.Date)
-            .ThenByDescending(x => x.Number)
-            .Select(x => new
+        var types = DocumentTypeRules.OfSide(side).Select(t => (int)t).ToList();
+        var rows = await (from x in _context.CommercialDocuments.AsNoTracking()
+                          where types.Contains(x.DocumentType)
+                          join third in _context.Thirds.AsNoTracking() on x.ThirdId equals third.Id into thirds
+                          from third in thirds.DefaultIfEmpty()
+                          join parent in _context.CommercialDocuments.AsNoTracking() on x.ParentId equals parent.Id into parents
+                          from parent in parents.DefaultIfEmpty()
+                          join exercice in _context.Exercices.AsNoTracking() on x.ExerciceId equals exercice.Id into exercices
+                          from exercice in exercices.DefaultIfEmpty()
+                          orderby x.Date descending, x.Number descending
+                          select new
             {
                 x.Id,
                 x.DocumentType,
@@ -58,17 +64,17 @@ public sealed class DocumentRepository : IDocumentRepository
                 x.Reference,
                 x.Date,
                 x.ThirdId,
-                x.ThirdName,
+                ThirdName = third == null ? string.Empty : third.Name,
                 x.ParentId,
-                x.ParentNumber,
+                ParentNumber = parent == null ? null : parent.Number,
                 x.WithoutTaxAmount,
                 x.VatAmount,
                 x.TotalAmount,
                 x.RetentionRate,
                 x.CreatedAt,
                 x.ExerciceId,
-                x.ExerciceLabel,
-                SourceIds = x.Sources.Select(s => s.SourceDocumentId).ToArray()
+                ExerciceLabel = exercice == null ? string.Empty : exercice.Label,
+                x.SourceIds
             })
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);

@@ -29,6 +29,13 @@ public sealed class Role : CompanyScopedAggregateRoot
             .Select(p => new Permission(p.Trim())) ?? []);
     }
 
+    /// <summary>Rehydration from storage.</summary>
+    public Role(Guid id, Guid companyId, string name, IEnumerable<string> permissions)
+        : this(companyId, name, permissions)
+    {
+        Id = id;
+    }
+
     public void AddPermission(string permission)
     {
         if (string.IsNullOrWhiteSpace(permission)) throw new DomainException("Permission name is required.");

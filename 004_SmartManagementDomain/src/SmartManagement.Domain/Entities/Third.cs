@@ -191,6 +191,15 @@ public sealed class Third : CompanyScopedAggregateRoot
         MarkUpdated();
     }
 
+    /// <summary>Restores the audit dates and authors of a third loaded from storage.</summary>
+    public void RestoreAudit(DateTime createdAt, DateTime updatedAt, string? createdBy, string? updatedBy)
+    {
+        CreatedAt = createdAt;
+        UpdatedAt = updatedAt;
+        CreatedBy = createdBy;
+        UpdatedBy = updatedBy;
+    }
+
     public void SetCreatedBy(string? userId) => SetAudit(userId);
     public void SetUpdatedBy(string? userId) => MarkUpdated(userId);
 

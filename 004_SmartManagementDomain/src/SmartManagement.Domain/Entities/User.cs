@@ -26,4 +26,11 @@ public sealed class User : CompanyScopedAggregateRoot
         PasswordHash = passwordHash;
         RoleId = roleId;
     }
+
+    /// <summary>Rehydration from storage.</summary>
+    public User(Guid id, Guid companyId, string userName, string passwordHash, Guid roleId)
+        : this(companyId, userName, passwordHash, roleId)
+    {
+        Id = id;
+    }
 }

@@ -45,8 +45,10 @@ public sealed class AllocatePaymentCommandHandler
             throw new DomainException($"Le montant imputé dépasse le reste à payer de {document.Number} ({remaining:0.00}).");
 
         payment.Allocate(document.Id, command.Amount);
-        document.ApplyPaidAmount(paid + command.Amount, credited);
-        await _repository.SaveSettlementAsync(payment, [document], cancellationToken);
+        await _repository.SaveAsync(payment, cancellationToken);
+
+        // The document it pays is now partly or fully paid: mark that.
+        await DocumentPaymentStatus.RefreshAsync(_documents, _repository, [document.Id], cancellationToken);
         return PaymentDto.FromEntity(payment);
     }
 }

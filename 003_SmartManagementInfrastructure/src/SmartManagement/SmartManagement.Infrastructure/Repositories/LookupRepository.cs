@@ -74,7 +74,7 @@ public sealed class LookupRepository(SmartManagementDbContext context, ICompanyS
 
     public async Task<IReadOnlyList<DocumentProductDto>> SearchProductsAsync(string? search, Guid? id = null, bool exactBarcode = false, CancellationToken cancellationToken = default, IReadOnlyList<Guid>? ids = null, bool stockOnly = false)
     {
-        List<string> words = (exactBarcode || ids is { Count: > 0 }) ? [] : SearchWords.Split(search?.Trim() ?? string.Empty);
+        IReadOnlyList<string> words = (exactBarcode || ids is { Count: > 0 }) ? [] : SearchWords.Split(search?.Trim() ?? string.Empty);
         IQueryable<ProductEntity> query = context.Products.AsNoTracking().Include(x => x.PriceTiers).Where(x => x.CompanyId == companyScope.CurrentCompanyId && x.Status != 2);
         if (ids is { Count: > 0 })
             query = query.Where(x => ids.Contains(x.Id));

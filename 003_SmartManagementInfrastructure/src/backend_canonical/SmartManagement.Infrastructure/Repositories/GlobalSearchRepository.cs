@@ -21,7 +21,7 @@ public sealed class GlobalSearchRepository : IGlobalSearchRepository
 
     public async Task<IReadOnlyList<GlobalSearchResultDto>> SearchProductsAsync(string text, int take, CancellationToken cancellationToken = default)
     {
-        var query = context.Products.AsNoTracking().Where(product => product.CompanyId == companyScope.CurrentCompanyId && product.Status != (int)RecordStatus.Deleted);
+        var query = context.Products.AsNoTracking().Where(product => product.CompanyId == companyScope.CurrentCompanyId && product.Status != (int)ProductStatus.Archived);
         foreach (var word in SearchWords.Split(text))
             query = query.Where(product => product.Code.Contains(word) || product.Designation.Contains(word) || (product.Reference != null && product.Reference.Contains(word)) || (product.BarCode != null && product.BarCode == word));
         var rows = await query

@@ -53,17 +53,20 @@ public sealed class PaymentRepository : IPaymentRepository
     public async Task<IReadOnlyList<DocumentPaymentDto>> ListDocumentPaymentsAsync(
         Guid documentId, CancellationToken cancellationToken = default)
     {
-        var rows = await _context.PaymentAllocations.AsNoTracking()
-            .Where(a => a.CommercialDocumentId == documentId)
-            .Select(a => new
+        var rows = await (from a in _context.PaymentAllocations.AsNoTracking()
+                          join payment in _context.Payments.AsNoTracking() on a.PaymentId equals payment.Id
+                          join method in _context.PaymentMethods.AsNoTracking() on payment.PaymentMethodId equals method.Id into methods
+                          from method in methods.DefaultIfEmpty()
+                          where a.DocumentId == documentId
+                          select new
             {
                 Id = a.PaymentId,
                 AllocationId = a.Id,
-                a.Payment!.Number,
-                a.Payment.Date,
-                Method = a.Payment.Method.ToString(),
-                a.Payment.Reference,
-                a.Payment.IsAdvance,
+                payment.Number,
+                payment.Date,
+                Method = method == null ? string.Empty : method.Name,
+                payment.Reference,
+                payment.IsAdvance,
                 a.Amount,
             })
             .ToListAsync(cancellationToken)
@@ -77,14 +80,16 @@ public sealed class PaymentRepository : IPaymentRepository
     public async Task<IReadOnlyList<AvailablePaymentDto>> ListAvailablePaymentsAsync(
         Guid thirdId, CancellationToken cancellationToken = default)
     {
-        var rows = await _context.Payments.AsNoTracking()
-            .Where(p => p.ThirdId == thirdId)
-            .Select(p => new
+        var rows = await (from p in _context.Payments.AsNoTracking()
+                          join method in _context.PaymentMethods.AsNoTracking() on p.PaymentMethodId equals method.Id into methods
+                          from method in methods.DefaultIfEmpty()
+                          where p.ThirdId == thirdId
+                          select new
             {
                 p.Id,
                 Number = p.Number.ToString(),
                 p.Date,
-                Method = p.Method.ToString(),
+                Method = method == null ? string.Empty : method.Name,
                 p.IsAdvance,
                 p.Amount,
                 AllocatedAmount = p.Allocations.Sum(a => a.Amount),
@@ -135,7 +140,7 @@ public sealed class PaymentRepository : IPaymentRepository
         await _context.Payments.AddAsync(payment.ToEntity(), cancellationToken).ConfigureAwait(false);
         foreach (CommercialDocument document in documents)
         {
-            await _context.TrackAsync(document, cancellationToken).ConfigureAwait(false);
+            await DocumentPersistence.TrackAsync(_context, document, cancellationToken).ConfigureAwait(false);
         }
 
         await _context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
