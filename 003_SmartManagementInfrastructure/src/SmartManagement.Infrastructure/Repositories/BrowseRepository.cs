@@ -29,31 +29,31 @@ public sealed class BrowseRepository : IBrowseRepository
         if (status.HasValue)
         {
             var filter = status.Value;
-            products = products.Where(product => product.Status == filter);
+            products = products.Where(product => product.Status == (int)filter);
         }
 
         var count = await products.CountAsync(cancellationToken).ConfigureAwait(false);
-        var rows = await products.OrderBy(product => product.Id).Skip(page.Skip).Take(page.Size).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var rows = await products.OrderBy(product => product.Id).Skip(page.Offset).Take(page.Size).ToListAsync(cancellationToken).ConfigureAwait(false);
 
         // Libelles de famille resolus en UNE requete des identifiants distincts (pas de N+1)
         var familyIds = rows.Where(product => product.FamilyId.HasValue).Select(product => product.FamilyId!.Value).Distinct().ToArray();
         var families = await context.Set<ReferenceDataEntity>().AsNoTracking()
             .Where(family => familyIds.Contains(family.Id)).ToDictionaryAsync(family => family.Id, family => family.Description ?? family.Code, cancellationToken).ConfigureAwait(false);
 
-        var items = rows.Select(product => EntityMappers.ToDomain(product) with { FamilyLabel = product.FamilyId is { } id && families.TryGetValue(id, out var label) ? label : null }).ToList();
-        return new PagedResult<Product>(items, count, PageNumber(page, count), page.Size);
+        var items = rows.Select(product => EntityMappers.ToDomain(product)).ToList();
+        return new PagedResult<Product>(items, count, PageNumber(page, count), page.Size, RelatedNames: families);
     }
 
     public async Task<PagedResult<Third>> GetThirdsAsync(PageRequest page, ThirdType type, CancellationToken cancellationToken = default)
     {
-        var thirds = context.Set<ThirdEntity>().AsNoTracking().Where(third => third.Type == type);
+        var thirds = context.Set<ThirdEntity>().AsNoTracking().Where(third => third.Type == (int)type);
         var count = await thirds.CountAsync(cancellationToken).ConfigureAwait(false);
-        var rows = await thirds.OrderBy(third => third.Id).Skip(page.Skip).Take(page.Size).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var rows = await thirds.OrderBy(third => third.Id).Skip(page.Offset).Take(page.Size).ToListAsync(cancellationToken).ConfigureAwait(false);
         var parentIds = rows.Where(third => third.ParentId.HasValue).Select(third => third.ParentId!.Value).Distinct().ToArray();
         var names = await context.Set<ThirdEntity>().AsNoTracking()
             .Where(third => parentIds.Contains(third.Id)).ToDictionaryAsync(third => third.Id, third => third.Name, cancellationToken).ConfigureAwait(false);
-        var items = rows.Select(third => EntityMappers.ToDomain(third) with { ParentName = third.ParentId is { } id && names.TryGetValue(id, out var name) ? name : null }).ToList();
-        return new PagedResult<Third>(items, count, PageNumber(page, count), page.Size);
+        var items = rows.Select(third => EntityMappers.ToDomain(third)).ToList();
+        return new PagedResult<Third>(items, count, PageNumber(page, count), page.Size, RelatedNames: names);
     }
 
     /// <summary>
@@ -64,60 +64,58 @@ public sealed class BrowseRepository : IBrowseRepository
     {
         // Totaux projetes jusqu'au resultat (pas d'agregat imbrique non traduisible) : TVA et retenue
         // figees a l'echeancier. Montant retenu = net - TVA * retenue.
-        var documents = context.Set<CommercialDocumentEntity>().AsNoTracking().Where(document => document.ThirdType == side);
+        var documents = context.Set<CommercialDocumentEntity>().AsNoTracking();
 
         // Liste de documents types : inclut evite sur une unique colonne int indexee.
         if (type.HasValue)
         {
-            documents = documents.Where(document => document.DocumentType == type.Value);
+            documents = documents.Where(document => document.DocumentType == (int)type.Value);
         }
         else if (side == ThirdType.Customer)
         {
-            var types = new[] { (int)DocumentType.Invoice, (int)DocumentType.CreditNote, (int)DocumentType.Quote, (int)DocumentType.Return };
+            var types = DocumentTypeRules.OfSide(ThirdType.Customer).Select(documentType => (int)documentType).ToArray();
             documents = documents.Where(document => types.Contains((int)document.DocumentType));
         }
         else if (side == ThirdType.Supplier)
         {
-            var types = new[] { (int)DocumentType.Invoice, (int)DocumentType.CreditNote, (int)DocumentType.PurchaseRequest, (int)DocumentType.PurchaseOrder, (int)DocumentType.Return };
+            var types = DocumentTypeRules.OfSide(ThirdType.Supplier).Select(documentType => (int)documentType).ToArray();
             documents = documents.Where(document => types.Contains((int)document.DocumentType));
         }
 
         if (status is { } documentStatus)
         {
-            documents = documents.Where(document => document.Status == documentStatus);
+            documents = documents.Where(document => document.Status == (int)documentStatus);
         }
 
         // Filtre dur par exercice : uniquement les factures du ou des exercices choisis
         // (par defaut l'exercice comptable courant ; bascule via Exercice N/N-1 cote interface)
         if (exerciceId.HasValue)
         {
-            var allowedExercices = companyScope.Exercices.Where(exercice => exercice.Id == exerciceId.Value).ToList();
-            documents = documents.Where(document => allowedExercices.Any(exercice => document.Date >= exercice.Start && document.Date <= exercice.End));
+            var allowedExercices = context.Set<ExerciceEntity>().Where(exercice => exercice.Id == exerciceId.Value);
+            documents = documents.Where(document => allowedExercices.Any(exercice => document.Date >= exercice.StartDate && document.Date <= exercice.EndDate));
         }
 
         var count = await documents.CountAsync(cancellationToken).ConfigureAwait(false);
-        var source = await documents.OrderByDescending(document => document.Date).Skip(page.Skip).Take(page.Size)
+        var source = await documents.OrderByDescending(document => document.Date).Skip(page.Offset).Take(page.Size)
             .Select(document => new
             {
                 document.Id,
-                DocumentType = (int)document.DocumentType,
-                Status = (int)document.Status,
+                document.DocumentType,
+                document.Status,
                 document.Number,
                 document.Reference,
                 document.Date,
                 document.ThirdId,
-                ThirdName = document.Third.Name,
-                ParentNumber = document.Parent == null ? null : document.Parent.Number,
-                WithoutTaxAmount = document.Lines.Sum(line => line.TotalWithoutTax),
-                VatAmount = document.Lines.Sum(line => line.VatAmount),
-                TotalAmount = document.Lines.Sum(line => line.TotalWithoutTax + line.VatAmount),
-                RetentionRate = context.Set<DocumentDepositEntity>().Where(deposit => deposit.DocumentId == document.Id).Sum(deposit => (decimal?)deposit.ExpectedAmount) == null
-                    ? 0
-                    : Math.Round(context.Set<DocumentDepositEntity>().Where(deposit => deposit.DocumentId == document.Id).Sum(deposit => deposit.ExpectedAmount) / Math.Max(1, document.Lines.Sum(line => line.TotalWithoutTax)) * 100, 4, MidpointRounding.AwayFromZero),
+                ThirdName = context.Set<ThirdEntity>().Where(third => third.Id == document.ThirdId).Select(third => third.Name).FirstOrDefault(),
+                ParentNumber = context.Set<CommercialDocumentEntity>().Where(parent => parent.Id == document.ParentId).Select(parent => parent.Number).FirstOrDefault(),
+                document.WithoutTaxAmount,
+                document.VatAmount,
+                document.TotalAmount,
+                document.RetentionRate,
                 document.CreatedAt,
-                ExerciceId = companyScope.Exercices.Where(exercice => document.Date >= exercice.Start && document.Date <= exercice.End).OrderByDescending(exercice => exercice.Start).Select(exercice => exercice.Id).FirstOrDefault(),
-                ExerciceLabel = companyScope.Exercices.Where(exercice => document.Date >= exercice.Start && document.Date <= exercice.End).OrderByDescending(exercice => exercice.Start).Select(exercice => exercice.Label).FirstOrDefault(),
-                SourceIds = context.Set<DocumentLineEntity>().Where(line => line.DocumentId == document.Id && line.OriginLineId != null).Select(line => line.OriginLine!.DocumentId).Distinct().ToArray()
+                ExerciceId = context.Set<ExerciceEntity>().Where(exercice => document.Date >= exercice.StartDate && document.Date <= exercice.EndDate).OrderByDescending(exercice => exercice.StartDate).Select(exercice => exercice.Id).FirstOrDefault(),
+                ExerciceLabel = context.Set<ExerciceEntity>().Where(exercice => document.Date >= exercice.StartDate && document.Date <= exercice.EndDate).OrderByDescending(exercice => exercice.StartDate).Select(exercice => exercice.Label).FirstOrDefault(),
+                document.SourceIds
             })
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         var sourceIds = source.SelectMany(row => row.SourceIds).Distinct().ToArray();

@@ -19,13 +19,14 @@ public sealed class DashboardRepository : IDashboardRepository {
     CancellationToken cancellationToken = default) {
     var rows = await _context.CommercialDocuments.AsNoTracking()
       .Where(d => d.CompanyId == _companyScope.CurrentCompanyId &&
-                  d.DocumentType == (int)DocumentType.Quotation && d.Status == (int)DocumentStatus.InProgress)
+                  d.DocumentType == (int)DocumentType.Quotation && d.Status == (int)DocumentStatus.Validated)
       .OrderByDescending(d => d.Date)
       .ThenByDescending(d => d.Number)
       .Take(take)
       .Select(d => new {
-        d.Id, d.DocumentType, d.Status, Number = ((IntRank)d.Number).Formatted, d.Date,
-        Name = ((IThirdSnapshot)d).ThirdName, d.WithoutTaxAmount
+        d.Id, d.DocumentType, d.Status, d.Number, d.Date,
+        Name = _context.Thirds.Where(t => t.Id == d.ThirdId).Select(t => t.Name).FirstOrDefault() ?? string.Empty,
+        d.WithoutTaxAmount
       })
       .ToListAsync(cancellationToken);
 
@@ -47,7 +48,7 @@ public sealed class DashboardRepository : IDashboardRepository {
 
   public async Task<DashboardLowStockDto> GetLowStockAsync(int take, CancellationToken cancellationToken = default) {
     var query = _context.Products.AsNoTracking().Where(p =>
-      p.CompanyId == _companyScope.CurrentCompanyId && p.HasStockManagement && p.Status != (int)ProductStatus.Disabled &&
+      p.CompanyId == _companyScope.CurrentCompanyId && p.HasStockManagement && p.Status != (int)ProductStatus.Archived &&
       p.MinimumStock != null && p.Stock <= p.MinimumStock);
 
     var totalCount = await query.CountAsync(cancellationToken);
@@ -70,28 +71,26 @@ public sealed class DashboardRepository : IDashboardRepository {
       .Where(d => d.CompanyId == _companyScope.CurrentCompanyId &&
                   ((invoiceTypes.Contains(d.DocumentType) &&
                     !DraftOrCancelled.Contains(d.Status)) ||
-                   (d.DocumentType == (int)DocumentType.DeliveryNote && d.Date >= start && d.Date < end)))
+                   d.DocumentType == (int)DocumentType.GoodDelivery) && d.Date >= start && d.Date < end)
       .Select(d => new { d.Date.Year, d.Date.Month, d.DocumentType, Count = 1, Amount = d.WithoutTaxAmount })
       .ToListAsync(cancellationToken);
 
     var lines = await (from line in _context.CommercialDocumentLines.AsNoTracking()
-      join document in _context.CommercialDocuments.AsNoTracking() on line.CommercialDocumentId equals document.Id
+      join document in _context.CommercialDocuments.AsNoTracking() on line.DocumentId equals document.Id
       where document.CompanyId == _companyScope.CurrentCompanyId && invoiceTypes.Contains(document.DocumentType) &&
-            !DraftOrCancelled.Contains(document.Status)
+            !DraftOrCancelled.Contains(document.Status) && document.Date >= start && document.Date < end
       select new {
-        document.Date.Year, document.Date.Month, document.DocumentType, Revenue = line.SaleBaseAmount,
-        Cost = line.UnitCalculationPrice * line.Quantity
+        document.Date.Year, document.Date.Month, document.DocumentType, Revenue = line.WithoutTaxAmount,
+        Cost = line.CostPrice * line.Quantity
       }).ToListAsync(cancellationToken);
 
-    var payments = await (from expiration in _context.ThirdDocumentExpirations.AsNoTracking()
-      join document in _context.CommercialDocuments.AsNoTracking() on expiration.CommercialDocumentId equals document
-        .Id
-      where document.CompanyId == _companyScope.CurrentCompanyId &&
-            PurchaseTypes.Contains(document.DocumentType)
+    var payments = await (from payment in _context.Payments.AsNoTracking()
+      where payment.CompanyId == _companyScope.CurrentCompanyId &&
+            ValidatedPayments.Contains(payment.Status) && payment.Date >= start && payment.Date < end
       select new {
-        expiration.DisbursementDate.Year, expiration.DisbursementDate.Month,
-        Amount = expiration.AmountToPay,
-        Disbursed = ValidatedPayments.Contains(expiration.PaymentMethodType) ? expiration.AmountToPay : decimal.Zero
+        payment.Date.Year, payment.Date.Month,
+        Amount = CustomerPayments.Contains(payment.Type) ? payment.Amount : decimal.Zero,
+        Disbursed = SupplierPayments.Contains(payment.Type) ? payment.Amount : decimal.Zero
       })
       .ToListAsync(cancellationToken);
 
@@ -109,7 +108,7 @@ public sealed class DashboardRepository : IDashboardRepository {
           Round(monthDocuments
             .Where(d => PurchaseTypes.Contains(d.DocumentType))
             .Sum(d => DocumentSign(d.DocumentType) * d.Amount)),
-          monthDocuments.Where(d => d.DocumentType == (int)DocumentType.Invoice).Sum(d => d.Count),
+          monthDocuments.Where(d => d.DocumentType == (int)DocumentType.CustomerInvoice).Sum(d => d.Count),
           Round(monthLines.Sum(l => DocumentSign(l.DocumentType) * l.Revenue)),
           Round(monthLines.Sum(l => DocumentSign(l.DocumentType) * l.Cost)),
           Round(payments.Where(p => p.Year == month.Year && p.Month == month.Month).Sum(p => p.Amount)),
@@ -122,18 +121,18 @@ public sealed class DashboardRepository : IDashboardRepository {
     var (start, end) = Bounds(from, to);
 
     var rows = await (from line in _context.CommercialDocumentLines.AsNoTracking()
-      join document in _context.CommercialDocuments.AsNoTracking() on line.CommercialDocumentId equals document.Id
+      join document in _context.CommercialDocuments.AsNoTracking() on line.DocumentId equals document.Id
       where document.CompanyId == _companyScope.CurrentCompanyId &&
-            line.CommercialProductId != null && SalesTypes.Contains(document.DocumentType) &&
+            SalesTypes.Contains(document.DocumentType) &&
             !DraftOrCancelled.Contains(document.Status) && document.Date >= start && document.Date < end
-      group line by line.CommercialProductId
+      group new { line.Quantity, line.WithoutTaxAmount, line.CostPrice, document.DocumentType } by line.ProductId
       into product
       select new
       {
-        ProductId = product.Key!.Value,
+        ProductId = product.Key,
         Quantity = product.Sum(l => DocumentSign(l.DocumentType) * l.Quantity),
-        Revenue = product.Sum(l => DocumentSign(l.DocumentType) * l.SaleBaseAmount),
-        Cost = product.Sum(l => DocumentSign(l.DocumentType) * l.UnitCalculationPrice * l.Quantity)
+        Revenue = product.Sum(l => DocumentSign(l.DocumentType) * l.WithoutTaxAmount),
+        Cost = product.Sum(l => DocumentSign(l.DocumentType) * l.CostPrice * l.Quantity)
       }).OrderByDescending(row => row.Quantity)
       .ThenBy(row => row.ProductId)
       .Take(10)
@@ -156,8 +155,8 @@ public sealed class DashboardRepository : IDashboardRepository {
     var (start, end) = Bounds(from, to);
     var types = side is ThirdType.Customer ? SalesTypes : PurchaseTypes;
     var creditNote = side is ThirdType.Customer
-      ? (int)DocumentType.SalesCreditNote
-      : (int)DocumentType.PurchaseCreditNote;
+      ? (int)DocumentType.CustomerCreditNote
+      : (int)DocumentType.SupplierCreditNote;
 
     var rows = await _context.CommercialDocuments.AsNoTracking()
       .Where(d => d.CompanyId == _companyScope.CurrentCompanyId &&
@@ -189,16 +188,20 @@ public sealed class DashboardRepository : IDashboardRepository {
 
   private static decimal Round(decimal amount) => decimal.Round(amount, 2, MidpointRounding.AwayFromZero);
 
-  private static readonly int[] SalesTypes = [(int)DocumentType.Invoice, (int)DocumentType.SalesCreditNote];
+  private static readonly int[] SalesTypes = [(int)DocumentType.CustomerInvoice, (int)DocumentType.CustomerCreditNote];
 
-  private static readonly int[] PurchaseTypes = [(int)DocumentType.Purchase, (int)DocumentType.PurchaseCreditNote];
+  private static readonly int[] PurchaseTypes = [(int)DocumentType.SupplierInvoice, (int)DocumentType.SupplierCreditNote];
 
   private static readonly int[] DraftOrCancelled = [(int)DocumentStatus.Draft, (int)DocumentStatus.Cancelled];
 
   private static readonly int[] ValidatedPayments = [
-    (int)PaymentMethodType.Card, (int)PaymentMethodType.BankTransfer,
-    (int)PaymentMethodType.QRCode
+    (int)PaymentStatus.Validated, (int)PaymentStatus.PartiallyAllocated,
+    (int)PaymentStatus.FullyAllocated
   ];
+
+  private static readonly int[] CustomerPayments = [(int)PaymentType.CustomerPayment, (int)PaymentType.CustomerAdvance];
+
+  private static readonly int[] SupplierPayments = [(int)PaymentType.SupplierPayment, (int)PaymentType.SupplierAdvance];
 
   internal static decimal DocumentSign(int type) => DocumentTypeRules.IsCreditNote((DocumentType)type) ? -1m : 1m;
 }
