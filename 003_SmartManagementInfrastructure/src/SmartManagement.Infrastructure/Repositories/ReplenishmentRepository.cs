@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using SmartManagement.Application.Dto;
 using SmartManagement.Application.Ports;
+using SmartManagement.Domain.Enums;
 using SmartManagement.Infrastructure.Models;
 
 namespace SmartManagement.Infrastructure.Repositories;
@@ -11,7 +12,7 @@ namespace SmartManagement.Infrastructure.Repositories;
 /// </summary>
 public sealed class ReplenishmentRepository : IReplenishmentRepository
 {
-    private static readonly int[] PurchaseTypes = new[] { 5, 6, 7 };
+    private static readonly int[] PurchaseTypes = new[] { (int)DocumentType.SupplierOrder, (int)DocumentType.GoodReceipt, (int)DocumentType.SupplierInvoice };
 
     private SmartManagementDbContext _context;
 
@@ -28,8 +29,7 @@ public sealed class ReplenishmentRepository : IReplenishmentRepository
     {
         var products = await _context.Products.AsNoTracking()
             .Where(product => product.CompanyId == _companyScope.CurrentCompanyId
-                              && product.Create
-                              && (product.StockControl == 0 || product.StockControl == 1))
+                              && product.HasStockManagement)
             .Select(product => new
             {
                 product.Id,
@@ -47,12 +47,12 @@ public sealed class ReplenishmentRepository : IReplenishmentRepository
 
         var productIds = products.Select(product => product.Id).ToArray();
 
-        // The supplier of the most recent purchase per product, by posting date, read from the itinerary.
+        // The supplier of the most recent purchase per product, by document date, read from the purchase lines.
         var lastPurchases = await (
-            from item in _context.StockTransferItineraries.AsNoTracking()
-            join transfer in _context.StockTransfers.AsNoTracking() on item.StockTransferId equals transfer.Id
+            from item in _context.CommercialDocumentLines.AsNoTracking()
+            join transfer in _context.CommercialDocuments.AsNoTracking() on item.DocumentId equals transfer.Id
             where transfer.CompanyId == _companyScope.CurrentCompanyId
-                  && PurchaseTypes.Contains(transfer.Type)
+                  && PurchaseTypes.Contains(transfer.DocumentType)
                   && productIds.Contains(item.ProductId)
             select new { item.ProductId, transfer.ThirdId, transfer.Date })
             .ToListAsync(cancellationToken).ConfigureAwait(false);
@@ -68,7 +68,7 @@ public sealed class ReplenishmentRepository : IReplenishmentRepository
             .Distinct()
             .ToArray();
 
-        var labels = await _context.ReferenceData.AsNoTracking()
+        var labels = await _context.ReferenceDatas.AsNoTracking()
             .Where(item => referenceIds.Contains(item.Id))
             .ToDictionaryAsync(item => item.Id, item => item.Description ?? item.Code, cancellationToken).ConfigureAwait(false);
 
@@ -80,16 +80,15 @@ public sealed class ReplenishmentRepository : IReplenishmentRepository
             product.Id,
             product.Code,
             product.Designation,
-            Display(product.FamilyId),
-            Display(product.UnitId),
+            Display(product.FamilyId) ?? string.Empty,
+            Display(product.UnitId) ?? string.Empty,
             product.Stock,
-            product.MinimumStock,
+            product.MinimumStock ?? 0m,
             product.MaximumStock,
             product.PackagingQuantity,
             product.BuyingPrice,
             lastSupplier.TryGetValue(product.Id, out var supplierId) ? supplierId : (Guid?)null,
-            SuggestedQuantity: 0m,
-            ProfitRatio: 0m)).ToList();
+            SuggestedQuantity: 0m)).ToList();
     }
 
     /// <inheritdoc />

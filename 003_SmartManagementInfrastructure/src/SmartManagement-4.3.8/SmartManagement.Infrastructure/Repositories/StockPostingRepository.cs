@@ -36,7 +36,7 @@ public sealed class StockPostingRepository : IStockPostingRepository
             throw new DomainException("Les mouvements de pièce sont créés par sa validation.");
         }
 
-        if (command.Type is not (StockMovementType.Entry or StockMovementType.Exit or StockMovementType.Transfer))
+        if (command.Type is not (StockMovementType.In or StockMovementType.Out or StockMovementType.Transfer))
         {
             throw new DomainException("Choisissez une entrée, une sortie ou un transfert interne.");
         }
@@ -75,11 +75,11 @@ public sealed class StockPostingRepository : IStockPostingRepository
         try
         {
             List<StockMovementEntity> existing = await dbContext.StockMovements.AsNoTracking().Where(m => m.CompanyId == companyScope.CurrentCompanyId && m.SourceDocumentId == document.Id && m.ReversesMovementId == null && !dbContext.StockMovements.Any(r => r.ReversesMovementId == m.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
-            if (action == DocumentAction.RevertToDraft || action == DocumentAction.Cancel)
+            if (action == DocumentAction.BackToDraft || action == DocumentAction.Cancel)
             {
                 foreach (StockMovementEntity reversed in existing)
                 {
-                    await StageAsync((StockMovementType)reversed.Type == StockMovementType.Entry ? StockMovementType.Exit : StockMovementType.Entry, reversed.ProductId, reversed.WarehouseId, null, reversed.Quantity, reversed.UnitCost, DateOnly.FromDateTime(DateTime.Today), document.Id, document.Number, $"Contrepassation de la pièce {document.Number}", reversed.Id, cancellationToken).ConfigureAwait(false);
+                    await StageAsync((StockMovementType)reversed.Type == StockMovementType.In ? StockMovementType.Out : StockMovementType.In, reversed.ProductId, reversed.WarehouseId, null, reversed.Quantity, reversed.UnitCost, DateOnly.FromDateTime(DateTime.Today), document.Id, document.Number, $"Contrepassation de la pièce {document.Number}", reversed.Id, cancellationToken).ConfigureAwait(false);
                 }
             }
             else if (action == DocumentAction.Validate && existing.Count == 0)
@@ -88,10 +88,10 @@ public sealed class StockPostingRepository : IStockPostingRepository
                 // la fait entrer, celui d'un fournisseur la fait sortir.
                 StockMovementType? vers = document.Type switch
                 {
-                    DocumentType.FactureAchat or DocumentType.FactureAchatAcquittee => StockMovementType.Entry,
-                    DocumentType.Facture or DocumentType.FactureAcquittee => StockMovementType.Exit,
-                    DocumentType.Avoir when document.ReturnsStock => StockMovementType.Entry,
-                    DocumentType.AvoirAchat when document.ReturnsStock => StockMovementType.Exit,
+                    DocumentType.SupplierInvoice => StockMovementType.In,
+                    DocumentType.CustomerInvoice => StockMovementType.Out,
+                    DocumentType.CustomerCreditNote when document.ReturnsStock => StockMovementType.In,
+                    DocumentType.SupplierCreditNote when document.ReturnsStock => StockMovementType.Out,
                     _ => null
                 };
                 if (vers is not null)
@@ -126,9 +126,9 @@ public sealed class StockPostingRepository : IStockPostingRepository
                             throw new DomainException($"L'entrepôt par défaut n'est pas affecté à l'article {produit.Code}.");
                         }
 
-                        decimal prix = document.Type == DocumentType.Avoir
+                        decimal prix = document.Type == DocumentType.CustomerCreditNote
                             ? (ligne.CostPrice > 0 ? ligne.CostPrice : produit.Cmup)
-                            : vers == StockMovementType.Entry
+                            : vers == StockMovementType.In
                                 ? ligne.UnitPrice * (1 - ligne.DiscountRate / 100) * (1 - document.Discount / 100)
                                 : produit.Cmup;
                         await StageAsync(vers.Value, produit.Id, entrepotPrincipal, null, ligne.Quantity, prix, document.Date, document.Id, document.Number, $"Mouvement généré par la pièce {document.Number}", null, cancellationToken).ConfigureAwait(false);
@@ -193,8 +193,13 @@ public sealed class StockPostingRepository : IStockPostingRepository
         {
             throw new DomainException("Un transfert demande un entrepôt de départ et un entrepôt d'arrivée différents.");
         }
-        product.AssertHasStockManagement();
-        List<InventoryBalanceEntity> balances = await dbContext.InventoryBalances.Where(b => b.CompanyId == companyId && b.ProductId == productId).ToListAsync(cancellationToken).ConfigureAwait(false);
+        if (!product.HasStockManagement)
+        {
+            throw new DomainException($"{product.Code} : l'article ne gère pas de stock.");
+        }
+        // Les soldes déjà suivis comptent aussi : une pièce peut toucher deux fois le même article.
+        await dbContext.InventoryBalances.Where(b => b.CompanyId == companyId && b.ProductId == productId).LoadAsync(cancellationToken).ConfigureAwait(false);
+        List<InventoryBalanceEntity> balances = dbContext.InventoryBalances.Local.Where(b => b.CompanyId == companyId && b.ProductId == productId).ToList();
 
         InventoryBalanceEntity Balance(Guid id)
         {
@@ -207,6 +212,14 @@ public sealed class StockPostingRepository : IStockPostingRepository
             dbContext.InventoryBalances.Add(balanceEntity);
             balances.Add(balanceEntity);
             return balanceEntity;
+        }
+
+        // Le solde bouge par l'entité, qui recalcule le CMUP d'une entrée.
+        void Move(InventoryBalanceEntity entity, Action<InventoryBalance> change)
+        {
+            InventoryBalance balance = entity.ToDomain();
+            change(balance);
+            dbContext.Entry(entity).CurrentValues.SetValues(balance.ToEntity());
         }
 
         string ecart = documentId is null
@@ -223,14 +236,18 @@ public sealed class StockPostingRepository : IStockPostingRepository
                     WarehouseId = les2
                 });
             }
-            Balance(warehouseId).AssignChild(Balance(les2));
+            InventoryBalanceEntity depart = Balance(warehouseId);
+            decimal cmupDepart = depart.AverageCost;
+            Move(depart, b => b.Issue(quantity));
+            Move(Balance(les2), b => b.Receive(quantity, cmupDepart));
         }
         else
         {
-            Balance(warehouseId);
+            Move(Balance(warehouseId), type == StockMovementType.In ? b => b.Receive(quantity, unitCost) : b => b.Issue(quantity));
         }
+        RefreshProductStock(product, balances);
 
-        StockMovement movement = new(companyId, date, type, productId, warehouseId, quantity, unitCost, destinationId, string.IsNullOrWhiteSpace(reason) ? ecart : reason, documentId, reference, reversesId);
+        StockMovement movement = new(companyId, date, type, productId, warehouseId, quantity, unitCost, documentId, string.IsNullOrWhiteSpace(reason) ? ecart : reason, destinationId, reference, reversesId);
         dbContext.StockMovements.Add(movement.ToEntity());
         return movement;
     }
@@ -246,38 +263,33 @@ public sealed class StockPostingRepository : IStockPostingRepository
     }
 
     // La feuille d'inventaire de l'entrepôt donné : les articles gérés en stock qui y sont
-    // affectés, leur stock actuel — à zéro s'il n'y a pas encore de solde — et leur CMUP,
-    // celui du solde s'il existe, sinon celui de la synthèse de l'article.
+    // affectés, leur famille et leur stock actuel — à zéro s'il n'y a pas encore de solde.
     public async Task<InventorySheetDto> GetInventorySheetAsync(Guid warehouseId, CancellationToken cancellationToken = default)
     {
         Guid companyId = companyScope.CurrentCompanyId;
         WarehouseEntity warehouse = await dbContext.Warehouses.FirstOrDefaultAsync(w => w.Id == warehouseId && w.CompanyId == companyId, cancellationToken).ConfigureAwait(false) ?? throw new DomainException("L'entrepôt n'existe pas dans ce dossier.");
         List<InventorySheetLineDto> lines = await dbContext.Products
             .AsNoTracking()
-            .Where(p => p.CompanyId == companyId && p.StockManagement == StockManagement.Managed
+            .Where(p => p.CompanyId == companyId && p.HasStockManagement
                 && p.Warehouses.Any(w => w.WarehouseId == warehouseId))
             .Select(p => new
             {
                 p.Id,
                 p.Code,
                 p.Designation,
+                Family = dbContext.ReferenceDatas.Where(r => r.Id == p.FamilyId).Select(r => r.Description ?? r.Code).FirstOrDefault(),
                 Stock = dbContext.InventoryBalances
                     .Where(b => b.CompanyId == p.CompanyId && b.ProductId == p.Id
                         && b.WarehouseId == warehouseId)
                     .Select(b => (decimal?)b.OnHandQuantity)
-                    .FirstOrDefault() ?? 0m,
-                Cmup = dbContext.InventoryBalances
-                    .Where(b => b.CompanyId == p.CompanyId && b.ProductId == p.Id
-                        && b.WarehouseId == warehouseId)
-                    .Select(b => (decimal?)b.AverageCost)
-                    .FirstOrDefault() ?? p.Cmup
+                    .FirstOrDefault() ?? 0m
             })
             .OrderBy(p => p.Designation)
-            .Select(p => new InventorySheetLineDto(p.Code, p.Designation, p.Stock, p.Cmup))
+            .Select(p => new InventorySheetLineDto(p.Id, p.Code, p.Designation, p.Family, p.Stock))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        return new(warehouseId, warehouse.Name, lines);
+        return new(warehouseId, warehouse.Code, warehouse.Name, DateTime.Now, lines);
     }
 
     // Le comptage ramené au stock, entrepôt par entrepôt. Tout ou rien : un code qui ne
@@ -369,7 +381,7 @@ public sealed class StockPostingRepository : IStockPostingRepository
                 StockMovement movement = new(
                     companyId,
                     date,
-                    StockMovementType.Regularization,
+                    StockMovementType.Adjustment,
                     product.Id,
                     command.WarehouseId,
                     delta,
@@ -399,24 +411,40 @@ public sealed class StockPostingRepository : IStockPostingRepository
         }
     }
 
+    // Les mouvements du dossier, filtrés par la période et le type demandés. La pièce d'origine
+    // est lue quand il y en a une : un mouvement saisi à la main n'en a pas et reste listé.
     public async Task<IReadOnlyList<StockMovementListItemDto>> ListAsync(GetStockMovementsQuery query, CancellationToken cancellationToken = default)
     {
-        return await dbContext.StockMovements
-            .AsNoTracking()
-            .Where(m => m.CompanyId == companyScope.CurrentCompanyId)
-            .Join(
-                dbContext.CommercialDocuments.Where(d => d.CompanyId == companyScope.CurrentCompanyId),
-                m => m.SourceDocumentId,
-                d => (Guid?)d.Id,
-                (m, d) => new { Mouvement = m, Type = (int?)d.Type })
-            .Select(x => new StockMovementListItemDto(
-                x.Mouvement.Date,
-                (StockMovementType)x.Mouvement.Type,
-                Site.Nomenclatures[x.Type],
-                $"{x.Mouvement.OccurredAt:HH:mm:ss.fff} {x.Mouvement.Quantity:0.####}",
-                x.Mouvement.Id,
-                x.Mouvement.ProductId,
-                x.Mouvement.WarehouseId))
+        Guid companyId = companyScope.CurrentCompanyId;
+        DateTime? debut = query.From?.Date;
+        DateTime? fin = query.To?.Date;
+        int? type = (int?)query.Type;
+        return await (
+            from m in dbContext.StockMovements.AsNoTracking()
+            where m.CompanyId == companyId
+                && (debut == null || m.Date >= debut) && (fin == null || m.Date <= fin) && (type == null || m.Type == type)
+            join d in dbContext.CommercialDocuments.Where(d => d.CompanyId == companyId) on m.SourceDocumentId equals (Guid?)d.Id into pieces
+            from d in pieces.DefaultIfEmpty()
+            join p in dbContext.Products on m.ProductId equals p.Id
+            join w in dbContext.Warehouses on m.WarehouseId equals w.Id
+            join a in dbContext.Warehouses on m.CounterpartyWarehouseId equals (Guid?)a.Id into arrivees
+            from a in arrivees.DefaultIfEmpty()
+            select new StockMovementListItemDto(
+                m.Id,
+                m.Date,
+                (StockMovementType)m.Type,
+                p.Code,
+                p.Designation,
+                w.Name,
+                a == null ? null : a.Name,
+                m.Quantity,
+                m.UnitCost,
+                m.ValuationAmount,
+                m.Reference ?? string.Empty,
+                m.Reason,
+                m.SourceDocumentId,
+                d == null ? null : d.Number,
+                m.ReversesMovementId != null))
             .ToListAsync(cancellationToken).ConfigureAwait(false);
     }
 }

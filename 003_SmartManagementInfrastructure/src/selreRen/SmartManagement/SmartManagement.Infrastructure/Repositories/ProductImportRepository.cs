@@ -35,19 +35,18 @@ public sealed class ProductImportRepository(SmartManagementDbContext context, IC
 
         var products = ids.Count == 0 ? []
             : (await context.Products.IgnoreQueryFilters().AsNoTracking().Where(p => ids.Contains(p.Id))
-                .Include(p => p.Warehouses).Include(p => p.SalePrices).Include(p => p.Barcodes)
-                .Include(p => p.Balances.Where(b => b.CompanyId == companyId))
+                .Include(p => p.Warehouses).Include(p => p.PriceTiers)
                 .ToListAsync(cancellationToken).ConfigureAwait(false)).Select(EntityMappers.ToDomain).ToList();
 
         var existingReferenceData = await context.ReferenceDatas.IgnoreQueryFilters().AsNoTracking()
-            .Where(r => r.CompanyId == companyId && ReferenceTypes.Contains(r.Type))
+            .Where(r => ReferenceTypes.Contains(r.Type))
             .Select(r => new ReferenceDataItemDto(r.Id, r.Type, r.Code, r.Description, r.Rate))
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         var warehouses = (await context.Warehouses.IgnoreQueryFilters().AsNoTracking()
             .Where(w => w.CompanyId == companyId).ToListAsync(cancellationToken).ConfigureAwait(false)).Select(EntityMappers.ToDomain).ToList();
-        var customers = await context.Customers.IgnoreQueryFilters().AsNoTracking()
-            .Where(c => c.CompanyId == companyId)
-            .Select(c => new ProductImportCustomerDto(c.Id, c.Code, c.Description, c.DefaultLatitude, c.DefaultLongitude))
+        var customers = await context.Thirds.IgnoreQueryFilters().AsNoTracking()
+            .Where(c => c.CompanyId == companyId && c.Type == (int)ThirdType.Customer)
+            .Select(c => new ProductImportCustomerDto(c.Id, c.Code, c.Name))
             .ToListAsync(cancellationToken).ConfigureAwait(false);
 
         return new ProductImportSnapshot(products, existingReferenceData, warehouses, customers);
@@ -93,8 +92,8 @@ public sealed class ProductImportRepository(SmartManagementDbContext context, IC
                 context.InventoryBalances.Add(balance.ToEntity());
                 product.Stock = balance.OnHandQuantity;
                 product.Cmup = balance.AverageCost;
-                var movement = new StockMovement(companyId, batch.Date, StockMovementType.Reception, product.Id, stock.WarehouseId,
-                    stock.Quantity, cost, null, OpeningStockReason, null, batch.Reference, productPriceId: null);
+                var movement = new StockMovement(companyId, batch.Date, StockMovementType.In, product.Id, stock.WarehouseId,
+                    stock.Quantity, cost, null, OpeningStockReason, null, batch.Reference);
                 context.StockMovements.Add(movement.ToEntity());
             }
 
