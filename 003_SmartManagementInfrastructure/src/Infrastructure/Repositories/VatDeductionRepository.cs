@@ -25,16 +25,25 @@ public sealed class VatDeductionRepository : IVatDeductionRepository
 
     public async Task<IReadOnlyList<VatDeductionPaymentDto>> ListSupplierAllocationsAsync(DateOnly from, DateOnly to, CancellationToken cancellationToken = default)
     {
-        List<VatDeductionPaymentDto> rows = (await _context.PaymentAllocations.AsNoTracking()
-            .Where(item => item.TargetDocument.Company.Id == _companyScope.CurrentCompanyId
-                && item.TargetDocument.System
-                && item.TargetDocument.Ledger == (int)LedgerSide.Purchases
-                && item.TargetDocument.Kind == (int)DocumentKind.Cash
-                && item.TargetDocument.Lines.Any(line => line.Vat > 0))
-            .Select(item => new { item.DocumentId, item.SourceDocument.Date, item.SourceDocument.MethodName, item.Amount })
+        List<VatDeductionPaymentDto> rows = (await (
+                from item in _context.PaymentAllocations.AsNoTracking()
+                join document in _context.CommercialDocuments on item.DocumentId equals document.Id
+                join payment in _context.Payments on item.PaymentId equals payment.Id
+                where document.CompanyId == _companyScope.CurrentCompanyId
+                    && document.DocumentType == (int)DocumentType.SupplierInvoice
+                    && document.Lines.Any(line => line.VatRate > 0)
+                    && SupplierPayments.Contains(payment.Type)
+                    && ValidatedPayments.Contains(payment.Status)
+                select new
+                {
+                    item.DocumentId,
+                    payment.Date,
+                    MethodName = _context.PaymentMethods.Where(method => method.Id == payment.PaymentMethodId).Select(method => method.Name).FirstOrDefault(),
+                    item.Amount,
+                })
             .ToListAsync(cancellationToken).ConfigureAwait(false))
             .Select(item => new VatDeductionPaymentDto(item.DocumentId, DateOnly.FromDateTime(item.Date), item.MethodName, item.Amount))
-            .Where(item => item.Date >= from && item.Date <= to)
+            .Where(item => item.PaymentDate >= from && item.PaymentDate <= to)
             .ToList();
 
         return rows;
@@ -48,9 +57,9 @@ public sealed class VatDeductionRepository : IVatDeductionRepository
             return new Dictionary<Guid, VatDeductionSupplierDto>();
         }
 
-        Dictionary<Guid, VatDeductionSupplierDto> result = await _context.Partners.AsNoTracking()
+        Dictionary<Guid, VatDeductionSupplierDto> result = await _context.Thirds.AsNoTracking()
             .Where(item => set.Contains(item.Id))
-            .Select(item => new VatDeductionSupplierDto(item.Id, item.DocumentNumber, item.Name, item.VatApplies, item.VatRegime, item.Subcategory))
+            .Select(item => new VatDeductionSupplierDto(item.Id, item.Name, item.TaxIdentifier, item.Ice))
             .ToDictionaryAsync(item => item.Id, cancellationToken).ConfigureAwait(false);
         return result;
     }

@@ -19,7 +19,11 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
 
     private static readonly int[] NotOutstanding = [(int)DocumentStatus.Draft, (int)DocumentStatus.Cancelled];
 
-    private static readonly int[] CreditNoteTypes = [(int)DocumentType.SalesCredit, (int)DocumentType.PurchaseCredit];
+    private static readonly int[] CreditNoteTypes = [(int)DocumentType.CustomerCreditNote, (int)DocumentType.SupplierCreditNote];
+
+    /// <summary>Payments counted as received: validated, partially or fully allocated.</summary>
+    private static readonly int[] ValidatedPayments =
+        [(int)PaymentStatus.Validated, (int)PaymentStatus.PartiallyAllocated, (int)PaymentStatus.FullyAllocated];
 
     /// <summary>
     /// Credit notes count as negative, so a line's quantity and amounts are
@@ -28,36 +32,38 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
     public async Task<IReadOnlyList<DocumentLineReportRowDto>> GetDocumentLinesAsync(
         ReportFilter filter, DocumentLinesReportSource source, CancellationToken cancellationToken = default)
     {
-        var types = InvoiceTypes(source.ThirdType);
+        int[] types = source == DocumentLinesReportSource.OrderBook ? [OrderTypes(filter.Side).Order] : InvoiceTypes(filter.Side);
+        var (start, end) = Bounds(filter);
         var headers = context.Set<CommercialDocumentEntity>()
-            .Where(x => x.CompanyId == companyScope.CompanyId)
-            .Where(x => types.Contains(x.Type))
-            .Where(x => x.Date >= filter.From && x.Date <= filter.To);
-        headers = filter.IncludeDrafts
-            ? headers.Where(x => x.Status != (int)DocumentStatus.Cancelled)
-            : headers.Where(x => !DraftOrCancelled.Contains(x.Status));
+            .Where(x => x.CompanyId == companyScope.CurrentCompanyId)
+            .Where(x => types.Contains(x.DocumentType))
+            .Where(x => x.Date >= start && x.Date <= end)
+            .Where(x => filter.ThirdId == null || x.ThirdId == filter.ThirdId)
+            .Where(x => filter.CommercialId == null || x.CommercialId == filter.CommercialId);
+        headers = headers.Where(x => !DraftOrCancelled.Contains(x.Status));
 
         var lines =
             from document in headers
+            join third in context.Set<ThirdEntity>() on document.ThirdId equals third.Id
             from line in document.Lines
+            join product in context.Set<ProductEntity>() on line.ProductId equals product.Id
             orderby document.Date descending, document.CreatedAt descending
             select new
             {
                 document.Id,
-                DocumentType = document.Type,
+                document.DocumentType,
                 document.Status,
                 document.Number,
                 document.Date,
                 document.Discount,
                 document.ThirdId,
-                ThirdCode = document.Third!.Code,
-                ThirdName = document.Third.Name ?? document.Third.NaturalPersonName
-                    ?? (document.Third.FirstName != null ? document.Third.FirstName + " " + document.Third.LastName : null),
+                ThirdCode = third.Code,
+                ThirdName = third.Name,
                 document.CommercialId,
                 line.ProductId,
-                line.ProductCode,
+                ProductCode = product.Code,
                 line.Designation,
-                line.FamilyId,
+                product.FamilyId,
                 line.Quantity,
                 line.UnitPrice,
                 line.WithoutTaxAmount,
@@ -102,20 +108,23 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
     public async Task<IReadOnlyList<InvoiceReportRowDto>> GetInvoicesAsync(
         ReportFilter filter, InvoicesReportScope scope, CancellationToken cancellationToken = default)
     {
-        var asOf = scope.AsOf ?? DateOnly.FromDateTime(DateTime.UtcNow);
+        var asOf = filter.AsOf ?? DateOnly.FromDateTime(DateTime.UtcNow);
         var paidBefore = asOf.ToDateTime(TimeOnly.MaxValue);
 
         // The open balance lists what is still owed, followed by the money
         // received but not yet allocated to any document.
-        var outstanding = scope.Outcome is InvoiceOutcome.Unpaid or InvoiceOutcome.Overdue;
+        var outstanding = scope == InvoicesReportScope.Outstanding;
 
-        var types = InvoiceTypes(scope.ThirdType);
+        var types = InvoiceTypes(filter.Side);
+        var (start, end) = Bounds(filter);
         var headers = context.Set<CommercialDocumentEntity>()
-            .Where(x => x.CompanyId == companyScope.CompanyId)
-            .Where(x => types.Contains(x.Type))
-            .Where(x => x.Date >= filter.From && x.Date <= filter.To);
-        headers = scope.Outcome == InvoiceOutcome.Cancelled
-            ? headers.Where(x => x.Status == (int)DocumentStatus.Cancelled)
+            .Where(x => x.CompanyId == companyScope.CurrentCompanyId)
+            .Where(x => types.Contains(x.DocumentType))
+            .Where(x => x.Date >= start && x.Date <= end)
+            .Where(x => filter.ThirdId == null || x.ThirdId == filter.ThirdId)
+            .Where(x => filter.CommercialId == null || x.CommercialId == filter.CommercialId);
+        headers = scope == InvoicesReportScope.WithholdingTax
+            ? headers.Where(x => !NotOutstanding.Contains(x.Status) && x.RetentionRate > 0m)
             : headers.Where(x => !NotOutstanding.Contains(x.Status));
         if (filter.ProductId is { } productId)
         {
@@ -124,20 +133,20 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
 
         var rows = await (
             from document in headers
+            join third in context.Set<ThirdEntity>() on document.ThirdId equals third.Id
             orderby document.Date descending, document.CreatedAt descending
             select new
             {
                 document.Id,
-                DocumentType = document.Type,
+                document.DocumentType,
                 document.Status,
                 document.Number,
                 document.Date,
-                Days = document.Third!.PaymentTermDays,
+                Days = context.Set<PaymentTermEntity>().Where(x => x.Id == third.PaymentTermId).Select(x => x.Days).FirstOrDefault(),
                 document.ThirdId,
-                ThirdCode = document.Third.Code,
-                ThirdName = document.Third.Name ?? document.Third.NaturalPersonName
-                    ?? (document.Third.FirstName != null ? document.Third.FirstName + " " + document.Third.LastName : null),
-                Ice = document.Third.Ice,
+                ThirdCode = third.Code,
+                ThirdName = third.Name,
+                Ice = third.Ice,
                 document.CommercialId,
                 document.WithoutTaxAmount,
                 document.VatAmount,
@@ -145,10 +154,17 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
                 document.RetentionRate,
                 Paid = context.Set<PaymentAllocationEntity>()
                     .Where(x => x.DocumentId == document.Id
-                        && x.Payment!.Status == (int)PaymentStatus.Validated
-                        && x.Payment.OperationDate <= paidBefore)
+                        && context.Set<PaymentEntity>().Any(payment => payment.Id == x.PaymentId
+                            && ValidatedPayments.Contains(payment.Status)
+                            && payment.Date <= paidBefore))
                     .Sum(x => x.Amount),
-                document.Credited,
+                // Credit notes drawn from an invoice settle it like cash, for their net to pay;
+                // such a credit note is settled by that imputation.
+                Credited = document.ParentId != null && CreditNoteTypes.Contains(document.DocumentType)
+                    ? document.TotalAmount - document.VatAmount * document.RetentionRate / 100m
+                    : context.Set<CommercialDocumentEntity>()
+                        .Where(x => x.ParentId == document.Id && CreditNoteTypes.Contains(x.DocumentType) && x.Status != (int)DocumentStatus.Cancelled)
+                        .Sum(x => x.TotalAmount - x.VatAmount * x.RetentionRate / 100m),
             })
             .Where(x => !outstanding || x.Paid + x.Credited < x.TotalAmount)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
@@ -199,16 +215,16 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
     private async Task<IReadOnlyList<InvoiceReportRowDto>> AdvancesAsync(
         ReportFilter filter, DateOnly asOf, DateTime before, CancellationToken cancellationToken)
     {
-        var side = filter.ThirdSide ?? ThirdType.Client;
+        var side = filter.Side;
         var types = InvoiceTypes(side);
-        var creditType = side == ThirdType.Client ? DocumentType.SalesCredit : DocumentType.PurchaseCredit;
-        int[] statuses = [(int)PaymentStatus.Validated];
+        var creditType = side == ThirdType.Customer ? DocumentType.CustomerCreditNote : DocumentType.SupplierCreditNote;
+        int[] statuses = ValidatedPayments;
         var allocatedBefore = new DateTimeOffset(before);
 
         var payments = context.Set<PaymentEntity>()
-            .Where(x => x.CompanyId == companyScope.CompanyId)
+            .Where(x => x.CompanyId == companyScope.CurrentCompanyId)
             .Where(x => statuses.Contains(x.Status))
-            .Where(x => x.OperationDate <= before);
+            .Where(x => x.Date <= before);
         if (filter.ThirdId is { } thirdId)
         {
             payments = payments.Where(x => x.ThirdId == thirdId);
@@ -216,29 +232,30 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
 
         if (filter.CommercialId is { } commercialId)
         {
-            payments = payments.Where(x => x.CommercialId == commercialId);
+            payments = payments.Where(x => context.Set<ThirdEntity>().Any(third => third.Id == x.ThirdId && third.CommercialId == commercialId));
         }
 
         var rows = await (
             from payment in payments
+            join third in context.Set<ThirdEntity>() on payment.ThirdId equals third.Id
+            where third.Type == (int)side
             let allocated = context.Set<PaymentAllocationEntity>()
                 .Where(x => x.PaymentId == payment.Id
-                    && types.Contains(x.CommercialDocument!.Type)
-                    && x.CreatedAt <= allocatedBefore)
+                    && context.Set<CommercialDocumentEntity>().Any(document => document.Id == x.DocumentId && types.Contains(document.DocumentType))
+                    && x.AllocatedAtUtc <= allocatedBefore)
                 .Sum(x => x.Amount)
             where payment.Amount > allocated
-            orderby payment.OperationDate descending, payment.CreatedAt descending
+            orderby payment.Date descending, payment.CreatedAt descending
             select new
             {
                 payment.Id,
-                Number = payment.PaymentNumber,
-                Date = payment.OperationDate,
+                payment.Number,
+                payment.Date,
                 payment.ThirdId,
-                Code = payment.Third!.Code,
-                Name = payment.Third.Name ?? payment.Third.NaturalPersonName
-                    ?? (payment.Third.FirstName != null ? payment.Third.FirstName + " " + payment.Third.LastName : null),
-                Ice = payment.Third.Ice,
-                payment.CommercialId,
+                third.Code,
+                third.Name,
+                third.Ice,
+                third.CommercialId,
                 payment.Amount,
                 Allocated = allocated,
             })
@@ -276,21 +293,13 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
     public async Task<IReadOnlyList<PaymentReportRowDto>> GetPaymentsAsync(
         ReportFilter filter, CancellationToken cancellationToken = default)
     {
-        var types = filter.ThirdSide is { } side ? InvoiceTypes(side) : null;
-        int[] statuses = filter.IncludeDrafts
-            ? [(int)PaymentStatus.Draft, (int)PaymentStatus.Pending, (int)PaymentStatus.Validated]
-            : [(int)PaymentStatus.Pending, (int)PaymentStatus.Validated];
+        var (start, end) = Bounds(filter);
+        int[] statuses = ValidatedPayments;
 
         var payments = context.Set<PaymentEntity>()
-            .Where(x => x.CompanyId == companyScope.CompanyId)
+            .Where(x => x.CompanyId == companyScope.CurrentCompanyId)
             .Where(x => statuses.Contains(x.Status))
-            .Where(x => x.OperationDate >= filter.From && x.OperationDate <= filter.To);
-
-        if (types is not null)
-        {
-            payments = payments.Where(x => context.Set<PaymentAllocationEntity>()
-                .Any(a => a.PaymentId == x.Id && types.Contains(a.CommercialDocument!.Type)));
-        }
+            .Where(x => x.Date >= start && x.Date <= end);
 
         if (filter.ThirdId is { } thirdId)
         {
@@ -299,25 +308,26 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
 
         if (filter.CommercialId is { } commercialId)
         {
-            payments = payments.Where(x => x.CommercialId == commercialId);
+            payments = payments.Where(x => context.Set<ThirdEntity>().Any(third => third.Id == x.ThirdId && third.CommercialId == commercialId));
         }
 
         var rows = await (
             from payment in payments
-            orderby payment.OperationDate descending, payment.CreatedAt descending
+            join third in context.Set<ThirdEntity>() on payment.ThirdId equals third.Id
+            where third.Type == (int)filter.Side
+            orderby payment.Date descending, payment.CreatedAt descending
             select new
             {
                 payment.Id,
                 payment.Type,
                 payment.Status,
-                Number = payment.PaymentNumber,
-                Date = payment.OperationDate,
+                payment.Number,
+                payment.Date,
                 payment.ThirdId,
-                Code = payment.Third!.Code,
-                Name = payment.Third.Name ?? payment.Third.NaturalPersonName
-                    ?? (payment.Third.FirstName != null ? payment.Third.FirstName + " " + payment.Third.LastName : null),
-                payment.CommercialId,
-                MethodName = payment.PaymentMethod!.Name,
+                third.Code,
+                third.Name,
+                third.CommercialId,
+                MethodName = context.Set<PaymentMethodEntity>().Where(x => x.Id == payment.PaymentMethodId).Select(x => x.Name).FirstOrDefault(),
                 payment.Reference,
                 payment.DueDate,
                 payment.IsAdvance,
@@ -357,31 +367,36 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
         int[] statuses = includeDrafts
             ? [(int)DocumentStatus.Cancelled]
             : DraftOrCancelled;
+        var (orderType, deliveryType) = OrderTypes(filter.Side);
+        var (start, end) = Bounds(filter);
 
         var lines =
             from document in context.Set<CommercialDocumentEntity>()
-            where document.CompanyId == companyScope.CompanyId && document.Type == (int)DocumentType.SalesOrder
+            where document.CompanyId == companyScope.CurrentCompanyId && document.DocumentType == orderType
             where !statuses.Contains(document.Status)
-            where document.Date >= filter.From && document.Date <= filter.To
+            where document.Date >= start && document.Date <= end
+            where filter.ThirdId == null || document.ThirdId == filter.ThirdId
+            where filter.CommercialId == null || document.CommercialId == filter.CommercialId
+            join third in context.Set<ThirdEntity>() on document.ThirdId equals third.Id
             from line in document.Lines
+            join product in context.Set<ProductEntity>() on line.ProductId equals product.Id
             orderby document.Date descending, document.CreatedAt descending
             select new
             {
                 document.Id,
-                document.Type,
+                document.DocumentType,
                 document.Status,
                 document.Number,
                 document.Date,
                 document.Discount,
                 document.ThirdId,
-                ThirdCode = document.Third!.Code,
-                ThirdName = document.Third.Name ?? document.Third.NaturalPersonName
-                    ?? (document.Third.FirstName != null ? document.Third.FirstName + " " + document.Third.LastName : null),
+                ThirdCode = third.Code,
+                ThirdName = third.Name,
                 document.CommercialId,
                 line.ProductId,
-                line.ProductCode,
+                ProductCode = product.Code,
                 line.Designation,
-                line.FamilyId,
+                product.FamilyId,
                 line.Quantity,
                 line.WithoutTaxAmount,
             };
@@ -397,7 +412,7 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
         // Quantities already delivered, per order and product.
         var deliveries = await (
             from document in context.Set<CommercialDocumentEntity>()
-            where document.CompanyId == companyScope.CompanyId && document.Type == (int)DocumentType.Delivery
+            where document.CompanyId == companyScope.CurrentCompanyId && document.DocumentType == deliveryType
             where !statuses.Contains(document.Status)
             where document.ParentId != null && orderIds.Contains(document.ParentId.Value)
             from line in document.Lines
@@ -420,7 +435,7 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
             delivered.TryGetValue((row.Id, row.ProductId), out var deliveredQuantity);
             return new OrderBacklogRowDto(
                 row.Id,
-                (DocumentType)row.Type,
+                (DocumentType)row.DocumentType,
                 (DocumentStatus)row.Status,
                 row.Number,
                 DateOnly.FromDateTime(row.Date),
@@ -443,15 +458,25 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
     /// A sales document is a customer invoice, a purchase document a supplier
     /// one.
     /// </summary>
-    private static int[] InvoiceTypes(ThirdType side) => side == ThirdType.Client
-        ? [(int)DocumentType.SalesInvoice, (int)DocumentType.SalesCredit]
-        : [(int)DocumentType.PurchaseInvoice, (int)DocumentType.PurchaseCredit];
+    private static int[] InvoiceTypes(ThirdType side) => side == ThirdType.Customer
+        ? [(int)DocumentType.CustomerInvoice, (int)DocumentType.CustomerCreditNote]
+        : [(int)DocumentType.SupplierInvoice, (int)DocumentType.SupplierCreditNote];
+
+    /// <summary>A side's order type and the type that delivers it (delivery or receipt).</summary>
+    private static (int Order, int Delivery) OrderTypes(ThirdType side) => side == ThirdType.Customer
+        ? ((int)DocumentType.CustomerOrder, (int)DocumentType.GoodDelivery)
+        : ((int)DocumentType.SupplierOrder, (int)DocumentType.GoodReceipt);
+
+    /// <summary>The filter's period as date-time bounds; an open end is unbounded.</summary>
+    private static (DateTime Start, DateTime End) Bounds(ReportFilter filter) =>
+        (filter.From?.ToDateTime(TimeOnly.MinValue) ?? DateTime.MinValue, filter.To?.ToDateTime(TimeOnly.MaxValue) ?? DateTime.MaxValue);
 
     /// <summary>The users the report tables name by id.</summary>
     private async Task<Dictionary<Guid, string>> CommercialNamesAsync(
         IEnumerable<Guid?> ids, CancellationToken cancellationToken)
     {
-        return await context.Set<UserEntity>().Where(x => x.CompanyId == companyScope.CompanyId)
+        var wanted = ids.OfType<Guid>().Distinct().ToList();
+        return await context.Set<UserEntity>().Where(x => x.CompanyId == companyScope.CurrentCompanyId && wanted.Contains(x.Id))
             .ToDictionaryAsync(user => user.Id, user => user.FullName ?? user.UserName, cancellationToken)
             .ConfigureAwait(false);
     }
@@ -460,7 +485,8 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
     private async Task<Dictionary<Guid, string>> ReferenceNamesAsync(
         IEnumerable<Guid?> ids, CancellationToken cancellationToken)
     {
-        return await context.Set<ReferenceDataEntity>().Where(x => x.CompanyId == companyScope.CompanyId)
+        var wanted = ids.OfType<Guid>().Distinct().ToList();
+        return await context.Set<ReferenceDataEntity>().Where(x => wanted.Contains(x.Id))
             .ToDictionaryAsync(item => item.Id, item => item.Description ?? item.Code, cancellationToken)
             .ConfigureAwait(false);
     }

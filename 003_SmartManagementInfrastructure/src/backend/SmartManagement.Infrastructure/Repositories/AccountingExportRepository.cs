@@ -16,23 +16,23 @@ namespace SmartManagement.Infrastructure.Repositories;
 /// </summary>
 public sealed class AccountingExportRepository : IAccountingExportRepository
 {
-    /// <summary>Document types of the default "Vente" journal: facture client, avoir client,
-    /// facture PRO, facture AC.</summary>
+    /// <summary>Document types of the sales and purchases journals: facture et avoir client,
+    /// facture et avoir fournisseur.</summary>
     private static readonly int[] FiscalTypes =
     [
-        (int)DocumentType.SalesInvoice,
-        (int)DocumentType.CustomerCredit,
-        (int)DocumentType.ProformaInvoice,
-        (int)DocumentType.PublicInvoice,
+        (int)DocumentType.CustomerInvoice,
+        (int)DocumentType.CustomerCreditNote,
+        (int)DocumentType.SupplierInvoice,
+        (int)DocumentType.SupplierCreditNote,
     ];
 
     /// <summary>Statuses left out of the journal: draft and cancelled.</summary>
     private static readonly int[] DraftOrCancelled = [(int)DocumentStatus.Draft, (int)DocumentStatus.Cancelled];
 
-    /// <summary>Payments counted for the encaissements: paid, partial, or credit recovery - what
-    /// the document summary's "reference paid" uses.</summary>
+    /// <summary>Payments counted for the encaissements: validated, partially or fully allocated -
+    /// what the document summary's "reference paid" uses.</summary>
     private static readonly int[] ValidatedPayments =
-        [(int)PaymentType.Cash, (int)PaymentType.Partial, (int)PaymentType.CreditPayment];
+        [(int)PaymentStatus.Validated, (int)PaymentStatus.PartiallyAllocated, (int)PaymentStatus.FullyAllocated];
 
     /// <summary>A payment method label contains one of these when it collects cash - "Espèces",
     /// "Caisse", "Cash", "Liquide". Matched case-insensitively in memory.</summary>
@@ -58,11 +58,12 @@ public sealed class AccountingExportRepository : IAccountingExportRepository
         List<CommercialDocumentEntity> entities = await _context.CommercialDocuments
             .AsNoTracking()
             .Include(d => d.Lines)
-            .Include(d => d.Adjustments)
-            .Where(d => d.CompanyId == _companyScope.CurrentCompanyId && d.IssueDate >= start &&
-                        d.IssueDate < end && FiscalTypes.Contains(d.Type) &&
+            .Include(d => d.Taxes)
+            .Include(d => d.Charges)
+            .Where(d => d.CompanyId == _companyScope.CurrentCompanyId && d.Date >= start &&
+                        d.Date < end && FiscalTypes.Contains(d.DocumentType) &&
                         !DraftOrCancelled.Contains(d.Status))
-            .OrderBy(d => d.IssueDate)
+            .OrderBy(d => d.Date)
             .ThenBy(d => d.Id)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -78,11 +79,11 @@ public sealed class AccountingExportRepository : IAccountingExportRepository
         (DateTime start, DateTime end) = Bounds(from, to);
         var rows = await _context.Payments.AsNoTracking()
             .Where(p => p.CompanyId == _companyScope.CurrentCompanyId && p.Date >= start &&
-                        p.Date < end && ValidatedPayments.Contains(p.Type))
+                        p.Date < end && ValidatedPayments.Contains(p.Status))
             .Select(p => new
             {
                 p.Id, p.Number, p.Date, p.Type, p.ThirdId, p.Amount,
-                MethodName = p.Method != null ? p.Method.Name : null,
+                MethodName = _context.PaymentMethods.Where(m => m.Id == p.PaymentMethodId).Select(m => m.Name).FirstOrDefault(),
             })
             .OrderBy(p => p.Date).ThenBy(p => p.Id)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
@@ -104,10 +105,10 @@ public sealed class AccountingExportRepository : IAccountingExportRepository
         {
             return new Dictionary<Guid, AccountingThirdDto>();
         }
-        return await _context.ThirdParties.AsNoTracking()
+        return await _context.Thirds.AsNoTracking()
             .Where(t => t.CompanyId == _companyScope.CurrentCompanyId && wanted.Contains(t.Id))
             .Select(t => new AccountingThirdDto(
-                t.Id, t.Code, t.TaxId, (t.LegalEntityName ?? t.FirstName + " " + t.LastName).Trim()))
+                t.Id, t.Code, t.Name.Trim(), t.AccountingCode))
             .ToDictionaryAsync(t => t.Id, cancellationToken).ConfigureAwait(false);
     }
 
@@ -123,7 +124,7 @@ public sealed class AccountingExportRepository : IAccountingExportRepository
         }
         return await _context.Products.AsNoTracking()
             .Where(p => p.CompanyId == _companyScope.CurrentCompanyId && wanted.Contains(p.Id))
-            .Select(p => new AccountingProductDto(p.Id, p.Code, p.Name))
+            .Select(p => new AccountingProductDto(p.Id, p.SalesAccount, p.PurchaseAccount))
             .ToDictionaryAsync(p => p.Id, cancellationToken).ConfigureAwait(false);
     }
 
