@@ -54,29 +54,45 @@ internal sealed class AppHarness
         return app;
     }
 
-    public async Task<TResult> Send<TInput, TResult>(TInput input) where TInput : class
+    public async Task<TResult> Send<TInput, TResult>(TInput input, string? token = null) where TInput : class
     {
         using var scope = _provider.CreateScope();
-        scope.ServiceProvider.GetRequiredService<SecuritySession>().Token = _token;
+        scope.ServiceProvider.GetRequiredService<SecuritySession>().Token = token ?? _token;
         return await scope.ServiceProvider.GetRequiredService<IHandler<TInput, TResult>>().HandleAsync(input);
     }
 
-    public async Task<T> Accounts<T>(Func<IAccountService, Task<T>> call)
+    public async Task<T> Accounts<T>(Func<IAccountService, Task<T>> call, string? token = null)
     {
         using var scope = _provider.CreateScope();
-        scope.ServiceProvider.GetRequiredService<SecuritySession>().Token = _token;
+        scope.ServiceProvider.GetRequiredService<SecuritySession>().Token = token ?? _token;
         return await call(scope.ServiceProvider.GetRequiredService<IAccountService>());
     }
 
     public static CreateCompanyCommand NewCompany(string name) => new(
-        name, null, null, null, null, null, null, null, null, null, null, null, null, null, true,
+        name, null, "001234567000089", "RC-1", "12345678", "34567890", null, null, null, null, null, null, null, null, true,
         new Address(Guid.NewGuid(), "Siège", "1 rue Atlas", null, "Casablanca", "20000", "Maroc", AddressType.HeadOffice));
+
+    public Task<CommercialDocumentDto> ValidateAsync(Guid documentId)
+        => Send<ChangeCommercialDocumentStatusCommand, CommercialDocumentDto>(new(documentId, DocumentAction.Validate));
 
     public Task<ThirdDto> CreateThirdAsync(ThirdType type, string name) => Send<CreateThirdCommand, ThirdDto>(new(
         type, name, ThirdCategory.Root, null, null, null, null, null, null, null, null, null, null, null,
         null, null, null, null, null, null, false, null, null, []));
 
-    public Task<ProductDto> CreateProductAsync(string designation, decimal price, bool stock = true) => Send<CreateProductCommand, ProductDto>(new(
-        designation, "REF-" + designation, "", "", "", ProductStatus.Active, ProductCategory.Standard, null, null, null, null, null,
+    public Task<ProductDto> CreateProductAsync(string designation, decimal price, bool stock = true, Guid? vatId = null) => Send<CreateProductCommand, ProductDto>(new(
+        designation, "REF-" + designation, "", "", "", ProductStatus.Active, ProductCategory.Standard, null, null, null, null, vatId,
         PriceType.WithoutTax, price / 2, 0m, price, stock, null, null, new ProductSpecifications(), "", ""));
+
+    /// <summary>A third of the document's side, a product at <paramref name="price"/> and a validated document for <paramref name="quantity"/>.</summary>
+    public async Task<(ThirdDto Third, CommercialDocumentDto Document)> ValidatedDocumentAsync(DocumentType type, decimal quantity, decimal price, Guid? vatId = null)
+    {
+        var third = await CreateThirdAsync(type.Side(), "Tiers");
+        var product = await CreateProductAsync("Article", price, stock: false, vatId);
+        var document = await Send<SaveCommercialDocumentCommand, CommercialDocumentDto>(new(
+            null, type, DateOnly.FromDateTime(DateTime.Today), third.Id, null, null, null, null, null, null, 0m, 0m,
+            [new SaveCommercialDocumentLine(null, product.Id, quantity)]));
+        return (third, await ValidateAsync(document.Id));
+    }
+
+    public Task<PaymentMethodDto> PaymentMethodAsync() => Send<SavePaymentMethodCommand, PaymentMethodDto>(new(null, "Espèces", true));
 }
