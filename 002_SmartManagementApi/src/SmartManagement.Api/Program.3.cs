@@ -492,15 +492,3 @@ public partial class Program
         }
     }
 }
-
-public sealed record CompanyArchiveContentRequest(byte[] Content);
-internal sealed record AddAttachmentRequest(
-    string FileName,
-    string ContentType,
-    byte[] Content);
-
-internal sealed record AllocatePaymentRequest(
-    Guid DocumentId,
-    decimal Amount);
-
-internal sealed record CarryOverRequest(Guid TargetId);

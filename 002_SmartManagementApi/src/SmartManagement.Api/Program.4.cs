@@ -1145,21 +1145,4 @@ finally
 record ValidateQueueRequest(string QueueName, int DurationSeconds = 180);
 record ImportProductsRequest(string FileName, IReadOnlyList<ImportProductRow> Rows);
 record ResetUserPasswordRequest(string NewPassword);
-internal sealed record CreateRoleRequest(string Name, IReadOnlyCollection<string>? Permissions);
 record UpdateRoleRequest(string Name, IReadOnlyCollection<string>? Permissions);
-
-internal sealed record ChangeDocumentStatusRequest(DocumentAction Action);
-internal sealed record CreateStockMovementRequest(
-    DateTime Date,
-    StockMovementType Type,
-    Guid ProductId,
-    Guid WarehouseId,
-    decimal Quantity,
-    decimal UnitCost,
-    Guid? SourceDocumentId,
-    string Reason,
-    Guid? CounterpartyWarehouseId,
-    string? Reference = null);
-internal sealed record CreateNumberingPolicyRequest(NumberingType DocumentType, string Prefix, int InitialSequence);
-internal sealed record CreateUserRequest(string UserName, string Password, Guid RoleId);
-internal sealed record CloseExerciceRequest(bool CarryOverPending, string? NextLabel, DateTime? NextEndDate);

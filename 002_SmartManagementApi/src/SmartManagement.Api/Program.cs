@@ -2,6 +2,7 @@ using System.Net.Mail;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Options;
 using Serilog;
@@ -14,7 +15,9 @@ using SmartManagement.Application.Ports;
 using SmartManagement.Application.Queries;
 using SmartManagement.Application.Security;
 using SmartManagement.Infrastructure;
+using SmartManagement.Infrastructure.Security;
 using SmartManagement.Domain.Enums;
+using SmartManagement.Domain.Exceptions;
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
@@ -33,20 +36,24 @@ builder.Host.UseSerilog((context, loggerConfiguration) =>
         .WriteTo.Console();
 });
 
-builder.Services.AddSingleton<ICompanyScopeProvider>(serviceProvider => new CompanyScopeResolver(api.CompanyId));
-builder.Services.AddSingleton<ICompanyScopeSelector>(serviceProvider => new CompanyScopeSelector(serviceProvider.GetRequiredService<ICompanyRepository>()));
-builder.Services.AddApplication();
+builder.Services.AddScoped(serviceProvider => new CompanyScopeResolver(api.CompanyId, serviceProvider.GetRequiredService<SecuritySession>()));
+builder.Services.AddScoped<ICompanyScopeProvider>(serviceProvider => serviceProvider.GetRequiredService<CompanyScopeResolver>());
+builder.Services.AddScoped<ICompanyScopeSelector>(serviceProvider => serviceProvider.GetRequiredService<CompanyScopeResolver>());
+builder.Services.AddApplicationServices();
 builder.Services.AddInfrastructure(builder.Configuration);
-builder.Services.AddScoped<IWarehouseLineSeeder, WarehouseLineSeeder>();
+builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton<ISecurityOperationContext, SecurityOperationContext>();
 builder.Services.AddSingleton<IAuditLogContext, AuditLogContext>();
 builder.Services.AddScoped<IAccountService, AccountService>();
-builder.Services.AddScoped<SmartManagement.Application.Security.IPasswordService, Pbkdf2PasswordService>();
+builder.Services.AddScoped<IPasswordHasher, Pbkdf2PasswordService>();
 builder.Services.AddOptions<AuthenticationOptions>().Bind(builder.Configuration.GetSection(AuthenticationOptions.SectionName));
 builder.Services.AddSingleton<IConfigureOptions<AuthenticationOptions>, AuthenticationOptionsInitializer>();
 builder.Services.AddSingleton<IAuthenticationOptionsStore, AuthenticationOptionsStore>();
 builder.Services.AddSingleton<ISecurityThrottle, DatabaseSecurityThrottle>();
 builder.Services.AddOpenApi();
+// Les gardes (SystemHostValidator, CompanyScopeGuard, AuthorizationGuard) tiennent lieu d'authentification ASP.NET :
+// les marques RequireAuthorization() des groupes disent ce qu'AuthorizationGuard protège, sans middleware à elles.
+builder.Services.Configure<RouteOptions>(options => options.SuppressCheckForUnhandledSecurityMetadata = true);
 builder.Services.AddRateLimiter(options =>
 {
     options.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
@@ -63,10 +70,26 @@ builder.Services.AddRateLimiter(options =>
 });
 
 var app = builder.Build();
+await app.Services.InitializeInfrastructureAsync();
+
+// Une seule traduction des erreurs en ProblemDetails, le message dans « detail » (lu par le client).
+app.UseExceptionHandler(errorApp => errorApp.Run(async context =>
+{
+    var exception = context.Features.Get<IExceptionHandlerFeature>()?.Error;
+    var (status, detail) = exception switch
+    {
+        DomainException => (StatusCodes.Status400BadRequest, exception.Message),
+        AuthenticationRequiredException or UnauthorizedAccessException => (StatusCodes.Status401Unauthorized, exception.Message),
+        AccessDeniedException => (StatusCodes.Status403Forbidden, exception.Message),
+        KeyNotFoundException => (StatusCodes.Status404NotFound, exception.Message),
+        Microsoft.EntityFrameworkCore.DbUpdateConcurrencyException => (StatusCodes.Status409Conflict, "Cet élément a été modifié entre-temps par un autre utilisateur : rechargez-le."),
+        _ => (StatusCodes.Status500InternalServerError, "Erreur du serveur : consultez son journal.")
+    };
+    await Results.Problem(detail, statusCode: status).ExecuteAsync(context);
+}));
 
 app.MapOpenApi();
 app.UseHttpsRedirection();
-app.UseAuthentication();
 app.UseRateLimiter();
 app.UseMiddleware<SystemHostValidator>();
 app.UseMiddleware<CompanyScopeGuard>();
@@ -83,228 +106,224 @@ app.Use(async (HttpContext context, RequestDelegate next) =>
     await next(context);
 });
 
-var accountsGroup = app.MapGroup("/api/accounts");
+var accountsGroup = app.MapGroup("/api/auth");
 
 accountsGroup.MapPost("/login", (LoginRequest request, IAccountService service, CancellationToken ct) => service.LoginAsync(request, ct))
     .RequireRateLimiting(SecurityRateLimiting.AccountPolicy);
 accountsGroup.MapPost("/logout", (IAccountService service, CancellationToken ct) => service.LogoutAsync(ct))
     .RequireAuthorization()
     .RequireRateLimiting(SecurityRateLimiting.AccountPolicy);
-accountsGroup.MapGet("/me", (IAccountService service, CancellationToken ct) => service.GetCurrentAsync(ct))
+accountsGroup.MapGet("/me", (IAccountService service, CancellationToken ct) => service.CurrentAsync(ct))
     .RequireAuthorization()
     .RequireRateLimiting(SecurityRateLimiting.AccountPolicy);
-accountsGroup.MapPost("/me/password", (ChangePasswordRequest request, IAccountService service, CancellationToken ct) => service.ChangeOwnPasswordAsync(request, ct))
+accountsGroup.MapPost("/password", (ChangePasswordRequest request, IAccountService service, CancellationToken ct) => service.ChangePasswordAsync(request, ct))
     .RequireAuthorization()
     .RequireRateLimiting(SecurityRateLimiting.AccountPolicy);
 
-var securityGroup = app.MapGroup("/api/security").RequireAuthorization();
-securityGroup.MapGet("/accounts", (IAccountService service, CancellationToken ct) => service.GetAccountsAsync(ct));
-securityGroup.MapPost("/accounts", (SaveAccountRequest request, IAccountService service, CancellationToken ct) => service.SaveAccountAsync(request, ct));
+var securityGroup = app.MapGroup("/api").RequireAuthorization();
+securityGroup.MapGet("/accounts", (IAccountService service, CancellationToken ct) => service.ListAsync(ct));
+securityGroup.MapPost("/accounts", (SaveAccountRequest request, IAccountService service, CancellationToken ct) => service.SaveAsync(request, ct));
 securityGroup.MapPost("/accounts/{id:guid}/reset-password", (Guid id, IAccountService service, CancellationToken ct) => service.ResetPasswordAsync(id, ct));
 
 var coreGroup = app.MapGroup("/api").RequireAuthorization();
-coreGroup.MapGet("/companies", (IHandler<GetCompaniesQuery, IReadOnlyList<CompanyDto>> handler) => handler.HandleAsync(new GetCompaniesQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/companies", (IHandler<CreateCompanyCommand, CompanyDto> handler, CreateCompanyCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPut("/companies/{id:guid}", (Guid id, IHandler<UpdateCompanyCommand, CompanyDto> handler, UpdateCompanyCommand command) => handler.HandleAsync(command with { CompanyId = id }).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/backup", async (IHandler<BackupCompanyCommand, CompanyBackupDto> handler, CancellationToken ct) =>
+coreGroup.MapGet("/companies", async (IHandler<GetCompaniesQuery, IReadOnlyList<CompanyDto>> handler) => Results.Ok(await handler.HandleAsync(new GetCompaniesQuery())));
+coreGroup.MapPost("/companies", async (IHandler<CreateCompanyCommand, CompanyDto> handler, CreateCompanyCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapPut("/companies/{id:guid}", async (Guid id, IHandler<UpdateCompanyCommand, CompanyDto> handler, UpdateCompanyCommand command) => Results.Ok(await handler.HandleAsync(command with { Id = id })));
+coreGroup.MapPost("/companies/backup", async (IHandler<BackupCompanyCommand, CompanyBackupDto> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new BackupCompanyCommand(), ct);
-    return result.Match(value => (IResult)Results.Json(value), Results.UnprocessableEntity);
+    return Results.Json(result);
 }).RequireAuthorization();
-coreGroup.MapPost("/restore/preview", async (CompanyArchiveContentRequest request, IHandler<PreviewCompanyRestoreQuery, CompanyRestorePreviewDto> handler, CancellationToken ct) =>
+coreGroup.MapPost("/companies/restore/preview", async (CompanyArchiveContentRequest request, IHandler<PreviewCompanyRestoreQuery, CompanyRestorePreviewDto> handler, CancellationToken ct) =>
 {
-    var result = await handler.HandleAsync(new PreviewCompanyRestoreQuery(request.Archive), ct);
-    return result.Match(value => (IResult)Results.Json(value), Results.UnprocessableEntity);
+    var result = await handler.HandleAsync(new PreviewCompanyRestoreQuery(request.Content), ct);
+    return Results.Json(result);
 }).RequireAuthorization();
-coreGroup.MapPost("/restore", async (CompanyArchiveContentRequest request, IHandler<RestoreCompanyCommand, CompanyRestoreDto> handler, CancellationToken ct) =>
+coreGroup.MapPost("/companies/restore", async (CompanyArchiveContentRequest request, IHandler<RestoreCompanyCommand, CompanyRestoreDto> handler, CancellationToken ct) =>
 {
-    var result = await handler.HandleAsync(new RestoreCompanyCommand(request.Archive), ct);
-    return result.Match(value => (IResult)Results.Json(value), Results.UnprocessableEntity);
+    var result = await handler.HandleAsync(new RestoreCompanyCommand(request.Content), ct);
+    return Results.Json(result);
 }).RequireAuthorization();
-coreGroup.MapGet("/thirds", (ThirdType? type, IHandler<GetThirdsQuery, IReadOnlyList<ThirdDto>> handler) => handler.HandleAsync(new GetThirdsQuery(type)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/thirds/card-lookups", (ThirdType type, IHandler<GetThirdCardLookupsQuery, ThirdCardLookupsDto> handler) => handler.HandleAsync(new GetThirdCardLookupsQuery(type)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/thirds", (IHandler<CreateThirdCommand, ThirdDto> handler, CreateThirdCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
+coreGroup.MapGet("/thirds", async (ThirdType? type, IHandler<GetThirdsQuery, IReadOnlyList<ThirdDto>> handler) => Results.Ok(await handler.HandleAsync(new GetThirdsQuery(type))));
+coreGroup.MapGet("/thirds/lookups", async (ThirdType type, IHandler<GetThirdCardLookupsQuery, ThirdCardLookupsDto> handler) => Results.Ok(await handler.HandleAsync(new GetThirdCardLookupsQuery(type))));
+coreGroup.MapPost("/thirds", async (IHandler<CreateThirdCommand, ThirdDto> handler, CreateThirdCommand command) => Results.Ok(await handler.HandleAsync(command)));
 coreGroup.MapPost("/thirds/import", async Task<Ok<ThirdImportResultDto>> (ImportThirdsCommand command, IHandler<ImportThirdsCommand, ThirdImportResultDto> handler, CancellationToken cancellationToken) =>
 {
     var result = await handler.HandleAsync(command, cancellationToken);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-coreGroup.MapPut("/thirds/{id:guid}", (Guid id, IHandler<UpdateThirdCommand, ThirdDto> handler, UpdateThirdCommand command) => handler.HandleAsync(command with { ThirdId = id }).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/exercices", (IHandler<GetExercicesQuery, IReadOnlyList<ExerciceDto>> handler) => handler.HandleAsync(new GetExercicesQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/exercices", (IHandler<CreateExerciceCommand, ExerciceChangeDto> h, CreateExerciceCommand c) => h.HandleAsync(c).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/exercices/{id:guid}/close", (Guid id, IHandler<CloseExerciceCommand, ExerciceChangeDto> h, CloseExerciceRequest b) => h.HandleAsync(new CloseExerciceCommand(id, b.CarryOverPendingDocuments)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/exercices/{id:guid}/carry-over", (Guid id, IHandler<CarryOverPendingDocumentsCommand, int> h, CarryOverRequest b) => h.HandleAsync(new CarryOverPendingDocumentsCommand(id, b.TargetId)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/exercices/{id:guid}/pending-documents", (Guid id, IHandler<GetPendingDocumentCountQuery, int> h) => h.HandleAsync(new GetPendingDocumentCountQuery(id)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/products", (IHandler<GetProductsQuery, IReadOnlyList<ProductDto>> handler) => handler.HandleAsync(new GetProductsQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/products/card-lookups", (IHandler<GetProductCardLookupsQuery, ProductCardLookupsDto> handler) => handler.HandleAsync(new GetProductCardLookupsQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/products", (IHandler<CreateProductCommand, ProductDto> handler, CreateProductCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
+coreGroup.MapPut("/thirds/{id:guid}", async (Guid id, IHandler<UpdateThirdCommand, ThirdDto> handler, UpdateThirdCommand command) => Results.Ok(await handler.HandleAsync(command with { Id = id })));
+coreGroup.MapGet("/exercices", async (IHandler<GetExercicesQuery, IReadOnlyList<ExerciceDto>> handler) => Results.Ok(await handler.HandleAsync(new GetExercicesQuery())));
+coreGroup.MapPost("/exercices", async (IHandler<CreateExerciceCommand, ExerciceChangeDto> h, CreateExerciceCommand c) => Results.Ok(await h.HandleAsync(c)));
+coreGroup.MapPost("/exercices/{id:guid}/close", async (Guid id, IHandler<CloseExerciceCommand, ExerciceChangeDto> h, CloseExerciceRequest b) => Results.Ok(await h.HandleAsync(new CloseExerciceCommand(id, b.CarryOverPending, b.NextLabel, b.NextEndDate))));
+coreGroup.MapPost("/exercices/{id:guid}/carry-over", async (Guid id, IHandler<CarryOverPendingDocumentsCommand, int> h, CarryOverRequest b) => Results.Ok(await h.HandleAsync(new CarryOverPendingDocumentsCommand(id, b.TargetId))));
+coreGroup.MapGet("/exercices/{id:guid}/pending-count", async (Guid id, IHandler<GetPendingDocumentCountQuery, int> h) => Results.Ok(await h.HandleAsync(new GetPendingDocumentCountQuery(id))));
+coreGroup.MapGet("/products", async (IHandler<GetProductsQuery, IReadOnlyList<ProductDto>> handler) => Results.Ok(await handler.HandleAsync(new GetProductsQuery())));
+coreGroup.MapGet("/products/lookups", async (IHandler<GetProductCardLookupsQuery, ProductCardLookupsDto> handler) => Results.Ok(await handler.HandleAsync(new GetProductCardLookupsQuery())));
+coreGroup.MapPost("/products", async (IHandler<CreateProductCommand, ProductDto> handler, CreateProductCommand command) => Results.Ok(await handler.HandleAsync(command)));
 coreGroup.MapPut("/products/{id:guid}", async Task<Ok<ProductDto>> (Guid id, UpdateProductCommand command, IHandler<UpdateProductCommand, ProductDto> handler, CancellationToken ct) =>
 {
-    var result = await handler.HandleAsync(command with { ProductId = id }, ct);
-    return TypedResults.Ok(result.Value);
+    var result = await handler.HandleAsync(command with { Id = id }, ct);
+    return TypedResults.Ok(result);
 });
-coreGroup.MapGet("/products/{id:guid}/warehouses", async Task<Ok<IReadOnlyList<ProductWarehouseDto>>> (IHandler<GetProductWarehousesQuery, IReadOnlyList<ProductWarehouseDto>> handler, CancellationToken ct) =>
+coreGroup.MapGet("/products/warehouses", async Task<Ok<IReadOnlyList<ProductWarehouseDto>>> (IHandler<GetProductWarehousesQuery, IReadOnlyList<ProductWarehouseDto>> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetProductWarehousesQuery(), ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-coreGroup.MapGet("/products/{id:guid}/line-warehouses", async Task<Ok<IReadOnlyList<ProductWarehouseDto>>> (Guid id, IHandler<GetProductWarehousesQuery, IReadOnlyList<ProductWarehouseDto>> handler, CancellationToken ct) =>
+coreGroup.MapGet("/products/{id:guid}/warehouses", async Task<Ok<IReadOnlyList<ProductWarehouseDto>>> (Guid id, IHandler<GetProductWarehousesQuery, IReadOnlyList<ProductWarehouseDto>> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetProductWarehousesQuery(ProductId: id), ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
 coreGroup.MapPut("/products/{id:guid}/warehouses", async Task<Ok<bool>> (Guid id, SaveProductWarehousesCommand command, IHandler<SaveProductWarehousesCommand, bool> handler, CancellationToken ct) =>
 {
-    var result = await handler.HandleAsync(new SaveProductWarehousesCommand(command.Entries, id), ct);
-    return TypedResults.Ok(result.Value);
+    var result = await handler.HandleAsync(command with { ProductId = id }, ct);
+    return TypedResults.Ok(result);
 });
 coreGroup.MapPost("/products/import", async Task<Ok<ProductImportResultDto>> (ImportProductsCommand command, IHandler<ImportProductsCommand, ProductImportResultDto> handler, CancellationToken cancellationToken) =>
 {
     var result = await handler.HandleAsync(command, cancellationToken);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-coreGroup.MapGet("/documents", (ThirdType type, IHandler<GetCommercialDocumentsQuery, IReadOnlyList<CommercialDocumentSummaryDto>> handler) => handler.HandleAsync(new GetCommercialDocumentsQuery(type)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/documents/card-lookups", (ThirdType type, IHandler<GetDocumentCardLookupsQuery, DocumentCardLookupsDto> handler) => handler.HandleAsync(new GetDocumentCardLookupsQuery(type)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/documents/{id:guid}", (Guid id, IHandler<GetCommercialDocumentQuery, CommercialDocumentDto> handler) => handler.HandleAsync(new GetCommercialDocumentQuery(id)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/documents", (IHandler<SaveCommercialDocumentCommand, CommercialDocumentDto> handler, SaveCommercialDocumentCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/documents/{id:guid}/status", (Guid id, IHandler<ChangeCommercialDocumentStatusCommand, CommercialDocumentDto> handler, ChangeDocumentStatusRequest body) =>
-    handler.HandleAsync(new ChangeCommercialDocumentStatusCommand(id, body.Status)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/documents/{id:guid}/transfer", (Guid id, IHandler<TransferCommercialDocumentCommand, CommercialDocumentDto> handler, TransferDocumentRequest body) =>
-    handler.HandleAsync(new TransferCommercialDocumentCommand(id, body.Type, body.NewDocumentNumber)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/documents/group", (IHandler<GroupCommercialDocumentsCommand, CommercialDocumentDto> handler, GroupCommercialDocumentsCommand command) =>
-    handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
+coreGroup.MapGet("/documents", async (ThirdType side, IHandler<GetCommercialDocumentsQuery, IReadOnlyList<CommercialDocumentSummaryDto>> handler) => Results.Ok(await handler.HandleAsync(new GetCommercialDocumentsQuery(side))));
+coreGroup.MapGet("/documents/lookups", async (ThirdType side, IHandler<GetDocumentCardLookupsQuery, DocumentCardLookupsDto> handler) => Results.Ok(await handler.HandleAsync(new GetDocumentCardLookupsQuery(side))));
+coreGroup.MapGet("/documents/{id:guid}", async (Guid id, IHandler<GetCommercialDocumentQuery, CommercialDocumentDto> handler) => Results.Ok(await handler.HandleAsync(new GetCommercialDocumentQuery(id))));
+coreGroup.MapPost("/documents", async (IHandler<SaveCommercialDocumentCommand, CommercialDocumentDto> handler, SaveCommercialDocumentCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapPost("/documents/{id:guid}/status", async (Guid id, IHandler<ChangeCommercialDocumentStatusCommand, CommercialDocumentDto> handler, ChangeDocumentStatusRequest body) =>
+    Results.Ok(await handler.HandleAsync(new ChangeCommercialDocumentStatusCommand(id, body.Action))));
+coreGroup.MapPost("/documents/{id:guid}/transfer", async (Guid id, IHandler<TransferCommercialDocumentCommand, CommercialDocumentDto> handler, TransferDocumentRequest body) =>
+    Results.Ok(await handler.HandleAsync(new TransferCommercialDocumentCommand(id, body.Target, body.Date))));
+coreGroup.MapPost("/documents/group-invoice", async (IHandler<GroupCommercialDocumentsCommand, CommercialDocumentDto> handler, GroupCommercialDocumentsCommand command) =>
+    Results.Ok(await handler.HandleAsync(command)));
 coreGroup.MapGet("/documents/{id:guid}/history", async Task<Ok<IReadOnlyList<DocumentHistoryItemDto>>> (Guid id, IHandler<GetDocumentHistoryQuery, IReadOnlyList<DocumentHistoryItemDto>> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetDocumentHistoryQuery(id), ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-coreGroup.MapGet("/documents/{id:guid}/payments", (Guid id, IHandler<GetDocumentPaymentsQuery, DocumentPaymentsDto> handler) => handler.HandleAsync(new GetDocumentPaymentsQuery(id)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/documents/{id:guid}/attachments", (Guid id, IHandler<GetDocumentAttachmentsQuery, IReadOnlyList<DocumentAttachmentDto>> handler) => handler.HandleAsync(new GetDocumentAttachmentsQuery(id)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/documents/{id:guid}/attachments", async (Guid id, IHandler<AddDocumentAttachmentCommand, DocumentAttachmentDto> handler, [AsParameters] AddAttachmentRequest attachment) =>
+coreGroup.MapGet("/documents/{id:guid}/payments", async (Guid id, IHandler<GetDocumentPaymentsQuery, DocumentPaymentsDto> handler) => Results.Ok(await handler.HandleAsync(new GetDocumentPaymentsQuery(id))));
+coreGroup.MapGet("/documents/{id:guid}/attachments", async (Guid id, IHandler<GetDocumentAttachmentsQuery, IReadOnlyList<DocumentAttachmentDto>> handler) => Results.Ok(await handler.HandleAsync(new GetDocumentAttachmentsQuery(id))));
+coreGroup.MapPost("/documents/{id:guid}/attachments", async (Guid id, IHandler<AddDocumentAttachmentCommand, DocumentAttachmentDto> handler, AddAttachmentRequest attachment) =>
 {
-    var command = new AddDocumentAttachmentCommand(id, attachment.File, attachment.OriginalFileName, attachment.ContentType, new MemoryStream(), attachment.Notes);
-    await attachment.File.OpenReadStream().CopyToAsync(command.Content);
-    return (await handler.HandleAsync(command)).Match(value => Results.Ok(value), Results.UnprocessableEntity);
+    return Results.Ok(await handler.HandleAsync(new AddDocumentAttachmentCommand(id, attachment.FileName, attachment.ContentType, attachment.Content)));
 }).DisableAntiforgery();
-coreGroup.MapGet("/documents/{documentId:guid}/attachments/{attachmentId:guid}/download", (Guid attachmentId, IHandler<GetDocumentAttachmentContentQuery, DocumentAttachmentContentDto> handler) => handler.HandleAsync(new GetDocumentAttachmentContentQuery(attachmentId)).Match(value => Results.File(value.Content, value.ContentType, value.FileName), Results.UnprocessableEntity));
-coreGroup.MapDelete("/documents/{documentId:guid}/attachments/{attachmentId:guid}", (Guid attachmentId, IHandler<DeleteDocumentAttachmentCommand, bool> handler) => handler.HandleAsync(new DeleteDocumentAttachmentCommand(attachmentId)).Match(value => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapGet("/reference-data/{category}", async (string category, IHandler<GetReferenceDataItemsQuery, IReadOnlyList<ReferenceDataItemDto>> handler) =>
+coreGroup.MapGet("/attachments/{id:guid}", async (Guid id, IHandler<GetDocumentAttachmentContentQuery, DocumentAttachmentContentDto?> handler) => await handler.HandleAsync(new GetDocumentAttachmentContentQuery(id)) is { } value ? Results.Ok(value) : Results.NotFound());
+coreGroup.MapDelete("/attachments/{id:guid}", async (Guid id, IHandler<DeleteDocumentAttachmentCommand, bool> handler) => await handler.HandleAsync(new DeleteDocumentAttachmentCommand(id)) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapGet("/reference-data", async (string type, IHandler<GetReferenceDataItemsQuery, IReadOnlyList<ReferenceDataItemDto>> handler) =>
 {
-    var result = await handler.HandleAsync(new GetReferenceDataItemsQuery(category == "item-families" ? "product-families" : category));
-    return result.Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity);
+    var result = await handler.HandleAsync(new GetReferenceDataItemsQuery(type == "item-families" ? "product-families" : type));
+    return Results.Ok(result);
 });
-coreGroup.MapPost("/reference-data/{category}", (IHandler<SaveReferenceDataItemCommand, ReferenceDataItemDto> handler, SaveReferenceDataItemCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapDelete("/reference-data/{category}/{id:guid}", (Guid id, IHandler<DeleteReferenceDataItemCommand, bool> handler) => handler.HandleAsync(new DeleteReferenceDataItemCommand(id)).Match(_ => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapGet("/warehouses", (IHandler<GetWarehousesQuery, IReadOnlyList<WarehouseDto>> handler) => handler.HandleAsync(new GetWarehousesQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/warehouses", (IHandler<SaveWarehouseCommand, WarehouseDto> handler, SaveWarehouseCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapDelete("/warehouses/{id:guid}", (Guid id, IHandler<DeleteWarehouseCommand, bool> handler) => handler.HandleAsync(new DeleteWarehouseCommand(id)).Match(_ => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapDelete("/documents/{id:guid}", (Guid id, IHandler<DeleteCommercialDocumentCommand, bool> handler, CancellationToken ct) => handler.HandleAsync(new DeleteCommercialDocumentCommand(id), ct).Match(_ => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapDelete("/products/{id:guid}", (Guid id, IHandler<DeleteProductCommand, bool> handler, CancellationToken ct) => handler.HandleAsync(new DeleteProductCommand(id), ct).Match(_ => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapDelete("/thirds/{id:guid}", (Guid id, IHandler<DeleteThirdCommand, bool> handler, CancellationToken ct) => handler.HandleAsync(new DeleteThirdCommand(id), ct).Match(_ => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapGet("/payment-terms", (IHandler<GetPaymentTermsQuery, IReadOnlyList<PaymentTermDto>> handler) => handler.HandleAsync(new GetPaymentTermsQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/payment-terms", (IHandler<SavePaymentTermCommand, PaymentTermDto> handler, SavePaymentTermCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapDelete("/payment-terms/{id:guid}", (Guid id, IHandler<DeletePaymentTermCommand, bool> handler) => handler.HandleAsync(new DeletePaymentTermCommand(id)).Match(_ => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapGet("/payment-methods", (IHandler<GetPaymentMethodsQuery, IReadOnlyList<PaymentMethodDto>> handler) => handler.HandleAsync(new GetPaymentMethodsQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/payment-methods", (IHandler<SavePaymentMethodCommand, PaymentMethodDto> handler, SavePaymentMethodCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapDelete("/payment-methods/{id:guid}", (Guid id, IHandler<DeletePaymentMethodCommand, bool> handler) => handler.HandleAsync(new DeletePaymentMethodCommand(id)).Match(_ => Results.NoContent(), Results.UnprocessableEntity));
-coreGroup.MapGet("/numbering-policies", (IHandler<GetNumberingPoliciesQuery, IReadOnlyList<NumberingPolicyDto>> handler) => handler.HandleAsync(new GetNumberingPoliciesQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/numbering-counters", (IHandler<GetNumberingSettingsQuery, IReadOnlyList<NumberingSettingDto>> handler) => handler.HandleAsync(new GetNumberingSettingsQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/numbering-counters/{id:guid}/prefix", (IHandler<SaveNumberingPrefixCommand, NumberingSettingDto> handler, SaveNumberingPrefixCommand command) => handler.HandleAsync(command).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/numbering-policies", (IHandler<CreateNumberingPolicyCommand, NumberingPolicyDto> handler, CreateNumberingPolicyRequest request) => handler.HandleAsync(new CreateNumberingPolicyCommand(request.DocumentType, request.Prefix, request.FormatPattern, request.ResetPeriod)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/security/roles", (IHandler<GetRolesQuery, IReadOnlyList<RoleDto>> handler) => handler.HandleAsync(new GetRolesQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/security/roles", (IHandler<CreateRoleCommand, RoleDto> handler, CreateRoleRequest command) =>
-    handler.HandleAsync(new CreateRoleCommand(command.Name)).Match(
-        value => Results.Ok(value),
-        Results.UnprocessableEntity));
-coreGroup.MapGet("/security/users", (IHandler<GetUsersQuery, IReadOnlyList<UserDto>> handler) => handler.HandleAsync(new GetUsersQuery()).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/security/users", (IHandler<CreateUserCommand, UserDto> handler, CreateUserRequest command) => handler.HandleAsync(new CreateUserCommand(command.Name, command.Email)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-var inventoryGroup = app.MapGroup("/api/inventory").RequireAuthorization();
-inventoryGroup.MapGet("/balances", (Guid warehouseId, IHandler<GetInventoryBalancesQuery, IReadOnlyList<InventoryBalanceDto>> handler) => handler.HandleAsync(new GetInventoryBalancesQuery(warehouseId)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-inventoryGroup.MapPost("/movements", (IHandler<CreateStockMovementCommand, StockMovementDto> handler, CreateStockMovementRequest request) => handler.HandleAsync(new CreateStockMovementCommand(request.Type, request.ItemId, request.SourceWarehouseId, request.DestinationWarehouseId, request.DocumentReference, request.SupplierReference, request.Quantity, request.Tariff, request.FreightCost, request.Reason)).Match(value => Results.Ok(value), Results.UnprocessableEntity));
-inventoryGroup.MapGet("/movements", async Task<Ok<IReadOnlyList<StockMovementListItemDto>>> (DateTime? from, DateTime? to, StockMovementType? type, IHandler<GetStockMovementsQuery, IReadOnlyList<StockMovementListItemDto>> handler, CancellationToken ct) =>
+coreGroup.MapPost("/reference-data", async (IHandler<SaveReferenceDataItemCommand, ReferenceDataItemDto> handler, SaveReferenceDataItemCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapDelete("/reference-data/{id:guid}", async (Guid id, IHandler<DeleteReferenceDataItemCommand, bool> handler) => await handler.HandleAsync(new DeleteReferenceDataItemCommand(id)) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapGet("/warehouses", async (IHandler<GetWarehousesQuery, IReadOnlyList<WarehouseDto>> handler) => Results.Ok(await handler.HandleAsync(new GetWarehousesQuery())));
+coreGroup.MapPost("/warehouses", async (IHandler<SaveWarehouseCommand, WarehouseDto> handler, SaveWarehouseCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapDelete("/warehouses/{id:guid}", async (Guid id, IHandler<DeleteWarehouseCommand, bool> handler) => await handler.HandleAsync(new DeleteWarehouseCommand(id)) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapDelete("/documents/{id:guid}", async (Guid id, IHandler<DeleteCommercialDocumentCommand, bool> handler, CancellationToken ct) => await handler.HandleAsync(new DeleteCommercialDocumentCommand(id), ct) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapDelete("/products/{id:guid}", async (Guid id, IHandler<DeleteProductCommand, bool> handler, CancellationToken ct) => await handler.HandleAsync(new DeleteProductCommand(id), ct) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapDelete("/thirds/{id:guid}", async (Guid id, IHandler<DeleteThirdCommand, bool> handler, CancellationToken ct) => await handler.HandleAsync(new DeleteThirdCommand(id), ct) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapGet("/payment-terms", async (IHandler<GetPaymentTermsQuery, IReadOnlyList<PaymentTermDto>> handler) => Results.Ok(await handler.HandleAsync(new GetPaymentTermsQuery())));
+coreGroup.MapPost("/payment-terms", async (IHandler<SavePaymentTermCommand, PaymentTermDto> handler, SavePaymentTermCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapDelete("/payment-terms/{id:guid}", async (Guid id, IHandler<DeletePaymentTermCommand, bool> handler) => await handler.HandleAsync(new DeletePaymentTermCommand(id)) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapGet("/payment-methods", async (IHandler<GetPaymentMethodsQuery, IReadOnlyList<PaymentMethodDto>> handler) => Results.Ok(await handler.HandleAsync(new GetPaymentMethodsQuery())));
+coreGroup.MapPost("/payment-methods", async (IHandler<SavePaymentMethodCommand, PaymentMethodDto> handler, SavePaymentMethodCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapDelete("/payment-methods/{id:guid}", async (Guid id, IHandler<DeletePaymentMethodCommand, bool> handler) => await handler.HandleAsync(new DeletePaymentMethodCommand(id)) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapGet("/numbering-policies", async (IHandler<GetNumberingPoliciesQuery, IReadOnlyList<NumberingPolicyDto>> handler) => Results.Ok(await handler.HandleAsync(new GetNumberingPoliciesQuery())));
+coreGroup.MapGet("/numbering-settings", async (IHandler<GetNumberingSettingsQuery, IReadOnlyList<NumberingSettingDto>> handler) => Results.Ok(await handler.HandleAsync(new GetNumberingSettingsQuery())));
+coreGroup.MapPost("/numbering-settings", async (IHandler<SaveNumberingPrefixCommand, NumberingSettingDto> handler, SaveNumberingPrefixCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapPost("/numbering-policies", async (IHandler<CreateNumberingPolicyCommand, NumberingPolicyDto> handler, CreateNumberingPolicyRequest request) => Results.Ok(await handler.HandleAsync(new CreateNumberingPolicyCommand(request.DocumentType, request.Prefix, request.InitialSequence))));
+coreGroup.MapGet("/security/roles", async (IHandler<GetRolesQuery, IReadOnlyList<RoleDto>> handler) => Results.Ok(await handler.HandleAsync(new GetRolesQuery())));
+coreGroup.MapPost("/security/roles", async (IHandler<CreateRoleCommand, RoleDto> handler, CreateRoleRequest command) =>
+    Results.Ok(await handler.HandleAsync(new CreateRoleCommand(command.Name, command.Permissions ?? []))));
+coreGroup.MapGet("/security/users", async (IHandler<GetUsersQuery, IReadOnlyList<UserDto>> handler) => Results.Ok(await handler.HandleAsync(new GetUsersQuery())));
+coreGroup.MapPost("/security/users", async (IHandler<CreateUserCommand, UserDto> handler, CreateUserRequest command) => Results.Ok(await handler.HandleAsync(new CreateUserCommand(command.UserName, command.Password, command.RoleId))));
+var inventoryGroup = app.MapGroup("/api").RequireAuthorization();
+inventoryGroup.MapGet("/products/{productId:guid}/inventory-balances", async (Guid productId, IHandler<GetInventoryBalancesQuery, IReadOnlyList<InventoryBalanceDto>> handler) => Results.Ok(await handler.HandleAsync(new GetInventoryBalancesQuery(productId))));
+inventoryGroup.MapPost("/stock-movements", async (IHandler<CreateStockMovementCommand, StockMovementDto> handler, CreateStockMovementRequest request) => Results.Ok(await handler.HandleAsync(new CreateStockMovementCommand(request.Date, request.Type, request.ProductId, request.WarehouseId, request.Quantity, request.UnitCost, request.SourceDocumentId, request.Reason, request.CounterpartyWarehouseId, request.Reference))));
+inventoryGroup.MapGet("/stock-movements", async Task<Ok<IReadOnlyList<StockMovementListItemDto>>> (DateTime? from, DateTime? to, StockMovementType? type, IHandler<GetStockMovementsQuery, IReadOnlyList<StockMovementListItemDto>> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetStockMovementsQuery(from, to, type), ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-inventoryGroup.MapGet("/sheets", async Task<Ok<InventorySheetDto>> (Guid warehouseId, IHandler<GetInventorySheetQuery, InventorySheetDto> handler, CancellationToken ct) =>
+inventoryGroup.MapGet("/stock-inventory/{warehouseId:guid}", async Task<Ok<InventorySheetDto>> (Guid warehouseId, IHandler<GetInventorySheetQuery, InventorySheetDto> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetInventorySheetQuery(warehouseId), ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-inventoryGroup.MapPost("/regularize", async Task<Ok<StockRegularizationDto>> (RegularizeStockCommand command, IHandler<RegularizeStockCommand, StockRegularizationDto> handler, CancellationToken ct) =>
+inventoryGroup.MapPost("/stock-inventory/regularizations", async Task<Ok<StockRegularizationDto>> (RegularizeStockCommand command, IHandler<RegularizeStockCommand, StockRegularizationDto> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(command, ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-inventoryGroup.MapGet("/replenishment", async Task<Ok<ReplenishmentDto>> (IHandler<GetReplenishmentQuery, ReplenishmentDto> handler, CancellationToken ct) =>
+inventoryGroup.MapGet("/stock-replenishment", async Task<Ok<ReplenishmentDto>> (IHandler<GetReplenishmentQuery, ReplenishmentDto> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetReplenishmentQuery(), ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
 var counterGroup = coreGroup.MapGroup("/counter");
 counterGroup.MapPost("/sales", async Task<Ok<CounterSaleDto>> (RecordCounterSaleCommand command, IHandler<RecordCounterSaleCommand, CounterSaleDto> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(command, ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 }
 );
 
 counterGroup.MapGet("/lookups", async Task<Ok<CounterLookupsDto>> (IHandler<GetCounterLookupsQuery, CounterLookupsDto> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetCounterLookupsQuery(), ct);
-    return TypedResults.Ok(result.Value);
+    return TypedResults.Ok(result);
 });
-coreGroup.MapGet("/search", async Task<Ok<IReadOnlyList<GlobalSearchResultDto>>> (string q, int? take, IHandler<GlobalSearchQuery, IReadOnlyList<GlobalSearchResultDto>> handler, CancellationToken ct) =>
+coreGroup.MapGet("/search", async Task<Ok<IReadOnlyList<GlobalSearchResultDto>>> (string? text, int? take, IHandler<GlobalSearchQuery, IReadOnlyList<GlobalSearchResultDto>> handler, CancellationToken ct) =>
 {
-    var result = await handler.HandleAsync(new GlobalSearchQuery(q, take ?? 8), ct);
-    return TypedResults.Ok(result.Value);
+    var result = await handler.HandleAsync(new GlobalSearchQuery(text, take ?? 6), ct);
+    return TypedResults.Ok(result);
 });
 coreGroup.MapGet("/products/{id:guid}", async (Guid id, IHandler<GetProductByIdQuery, ProductDto?> handler, CancellationToken ct) =>
 {
     var result = await handler.HandleAsync(new GetProductByIdQuery(id), ct);
-    return result.Match(value => value is null ? Results.NotFound() : Results.Ok(value), Results.UnprocessableEntity);
+    return result is null ? Results.NotFound() : Results.Ok(result);
 });
-coreGroup.MapGet("/audit-log", async Task<Ok<IReadOnlyList<AuditEntryDto>>> (DateOnly from, DateOnly to, string? search, IHandler<GetAuditLogQuery, IReadOnlyList<AuditEntryDto>> handler, CancellationToken ct) =>
+coreGroup.MapGet("/audit", async Task<Ok<IReadOnlyList<AuditEntryDto>>> (DateOnly from, DateOnly to, string? text, IHandler<GetAuditLogQuery, IReadOnlyList<AuditEntryDto>> handler, CancellationToken ct) =>
 {
-    var result = await handler.HandleAsync(new GetAuditLogQuery(from, to, search), ct);
-    return TypedResults.Ok(result.Value);
+    var result = await handler.HandleAsync(new GetAuditLogQuery(from, to, text), ct);
+    return TypedResults.Ok(result);
 });
-coreGroup.MapGet("/payments", async (Guid? documentId, IHandler<GetPaymentsQuery, IReadOnlyList<PaymentDto>> handler) => (await handler.HandleAsync(new GetPaymentsQuery(documentId))).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/payments/{id:guid}", async (Guid id, IHandler<GetPaymentByIdQuery, PaymentDto?> handler) => (await handler.HandleAsync(new GetPaymentByIdQuery(id))).Match(value => value is null ? Results.NotFound() : Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/payments", async (IHandler<RegisterPaymentCommand, PaymentDto> handler, RegisterPaymentRequest request) => (await handler.HandleAsync(new RegisterPaymentCommand(request.Kind, request.Mode, request.PaymentDate, request.Amount, request.PartyId, request.DocumentId, request.AccountLedger, request.CounterAccount, request.Reference, request.Description, request.Notes))).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/payments/settle", async (SettleInvoicesCommand command, IHandler<SettleInvoicesCommand, PaymentDto> handler, CancellationToken ct) => (await handler.HandleAsync(command, ct)).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/payments/{id:guid}/validate", async (Guid id, IHandler<ValidatePaymentCommand, PaymentDto> handler) => (await handler.HandleAsync(new ValidatePaymentCommand(id))).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/payments/{id:guid}/cancel", async (Guid id, IHandler<CancelPaymentCommand, PaymentDto> handler) => (await handler.HandleAsync(new CancelPaymentCommand(id))).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapPost("/payments/{id:guid}/allocations", async (Guid id, IHandler<AllocatePaymentCommand, PaymentDto> handler, AllocatePaymentRequest request) => (await handler.HandleAsync(new AllocatePaymentCommand(id, request.DocumentSettlements))).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapDelete("/payments/{id:guid}/allocations/{allocationId:guid}", async (Guid id, Guid allocationId, IHandler<CancelPaymentAllocationCommand, PaymentDto> handler) => (await handler.HandleAsync(new CancelPaymentAllocationCommand(id, allocationId))).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
-coreGroup.MapGet("/third-accounts/{id:guid}/open-items", async (Guid id, IHandler<GetOpenItemsQuery, IReadOnlyList<OpenItemDto>> handler) => (await handler.HandleAsync(new GetOpenItemsQuery(id))).Match(value => (IResult)Results.Ok(value), Results.UnprocessableEntity));
+coreGroup.MapGet("/payments", async (Guid? thirdId, IHandler<GetPaymentsQuery, IReadOnlyList<PaymentDto>> handler) => Results.Ok(await handler.HandleAsync(new GetPaymentsQuery(thirdId))));
+coreGroup.MapGet("/payments/{id:guid}", async (Guid id, IHandler<GetPaymentByIdQuery, PaymentDto?> handler) => await handler.HandleAsync(new GetPaymentByIdQuery(id)) is { } value ? Results.Ok(value) : Results.NotFound());
+coreGroup.MapPost("/payments", async (IHandler<RegisterPaymentCommand, PaymentDto> handler, RegisterPaymentCommand command) => Results.Ok(await handler.HandleAsync(command)));
+coreGroup.MapPost("/payments/settle", async (SettleInvoicesCommand command, IHandler<SettleInvoicesCommand, PaymentDto> handler, CancellationToken ct) => Results.Ok(await handler.HandleAsync(command, ct)));
+coreGroup.MapPost("/payments/{id:guid}/validate", async (Guid id, IHandler<ValidatePaymentCommand, PaymentDto> handler) => Results.Ok(await handler.HandleAsync(new ValidatePaymentCommand(id))));
+coreGroup.MapPost("/payments/{id:guid}/cancel", async (Guid id, IHandler<CancelPaymentCommand, PaymentDto> handler) => Results.Ok(await handler.HandleAsync(new CancelPaymentCommand(id))));
+coreGroup.MapPost("/payments/{id:guid}/allocations", async (Guid id, IHandler<AllocatePaymentCommand, PaymentDto> handler, AllocatePaymentRequest request) => Results.Ok(await handler.HandleAsync(new AllocatePaymentCommand(id, request.DocumentId, request.Amount))));
+coreGroup.MapDelete("/payments/{id:guid}/allocations/{allocationId:guid}", async (Guid id, Guid allocationId, IHandler<CancelPaymentAllocationCommand, PaymentDto> handler) => Results.Ok(await handler.HandleAsync(new CancelPaymentAllocationCommand(id, allocationId))));
+coreGroup.MapGet("/open-items/{id:guid}", async (Guid id, IHandler<GetOpenItemsQuery, IReadOnlyList<OpenItemDto>> handler) => Results.Ok(await handler.HandleAsync(new GetOpenItemsQuery(id))));
 app.MapGet("/api/health", () => Results.Ok(new { status = "ok", service = "SmartManagement.Api" }));
-var lookupGroup = coreGroup.MapGroup("/lookups");
-lookupGroup.MapGet("/products", async Task<Ok<PagedResult<ProductDto>>> (int? page, int? pageSize, string? sortBy, string? sortDirection, bool? includeArchived, ProductStatus? status, IHandler<BrowseProductsQuery, PagedResult<ProductDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(page ?? 1, pageSize ?? 25, sortBy, sortDirection, includeArchived ?? false, status), ct)).Value));
-lookupGroup.MapGet("/thirds", async Task<Ok<PagedResult<ThirdDto>>> (int? page, int? pageSize, string? sortBy, string? sortDirection, bool? includeArchived, ThirdType type, IHandler<BrowseThirdsQuery, PagedResult<ThirdDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(page ?? 1, pageSize ?? 25, sortBy, sortDirection, includeArchived ?? false, type), ct)).Value));
-lookupGroup.MapGet("/documents", async Task<Ok<PagedResult<CommercialDocumentSummaryDto>>> (int? page, int? pageSize, string? sortBy, string? sortDirection, bool? includeArchived, ThirdType type, DocumentType? documentType, DocumentStatus? status, Guid? exerciceId, IHandler<BrowseDocumentsQuery, PagedResult<CommercialDocumentSummaryDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(page ?? 1, pageSize ?? 25, sortBy, sortDirection, includeArchived ?? false, type, documentType, status, exerciceId), ct)).Value));
-lookupGroup.MapGet("/products/search", async Task<Ok<IReadOnlyList<DocumentProductDto>>> (string? q, Guid? categoryId, bool? activeOnly, Guid[]? excludedIds, bool? serviceOnly, IHandler<SearchProductsQuery, IReadOnlyList<DocumentProductDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(q, categoryId, activeOnly ?? true, excludedIds, serviceOnly), ct)).Value));
-lookupGroup.MapGet("/thirds/search", async Task<Ok<IReadOnlyList<DocumentThirdDto>>> (ThirdType type, string? q, Guid? accountId, bool? activeOnly, Guid? categoryId, IHandler<SearchThirdsQuery, IReadOnlyList<DocumentThirdDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(q, type, accountId, activeOnly ?? true, categoryId), ct)).Value));
-lookupGroup.MapGet("/thirds/{id:guid}/historical-document", async (Guid id, IHandler<GetThirdByIdQuery, ThirdDto?> handler, CancellationToken ct) => (await handler.HandleAsync(new(id), ct)) switch { { IsSuccess: true, Value: not null } q => Results.Ok(q.Value), { IsSuccess: true } => Results.NotFound(), var r => Results.UnprocessableEntity(r.Error) });
+var lookupGroup = coreGroup;
+lookupGroup.MapGet("/products/page", async Task<Ok<PagedResult<ProductDto>>> (int? pageNumber, int? pageSize, string? search, string? sortBy, bool? descending, ProductStatus? status, IHandler<BrowseProductsQuery, PagedResult<ProductDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(new PageRequest(pageNumber ?? 1, pageSize ?? 50, search, sortBy, descending ?? false), status), ct)));
+lookupGroup.MapGet("/thirds/page", async Task<Ok<PagedResult<ThirdDto>>> (int? pageNumber, int? pageSize, string? search, string? sortBy, bool? descending, ThirdType type, IHandler<BrowseThirdsQuery, PagedResult<ThirdDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(new PageRequest(pageNumber ?? 1, pageSize ?? 50, search, sortBy, descending ?? false), type), ct)));
+lookupGroup.MapGet("/documents/page", async Task<Ok<PagedResult<CommercialDocumentSummaryDto>>> (int? pageNumber, int? pageSize, string? search, string? sortBy, bool? descending, ThirdType side, DocumentType? type, DocumentStatus? status, Guid? exerciceId, IHandler<BrowseDocumentsQuery, PagedResult<CommercialDocumentSummaryDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(new PageRequest(pageNumber ?? 1, pageSize ?? 50, search, sortBy, descending ?? false), side, type, status, exerciceId), ct)));
+lookupGroup.MapGet("/products/search", async Task<Ok<IReadOnlyList<DocumentProductDto>>> (string? search, Guid? id, bool? exactBarcode, Guid[]? ids, bool? stockOnly, IHandler<SearchProductsQuery, IReadOnlyList<DocumentProductDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(search, id, exactBarcode ?? false, ids is { Length: > 0 } ? ids : null, stockOnly ?? false), ct)));
+lookupGroup.MapGet("/thirds/search", async Task<Ok<IReadOnlyList<DocumentThirdDto>>> (ThirdType type, string? search, Guid? id, bool? rootOnly, Guid? excludeId, IHandler<SearchThirdsQuery, IReadOnlyList<DocumentThirdDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(type, search, id, rootOnly ?? false, excludeId), ct)));
+lookupGroup.MapGet("/thirds/{id:guid}", async (Guid id, IHandler<GetThirdByIdQuery, ThirdDto?> handler, CancellationToken ct) => await handler.HandleAsync(new(id), ct) is { } third ? Results.Ok(third) : Results.NotFound());
 var reportGroup = coreGroup.MapGroup("/reports");
-reportGroup.MapGet("/document-lines", async Task<Ok<IReadOnlyList<DocumentLineReportRowDto>>> ([AsParameters] GetDocumentLinesReportQuery query, IHandler<GetDocumentLinesReportQuery, IReadOnlyList<DocumentLineReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(query, ct)).Value));
-reportGroup.MapGet("/invoices", async Task<Ok<IReadOnlyList<InvoiceReportRowDto>>> ([AsParameters] GetInvoicesReportQuery query, IHandler<GetInvoicesReportQuery, IReadOnlyList<InvoiceReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(query, ct)).Value));
-reportGroup.MapGet("/payments", async Task<Ok<IReadOnlyList<PaymentReportRowDto>>> ([AsParameters] GetPaymentsReportQuery query, IHandler<GetPaymentsReportQuery, IReadOnlyList<PaymentReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(query, ct)).Value));
-reportGroup.MapGet("/lookups", async Task<Ok<ReportLookupsDto>> (IHandler<GetReportLookupsQuery, ReportLookupsDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(), ct)).Value));
-coreGroup.MapGet("/dashboard", async Task<Ok<DashboardDto>> (IHandler<GetDashboardQuery, DashboardDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(), ct)).Value));
-var reportingGroup = coreGroup.MapGroup("/reporting");
-reportingGroup.MapGet("/accounting-export", async Task<Ok<AccountingExportDto>> ([AsParameters] GetAccountingExportQuery query, IHandler<GetAccountingExportQuery, AccountingExportDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(query, ct)).Value));
-coreGroup.MapGet("/commissions/rates", async Task<Ok<CommissionRatesDto>> (IHandler<GetCommissionRatesQuery, CommissionRatesDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(), ct)).Value));
-coreGroup.MapPost("/commissions/rates", async Task<Ok<CommissionRateDto>> (SaveCommissionRateCommand command, IHandler<SaveCommissionRateCommand, CommissionRateDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(command, ct)).Value));
-coreGroup.MapDelete("/commissions/rates/{id:guid}", async (Guid id, IHandler<DeleteCommissionRateCommand, bool> handler, CancellationToken ct) => (await handler.HandleAsync(new(id), ct)).IsSuccess ? Results.NoContent() : Results.UnprocessableEntity());
-coreGroup.MapGet("/promotions", async Task<Ok<PromotionsDto>> (IHandler<GetPromotionsQuery, PromotionsDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(), ct)).Value));
-coreGroup.MapPost("/promotions", async Task<Ok<PromotionDto>> (SavePromotionCommand command, IHandler<SavePromotionCommand, PromotionDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(command, ct)).Value));
-coreGroup.MapDelete("/promotions/{id:guid}", async (Guid id, IHandler<DeletePromotionCommand, bool> handler, CancellationToken ct) => (await handler.HandleAsync(new(id), ct)).IsSuccess ? Results.NoContent() : Results.UnprocessableEntity());
-coreGroup.MapGet("/reports/commissions", async Task<Ok<IReadOnlyList<CommissionReportRowDto>>> ([AsParameters] GetCommissionsReportQuery query, IHandler<GetCommissionsReportQuery, IReadOnlyList<CommissionReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(query, ct)).Value));
-coreGroup.MapGet("/reports/order-backlog", async Task<Ok<IReadOnlyList<OrderBacklogRowDto>>> ([AsParameters] GetOrderBacklogQuery query, IHandler<GetOrderBacklogQuery, IReadOnlyList<OrderBacklogRowDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(query, ct)).Value));
-coreGroup.MapGet("/reports/vat-deductions", async Task<Ok<VatDeductionStatementDto>> (int year, int month, int trimester, decimal? prorataPercent, IHandler<GetVatDeductionsQuery, VatDeductionStatementDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(year, month, trimester, prorataPercent), ct)).Value));
-coreGroup.MapGet("/reminders/candidates", async Task<Ok<IReadOnlyList<ReminderCandidateDto>>> (DateOnly? asOf, IHandler<GetReminderCandidatesQuery, IReadOnlyList<ReminderCandidateDto>> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(new(asOf), ct)).Value));
-coreGroup.MapPost("/reminders/record", async Task<Ok<bool>> (RecordPaymentReminderCommand command, IHandler<RecordPaymentReminderCommand, bool> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(command, ct)).Value));
-coreGroup.MapGet("/dashboard/charts", async Task<Ok<DashboardChartsDto>> ([AsParameters] GetDashboardChartsQuery query, IHandler<GetDashboardChartsQuery, DashboardChartsDto> handler, CancellationToken ct) => TypedResults.Ok((await handler.HandleAsync(query, ct)).Value));
+reportGroup.MapPost("/lines", async Task<Ok<IReadOnlyList<DocumentLineReportRowDto>>> (GetDocumentLinesReportQuery query, IHandler<GetDocumentLinesReportQuery, IReadOnlyList<DocumentLineReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(query, ct)));
+reportGroup.MapPost("/invoices", async Task<Ok<IReadOnlyList<InvoiceReportRowDto>>> (GetInvoicesReportQuery query, IHandler<GetInvoicesReportQuery, IReadOnlyList<InvoiceReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(query, ct)));
+reportGroup.MapPost("/payments", async Task<Ok<IReadOnlyList<PaymentReportRowDto>>> (GetPaymentsReportQuery query, IHandler<GetPaymentsReportQuery, IReadOnlyList<PaymentReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(query, ct)));
+reportGroup.MapGet("/lookups", async Task<Ok<ReportLookupsDto>> (IHandler<GetReportLookupsQuery, ReportLookupsDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(), ct)));
+coreGroup.MapGet("/dashboard", async Task<Ok<DashboardDto>> (IHandler<GetDashboardQuery, DashboardDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(), ct)));
+var reportingGroup = coreGroup.MapGroup("/accounting");
+reportingGroup.MapPost("/export", async Task<Ok<AccountingExportDto>> (GetAccountingExportQuery query, IHandler<GetAccountingExportQuery, AccountingExportDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(query, ct)));
+coreGroup.MapGet("/commission-rates", async Task<Ok<CommissionRatesDto>> (IHandler<GetCommissionRatesQuery, CommissionRatesDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(), ct)));
+coreGroup.MapPost("/commission-rates", async Task<Ok<CommissionRateDto>> (SaveCommissionRateCommand command, IHandler<SaveCommissionRateCommand, CommissionRateDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(command, ct)));
+coreGroup.MapDelete("/commission-rates/{id:guid}", async (Guid id, IHandler<DeleteCommissionRateCommand, bool> handler, CancellationToken ct) => await handler.HandleAsync(new(id), ct) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapGet("/promotions", async Task<Ok<PromotionsDto>> (IHandler<GetPromotionsQuery, PromotionsDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(), ct)));
+coreGroup.MapPost("/promotions", async Task<Ok<PromotionDto>> (SavePromotionCommand command, IHandler<SavePromotionCommand, PromotionDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(command, ct)));
+coreGroup.MapDelete("/promotions/{id:guid}", async (Guid id, IHandler<DeletePromotionCommand, bool> handler, CancellationToken ct) => await handler.HandleAsync(new(id), ct) ? Results.NoContent() : Results.NotFound());
+coreGroup.MapPost("/reports/commissions", async Task<Ok<IReadOnlyList<CommissionReportRowDto>>> (GetCommissionsReportQuery query, IHandler<GetCommissionsReportQuery, IReadOnlyList<CommissionReportRowDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(query, ct)));
+coreGroup.MapPost("/reports/order-backlog", async Task<Ok<IReadOnlyList<OrderBacklogRowDto>>> (GetOrderBacklogQuery query, IHandler<GetOrderBacklogQuery, IReadOnlyList<OrderBacklogRowDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(query, ct)));
+coreGroup.MapGet("/accounting/vat-deductions", async Task<Ok<VatDeductionStatementDto>> (int year, int period, int regime, decimal? prorata, IHandler<GetVatDeductionsQuery, VatDeductionStatementDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(year, period, regime, prorata ?? 100m), ct)));
+coreGroup.MapGet("/reminders", async Task<Ok<IReadOnlyList<ReminderCandidateDto>>> (DateOnly? asOf, IHandler<GetReminderCandidatesQuery, IReadOnlyList<ReminderCandidateDto>> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(new(asOf), ct)));
+coreGroup.MapPost("/reminders", async Task<Ok<bool>> (RecordPaymentReminderCommand command, IHandler<RecordPaymentReminderCommand, bool> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(command, ct)));
+coreGroup.MapPost("/dashboard/charts", async Task<Ok<DashboardChartsDto>> (GetDashboardChartsQuery query, IHandler<GetDashboardChartsQuery, DashboardChartsDto> handler, CancellationToken ct) => TypedResults.Ok(await handler.HandleAsync(query, ct)));
 await app.RunAsync();
 public partial class Program;
