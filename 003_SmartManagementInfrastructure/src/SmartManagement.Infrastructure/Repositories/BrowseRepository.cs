@@ -25,7 +25,7 @@ public sealed class BrowseRepository : IBrowseRepository
 
     public async Task<PagedResult<Product>> GetProductsAsync(PageRequest page, ProductStatus? status, CancellationToken cancellationToken = default)
     {
-        var products = context.Set<ProductEntity>().AsNoTracking();
+        IQueryable<ProductEntity> products = context.Set<ProductEntity>().AsNoTracking().Include(product => product.PriceTiers).Include(product => product.Warehouses);
         if (status.HasValue)
         {
             var filter = status.Value;
