@@ -43,7 +43,7 @@ public sealed class CompanyPermissionRow : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public string RightsSummary => Allowed
-        ? Modules.All(m => m.Rights == AccessRight.Full)
+        ? Modules.All(m => m.Rights == ModulePermissionRow.FullAccess)
             ? "Tous les droits"
             : Modules.All(m => m.Rights == AccessRight.Read)
                 ? "Lecture seule"

@@ -179,9 +179,9 @@ public class AppViewModel : ViewModelBase
 
         OpenCommand = new RelayCommand(OpenMenu, CanOpenMenu);
         NewQuotationCommand = new RelayCommand(_ => OpenDocumentCard(DocumentType.Quotation, null, RefreshDashboard),
-            _ => HasSalesModule && _access.Can(SecurityModule.Documents, AccessRight.Write));
-        NewInvoiceCommand = new RelayCommand(_ => OpenDocumentCard(DocumentType.Invoice, null, RefreshDashboard),
-            _ => HasSalesModule && _access.Can(SecurityModule.Documents, AccessRight.Write));
+            _ => HasSalesModule && _access.Can(SecurityModule.Documents, AccessRight.Modify));
+        NewInvoiceCommand = new RelayCommand(_ => OpenDocumentCard(DocumentType.CustomerInvoice, null, RefreshDashboard),
+            _ => HasSalesModule && _access.Can(SecurityModule.Documents, AccessRight.Modify));
         NewCompanyCommand = new RelayCommand(async _ => await NewCompanyAsync(),
             _ => _workspace is not null && _access.IsAdmin);
         ChangeCompanyCommand = new RelayCommand(async _ => await ChangeCompanyAsync(), _ => _workspace is not null);
@@ -1006,18 +1006,18 @@ public class AppViewModel : ViewModelBase
             "ProductsList" => HasProductsModule && _access.Can(SecurityModule.Products, AccessRight.Read),
             "CustomerDocumentsList" => HasSalesModule && _access.Can(SecurityModule.Documents, AccessRight.Read),
             "SupplierDocumentsList" => HasPurchasesModule && _access.Can(SecurityModule.Documents, AccessRight.Read),
-            "StockMovement" => HasStockModule && _access.Can(SecurityModule.Stocks, AccessRight.Read),
-            "Replenishment" => HasStockModule && HasPurchasesModule && _access.Can(SecurityModule.Stocks, AccessRight.Read),
+            "StockMovement" => HasStockModule && _access.Can(SecurityModule.Stock, AccessRight.Read),
+            "Replenishment" => HasStockModule && HasPurchasesModule && _access.Can(SecurityModule.Stock, AccessRight.Read),
             "Parameters" => _access.Can(SecurityModule.Parameters, AccessRight.Read),
             // Commissions commerciaux : sans objet hors vente.
             "TradeCommissionList" => HasSalesModule && _access.Can(SecurityModule.Parameters, AccessRight.Read),
-            "DashboardCharts" or "AccountingExport" => HasProductsModule && _access.Can(SecurityModule.Reporting, AccessRight.Read),
-            "VatDeductions" => HasPurchasesModule && _access.Can(SecurityModule.Reporting, AccessRight.Read),
-            "TradeCommissionState" => HasSalesModule && _access.Can(SecurityModule.Reporting, AccessRight.Read),
+            "DashboardCharts" or "AccountingExport" => HasProductsModule && _access.Can(SecurityModule.Reports, AccessRight.Read),
+            "VatDeductions" => HasPurchasesModule && _access.Can(SecurityModule.Reports, AccessRight.Read),
+            "TradeCommissionState" => HasSalesModule && _access.Can(SecurityModule.Reports, AccessRight.Read),
             "Reminders" => HasSalesModule && _access.Can(SecurityModule.Payments, AccessRight.Read),
             "CounterSale" => HasCashDeskModule && _access.Can(SecurityModule.Documents, AccessRight.Read),
             "AuditLog" => _access.IsAdmin,
-            not null when ReportDefinitions.Keys.Contains(viewName) => _access.Can(SecurityModule.Reporting, AccessRight.Read),
+            not null when ReportDefinitions.Keys.Contains(viewName) => _access.Can(SecurityModule.Reports, AccessRight.Read),
             _ => _access.IsAdmin,
         };
     }

@@ -28,7 +28,7 @@ namespace SmartManagement.Client.Wpf.ViewModels;
 /// come back for the next one.</summary>
 /// <remarks>
 /// It reuses the commercial document engine: the same product search (barcode included), the same line rows and the same
-/// totals. A sale to the auto-created walk-in third is posted as a <see cref="DocumentType.Sale"/> invoice and <i>reduces stock</i>
+/// totals. A sale to the auto-created walk-in third is posted as a <see cref="DocumentType.CustomerInvoice"/> invoice and <i>reduces stock</i>
 /// like any sale, but is paid in full at once (the change due back stays in the window) ; a sale to a named customer leaves what is
 /// not paid as a client debt.
 /// </remarks>
@@ -81,7 +81,7 @@ public sealed class CounterSaleViewModel : INotifyPropertyChanged
         CheckoutCommand = new RelayCommand(async _ => await CheckoutAsync(), _ => !IsBusy && HasLines && CanSell);
         NewSaleCommand = new RelayCommand(_ => Clear(), _ => !IsBusy);
         PrintTicketCommand = new RelayCommand(async _ => await PrintTicketAsync(), _ => _lastTicket is not null);
-        OpenLastInvoiceCommand = new RelayCommand(_ => _openDocument(DocumentType.Sale, _lastSale!.InvoiceId, () => { }), _ => _lastSale is not null);
+        OpenLastInvoiceCommand = new RelayCommand(_ => _openDocument(DocumentType.CustomerInvoice, _lastSale!.InvoiceId, () => { }), _ => _lastSale is not null);
 
         _ = LoadAsync();
     }
@@ -134,12 +134,12 @@ public sealed class CounterSaleViewModel : INotifyPropertyChanged
     }
 
     public Func<string, Guid?, CancellationToken, Task<IReadOnlyList<DocumentThirdDto>>> ThirdSearch =>
-        (text, id, token) => _browse.SearchThirdsAsync(new SearchThirdsQuery(ThirdType.Client, text, id), token);
+        (text, id, token) => _browse.SearchThirdsAsync(new SearchThirdsQuery(ThirdType.Customer, text, id), token);
 
     public Func<string, CancellationToken, Task<IReadOnlyList<DocumentProductItem>>> ProductSearch => async (text, token) =>
     {
         var products = await _browse.SearchProductsAsync(
-            new SearchProductsQuery(text, WarehouseId: null, AvailableOnly: false, CounterCodes: null), token);
+            new SearchProductsQuery(text, Id: null, StockOnly: false, Ids: null), token);
         return products.Select(product => new DocumentProductItem(product, product.WithoutTaxPrice)).ToArray();
     };
 
@@ -196,7 +196,7 @@ public sealed class CounterSaleViewModel : INotifyPropertyChanged
         private set => Set(ref _isBusy, value);
     }
 
-    public bool CanSell => _access.Can(SecurityModule.Sales, AccessRight.Create)
+    public bool CanSell => _access.Can(SecurityModule.Documents, AccessRight.Modify)
         && _access.Can(SecurityModule.Products, AccessRight.Read);
 
     public bool CannotSell => !CanSell;
@@ -238,7 +238,7 @@ public sealed class CounterSaleViewModel : INotifyPropertyChanged
     {
         try
         {
-            var lookups = await _documents.GetLookupsAsync(ThirdType.Client);
+            var lookups = await _documents.GetLookupsAsync(ThirdType.Customer);
             var counter = await _counter.GetLookupsAsync();
 
             _vatRates = lookups.VatRates;
@@ -319,7 +319,7 @@ public sealed class CounterSaleViewModel : INotifyPropertyChanged
         try
         {
             var products = await _browse.SearchProductsAsync(
-                new SearchProductsQuery(code, WarehouseId: null, AvailableOnly: true, CounterCodes: null));
+                new SearchProductsQuery(code, Id: null, StockOnly: true, Ids: null));
             var match = products
                 .Select(product => new DocumentProductItem(product, product.WithoutTaxPrice))
                 .Select(product => new { Product = product, Rank = product.ScanRank(code) })

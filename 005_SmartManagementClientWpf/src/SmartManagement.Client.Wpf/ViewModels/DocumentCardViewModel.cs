@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using SmartManagement.Application.Commands;
@@ -211,14 +212,14 @@ public sealed partial class DocumentCardViewModel : ICardViewModel, System.Compo
 	/// <summary>Commercial (vente) ou acheteur (achat) de la pièce ; seul un administrateur le modifie.</summary>
 	public Guid? CommercialId { get => _commercialId; set { if (_access.IsAdmin) Set(ref _commercialId, value); } }
 
-	public bool CanModify => _access.Can(SecurityModule.Documents, AccessRight.Update);
+	public bool CanModify => _access.Can(SecurityModule.Documents, AccessRight.Modify);
 	public bool CanValidate => _access.Can(SecurityModule.Documents, AccessRight.Validate);
 
 	/// <summary>Le commercial se lit sur la fiche — seul un administrateur le choisit encore sur la pièce.</summary>
 	public bool CanChooseCommercial => _access.IsAdmin && IsDraft;
 
 	// Saisir un règlement demande les droits correspondants sur les paiements.
-	private bool CanRegisterPayment => _access.Can(SecurityModule.Payments, AccessRight.Update | AccessRight.Validate);
+	private bool CanRegisterPayment => _access.Can(SecurityModule.Payments, AccessRight.Modify | AccessRight.Validate);
 
 	/// <summary>Modalité de règlement ou condition de paiement selon la partie — c’est ce qui fixe l’échéance de la facture.</summary>
 	public Guid? ConditionId { get => _conditionId; set => Set(ref _conditionId, value); }
@@ -277,7 +278,7 @@ public sealed partial class DocumentCardViewModel : ICardViewModel, System.Compo
 		try
 		{
 			// Pré-filtrage serveur sur le code-barres, puis classement côté client : la meilleure correspondance passe en premier.
-			var found = (await _browseService.SearchProductsAsync(new SearchProductsQuery(barcode, Barcode: true)))
+			var found = (await _browseService.SearchProductsAsync(new SearchProductsQuery(barcode, ExactBarcode: true)))
 				.Select(product => new DocumentProductItem(product, IsCustomer ? product.WithoutTaxPrice : product.BuyingPrice))
 				.Select(p => (Item: p, Rank: p.ScanRank(barcode)))
 				.Where(m => m.Rank >= 0)
@@ -694,14 +695,14 @@ public sealed partial class DocumentCardViewModel : ICardViewModel, System.Compo
 	public bool IsBusy { get => _isBusy; private set { if (Set(ref _isBusy, value)) CommandManager.InvalidateRequerySuggested(); } }
 
 	// Seul un devis s'accepte ou se refuse.
-	public bool CanAccept => Type == DocumentType.Quote && Status is DocumentStatus.Validated or DocumentStatus.Refused;
-	public bool CanReject => Type == DocumentType.Quote && Status is DocumentStatus.Validated or DocumentStatus.Accepted;
+	public bool CanAccept => Type == DocumentType.Quotation && Status is DocumentStatus.Validated or DocumentStatus.Rejected;
+	public bool CanReject => Type == DocumentType.Quotation && Status is DocumentStatus.Validated or DocumentStatus.Accepted;
 
 	/// <summary>Une pièce non fiscale validée, acceptée ou refusée peut repasser au brouillon.</summary>
-	public bool CanBackToDraft => !DocumentTypeRules.IsFiscal(Type) && Status is DocumentStatus.Validated or DocumentStatus.Accepted or DocumentStatus.Refused;
+	public bool CanBackToDraft => !DocumentTypeRules.IsFiscal(Type) && Status is DocumentStatus.Validated or DocumentStatus.Accepted or DocumentStatus.Rejected;
 
 	/// <summary>Une pièce fiscale ne s’annule qu’au brouillon ; les autres aussi une fois validées, acceptées ou refusées.</summary>
-	public bool CanCancel => IsSaved && (DocumentTypeRules.IsFiscal(Type) ? Status == DocumentStatus.Draft : Status is DocumentStatus.Draft or DocumentStatus.Validated or DocumentStatus.Accepted or DocumentStatus.Refused);
+	public bool CanCancel => IsSaved && (DocumentTypeRules.IsFiscal(Type) ? Status == DocumentStatus.Draft : Status is DocumentStatus.Draft or DocumentStatus.Validated or DocumentStatus.Accepted or DocumentStatus.Rejected);
 
 	/// <summary>Types de pièces vers lesquels celle-ci peut être transférée dans son état actuel.</summary>
 	public IReadOnlyList<OptionItem<DocumentType>> TransferTargets
@@ -818,7 +819,7 @@ public sealed partial class DocumentCardViewModel : ICardViewModel, System.Compo
 		Products.Clear();
 		foreach (var chunk in document.Lines.Select(line => line.ProductId).Distinct().Chunk(30))
 		{
-			foreach (var product in await _browseService.SearchProductsAsync(new SearchProductsQuery(ProductIds: chunk)))
+			foreach (var product in await _browseService.SearchProductsAsync(new SearchProductsQuery(Ids: chunk)))
 				Products.Add(new DocumentProductItem(product, IsCustomer ? product.WithoutTaxPrice : product.BuyingPrice));
 		}
 
@@ -971,7 +972,7 @@ public sealed partial class DocumentCardViewModel : ICardViewModel, System.Compo
 		}
 
 		// Facture ou avoir client sans ICE : confirmation avant validation.
-		if (Type is DocumentType.Invoice or DocumentType.CreditNote && !await ConfirmCustomerIceAsync()) return;
+		if (Type is DocumentType.CustomerInvoice or DocumentType.CustomerCreditNote && !await ConfirmCustomerIceAsync()) return;
 		if (CanModify && await SaveAsync(notify: false) is false) return;
 
 		await ChangeStatusAsync(DocumentAction.Validate, "validé(e)");

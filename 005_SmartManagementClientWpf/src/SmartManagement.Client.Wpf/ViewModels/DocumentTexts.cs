@@ -13,13 +13,13 @@ internal static class DocumentTexts
     /// <summary>Libellé d'un type de pièce, avec ses majuscules.</summary>
     public static string TypeLabel(DocumentType type) => type switch
     {
-        DocumentType.Quote => "Devis",
-        DocumentType.Order => "Commande client",
-        DocumentType.DeliveryNote => "Bon de livraison",
-        DocumentType.Invoice => "Facture",
-        DocumentType.CreditNote => "Avoir",
-        DocumentType.PurchaseOrder => "Commande fournisseur",
-        DocumentType.Receipt => "Bon de réception",
+        DocumentType.Quotation => "Devis",
+        DocumentType.CustomerOrder => "Commande client",
+        DocumentType.GoodDelivery => "Bon de livraison",
+        DocumentType.CustomerInvoice => "Facture",
+        DocumentType.CustomerCreditNote => "Avoir",
+        DocumentType.SupplierOrder => "Commande fournisseur",
+        DocumentType.GoodReceipt => "Bon de réception",
         DocumentType.SupplierInvoice => "Facture fournisseur",
         DocumentType.SupplierCreditNote => "Avoir fournisseur",
         _ => type.ToString(),
@@ -40,13 +40,13 @@ internal static class DocumentTexts
     {
         var designation = type switch
         {
-            DocumentType.Quote => "notre devis",
-            DocumentType.Order => "notre confirmation de commande",
-            DocumentType.DeliveryNote => "notre bon de livraison",
-            DocumentType.Invoice => "notre facture",
-            DocumentType.CreditNote => "notre avoir",
-            DocumentType.PurchaseOrder => "notre bon de commande",
-            DocumentType.Receipt => "notre bon de réception",
+            DocumentType.Quotation => "notre devis",
+            DocumentType.CustomerOrder => "notre confirmation de commande",
+            DocumentType.GoodDelivery => "notre bon de livraison",
+            DocumentType.CustomerInvoice => "notre facture",
+            DocumentType.CustomerCreditNote => "notre avoir",
+            DocumentType.SupplierOrder => "notre bon de commande",
+            DocumentType.GoodReceipt => "notre bon de réception",
             DocumentType.SupplierCreditNote => "l'avoir",
             _ => "la facture",
         };
@@ -71,13 +71,13 @@ internal static class DocumentTexts
         {
             DocumentStatus.Draft => "Brouillon",
             DocumentStatus.Validated => $"Validé{feminine}",
-            DocumentStatus.Converted => $"Transféré{feminine}",
+            DocumentStatus.Transferred => $"Transféré{feminine}",
             DocumentStatus.PartiallyPaid => $"Payé{feminine} en partie",
             DocumentStatus.Paid => DocumentTypeRules.IsCreditNote(type) ? "Remboursé" : $"Payé{feminine}",
             DocumentStatus.Cancelled => $"Annulé{feminine}",
             DocumentStatus.Accepted => "Accepté",
-            DocumentStatus.Refused => "Refusé",
-            DocumentStatus.Credited => "Avoir émis",
+            DocumentStatus.Rejected => "Refusé",
+            DocumentStatus.PaidByCredit => "Avoir émis",
             _ => status.ToString(),
         };
     }
@@ -87,19 +87,19 @@ internal static class DocumentTexts
     {
         DocumentStatus.Draft => "Brouillons",
         DocumentStatus.Validated => "Validés",
-        DocumentStatus.Converted => "Transférés",
+        DocumentStatus.Transferred => "Transférés",
         DocumentStatus.PartiallyPaid => "Payés en partie",
         DocumentStatus.Paid => "Payés",
         DocumentStatus.Cancelled => "Annulés",
         DocumentStatus.Accepted => "Devis acceptés",
-        DocumentStatus.Refused => "Devis refusés",
-        DocumentStatus.Credited => "Factures avec avoir",
+        DocumentStatus.Rejected => "Devis refusés",
+        DocumentStatus.PaidByCredit => "Factures avec avoir",
         _ => status.ToString(),
     };
 
     /// <summary>Rendu du type de pièce genré (« Le devis a été validé », « Annuler la commande… »).</summary>
     private static bool IsFeminine(DocumentType type) => type is
-        DocumentType.Order or DocumentType.Invoice or DocumentType.PurchaseOrder or DocumentType.SupplierInvoice;
+        DocumentType.CustomerOrder or DocumentType.CustomerInvoice or DocumentType.SupplierOrder or DocumentType.SupplierInvoice;
 }
 
 /// <summary>Libellé d'affichage du statut d'un <c>DashboardDocumentDto</c>, pièce par pièce.</summary>

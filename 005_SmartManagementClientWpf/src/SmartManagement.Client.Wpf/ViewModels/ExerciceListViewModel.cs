@@ -37,11 +37,11 @@ public sealed class ExerciceListViewModel : INotifyPropertyChanged
 
         RefreshCommand = new Mitenia.Sdk.Wpf.Utils.RelayCommand(_ => LoadAsync(), _ => !_isBusy);
         NewCommand = new Mitenia.Sdk.Wpf.Utils.RelayCommand(
-            _ => NewAsync(), _ => !_isBusy && access.Can(Application.Security.SecurityModule.Exercices, Application.Security.AccessRight.Create));
+            _ => NewAsync(), _ => !_isBusy && access.Can(Application.Security.SecurityModule.Parameters, Application.Security.AccessRight.Modify));
         CloseCommand = new Mitenia.Sdk.Wpf.Utils.RelayCommand(
-            _ => CloseAsync(), _ => !_isBusy && SelectedItem is { IsOpen: true } && access.Can(Application.Security.SecurityModule.Exercices, Application.Security.AccessRight.Update));
+            _ => CloseAsync(), _ => !_isBusy && SelectedItem is { IsOpen: true } && access.Can(Application.Security.SecurityModule.Parameters, Application.Security.AccessRight.Modify));
         CarryOverCommand = new Mitenia.Sdk.Wpf.Utils.RelayCommand(
-            _ => CarryOverAsync(), _ => !_isBusy && CarryOverTarget is not null && access.Can(Application.Security.SecurityModule.Exercices, Application.Security.AccessRight.Update));
+            _ => CarryOverAsync(), _ => !_isBusy && CarryOverTarget is not null && access.Can(Application.Security.SecurityModule.Parameters, Application.Security.AccessRight.Modify));
 
         _ = LoadAsync();
     }

@@ -190,7 +190,7 @@ public sealed class PaymentDialogViewModel : INotifyPropertyChanged
             {
                 var items = await _payments.GetOpenItemsAsync(thirdId);
                 if (version != _loadVersion) return;
-                var type = Side == ThirdType.Customer ? DocumentType.FactureVente : DocumentType.FactureAchat;
+                var type = Side == ThirdType.Customer ? DocumentType.CustomerInvoice : DocumentType.SupplierInvoice;
                 foreach (var item in items.Where(item => item.DocumentType == type.ToString())
                              .OrderBy(item => item.DocumentDate).ThenBy(item => item.DocumentNumber)
                              .ThenBy(item => item.DocumentId))

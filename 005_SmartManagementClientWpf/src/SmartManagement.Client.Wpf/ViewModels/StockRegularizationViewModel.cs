@@ -51,7 +51,7 @@ public sealed class StockRegularizationViewModel : INotifyPropertyChanged
         _file = file;
         _service = service;
         _notifications = notifications;
-        _canRegularize = access.Can(SecurityModule.Stock, AccessRight.Create);
+        _canRegularize = access.Can(SecurityModule.Stock, AccessRight.Modify);
 
         FileName = fileName;
         Warehouses = warehouses;
@@ -247,7 +247,7 @@ public sealed class StockRegularizationViewModel : INotifyPropertyChanged
 
             if (error is not null)
             {
-                yield return new StockCountRow(line, designation, product?.OnHandQuantity, error, hasError: true);
+                yield return new StockCountRow(line, designation, product?.OnHandQuantity, error, HasError: true);
                 continue;
             }
 
@@ -258,7 +258,7 @@ public sealed class StockRegularizationViewModel : INotifyPropertyChanged
             if (line.StockQuantity is { } stock && stock != product.OnHandQuantity)
                 status += $" — stock modifié depuis l'édition ({Format(stock)} → {Format(product.OnHandQuantity)})";
 
-            yield return new StockCountRow(line, designation, product.OnHandQuantity, status, hasError: false);
+            yield return new StockCountRow(line, designation, product.OnHandQuantity, status, HasError: false);
         }
     }
 

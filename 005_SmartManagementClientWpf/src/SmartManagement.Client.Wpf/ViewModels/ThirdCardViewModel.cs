@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using SmartManagement.Application.Commands;
 using SmartManagement.Application.Dto;
-using SmartManagement.Application.Exceptions;
 using SmartManagement.Application.Queries;
 using SmartManagement.Application.Security;
 using SmartManagement.Client.Wpf.Coordinators;
@@ -50,7 +49,7 @@ public sealed class ThirdCardViewModel : ICardViewModel, INotifyPropertyChanged,
     // Security
     // ------------------------------------------------------------------
     /// <summary>True when this user may create, amend or delete third parties.</summary>
-    public bool CanModify => _access.Can(SecurityModule.Tiers, AccessRight.Update);
+    public bool CanModify => _access.Can(SecurityModule.Thirds, AccessRight.Modify);
 
     /// <summary>Customer or supplier — the two trees share this card.</summary>
     public ThirdType Type { get; }
@@ -145,26 +144,26 @@ public sealed class ThirdCardViewModel : ICardViewModel, INotifyPropertyChanged,
         AddressTypes = new[]
         {
             new OptionItem<AddressType>(AddressType.Billing, "Facturation"),
-            new OptionItem<AddressType>(AddressType.Transportation, IsCustomer ? "Livraison" : "Enlèvement"),
+            new OptionItem<AddressType>(AddressType.Shipping, IsCustomer ? "Livraison" : "Enlèvement"),
             new OptionItem<AddressType>(AddressType.HeadOffice, "Siège social"),
             new OptionItem<AddressType>(AddressType.Other, "Autre")
         };
 
         Categories = new[]
         {
-            new OptionItem<ThirdCategory>(ThirdCategory.Main, "Principal"),
+            new OptionItem<ThirdCategory>(ThirdCategory.Root, "Principal"),
             new OptionItem<ThirdCategory>(ThirdCategory.Sub, IsCustomer ? "Rattaché à un client" : "Rattaché à un fournisseur")
         };
 
-        SaveCommand = new RelayCommand(async _ => await OnSaveAsync(), _ => _access.Can(SecurityModule.Tiers, AccessRight.Update));
-        DeleteCommand = new RelayCommand(async _ => await DeleteAsync(), _ => _thirdId is not null && _access.Can(SecurityModule.Tiers, AccessRight.Delete));
+        SaveCommand = new RelayCommand(async _ => await OnSaveAsync(), _ => _access.Can(SecurityModule.Thirds, AccessRight.Modify));
+        DeleteCommand = new RelayCommand(async _ => await DeleteAsync(), _ => _thirdId is not null && _access.Can(SecurityModule.Thirds, AccessRight.Delete));
         PrintCommand = new RelayCommand(async _ => await PreviewAsync());
         CloseCommand = new RelayCommand(_ => CloseRequested?.Invoke(this, EventArgs.Empty));
 
         AddAddressCommand = new RelayCommand(_ =>
             Addresses.Add(new ThirdAddress
             {
-                Type = Addresses.Count == 0 ? AddressType.Billing : AddressType.Transportation
+                Type = Addresses.Count == 0 ? AddressType.Billing : AddressType.Shipping
             }));
 
         RemoveAddressCommand = new RelayCommand(row =>
@@ -252,7 +251,7 @@ public sealed class ThirdCardViewModel : ICardViewModel, INotifyPropertyChanged,
         {
             if (!Set(ref _category, value)) return;
             // A main third party works on its own: keeping a stale parent would link the record wrongly.
-            if (value == ThirdCategory.Main)
+            if (value == ThirdCategory.Root)
                 ParentId = null;
             OnPropertyChanged(nameof(IsSub));
         }

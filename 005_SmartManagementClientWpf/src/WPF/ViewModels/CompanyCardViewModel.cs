@@ -323,7 +323,7 @@ public sealed class CompanyCardViewModel : ICardViewModel, INotifyPropertyChange
                 address.City.Trim(),
                 NullIfEmpty(address.ZipCode),
                 address.Country.Trim(),
-                AddressType.Facturation);
+                AddressType.Billing);
 
     /// <summary>Le compte bancaire, ou <c>null</c> sans banque ni numéro de compte.</summary>
     private static BankAccount? ToBankAccount(BankInformation bank)

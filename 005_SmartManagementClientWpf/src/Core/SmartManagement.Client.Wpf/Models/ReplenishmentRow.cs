@@ -16,6 +16,14 @@ public sealed class ReplenishmentRow : INotifyPropertyChanged
     private decimal? _quantity;
     private Guid _supplierId;
 
+    /// <summary>Ligne proposée : quantité suggérée et fournisseur habituel de l'article, à cocher par l'utilisateur.</summary>
+    public ReplenishmentRow(ReplenishmentLineDto line)
+    {
+        Line = line;
+        _quantity = line.SuggestedQuantity;
+        _supplierId = line.SupplierId ?? Guid.Empty;
+    }
+
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public ReplenishmentLineDto Line { get; }

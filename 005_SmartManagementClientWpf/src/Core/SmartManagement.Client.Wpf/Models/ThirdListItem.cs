@@ -25,7 +25,7 @@ public sealed class ThirdListItem
             .OrderBy(a => a.Type switch
             {
                 SmartManagement.Domain.Enums.AddressType.Billing => 0,
-                SmartManagement.Domain.Enums.AddressType.Main => 1,
+                SmartManagement.Domain.Enums.AddressType.HeadOffice => 1,
                 _ => 2,
             })
             .Select(a => a.City)

@@ -21,7 +21,7 @@ public sealed record RecentItem(
     [System.Text.Json.Serialization.JsonIgnore]
     public string KindLabel => Kind switch
     {
-        GlobalSearchKind.Article => "Article",
+        GlobalSearchKind.Product => "Article",
         GlobalSearchKind.Third => ThirdType == Domain.Enums.ThirdType.Supplier ? "Fournisseur" : "Client",
         _ => DocumentType is { } type ? DocumentTexts.TypeLabel(type) : "Pièce"
     };

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows.Threading;
 
 namespace SmartManagement.Client.Wpf.Services.Notifications;

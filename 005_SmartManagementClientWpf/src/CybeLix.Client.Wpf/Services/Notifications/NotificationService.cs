@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Windows.Threading;
 
 using Application = System.Windows.Application;
@@ -119,7 +120,7 @@ internal sealed class NotificationService : INotificationService
     /// </summary>
     private static void OnUiThread(Action action)
     {
-        var dispatcher = Application.Current?.Dispatcher;
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher is null || dispatcher.CheckAccess())
             action();
         else

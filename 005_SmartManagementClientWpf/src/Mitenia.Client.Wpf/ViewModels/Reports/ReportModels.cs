@@ -1,7 +1,4 @@
 using SmartManagement.Domain.Enums;
-using SmartManagement.Application.Features.Reporting.Definitions;
-using SmartManagement.Application.Features.Reporting.Queries;
-using SmartManagement.Application.Dtos.Common;
 
 namespace SmartManagement.Client.Wpf.ViewModels.Reports;
 

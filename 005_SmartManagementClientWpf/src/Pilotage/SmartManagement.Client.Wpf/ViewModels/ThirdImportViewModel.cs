@@ -52,7 +52,7 @@ public sealed class ThirdImportViewModel : INotifyPropertyChanged
         _file = file;
         _service = service;
         _notifications = notifications;
-        _canImport = access.Can(SecurityModule.ThirdView, AccessRight.Modify);
+        _canImport = access.Can(SecurityModule.Thirds, AccessRight.Modify);
 
         Type = type;
         FileName = fileName;
@@ -220,7 +220,7 @@ public sealed class ThirdImportViewModel : INotifyPropertyChanged
                 var message = row.IsValid
                     ? "Ligne non vérifiée."
                     : string.Join(" ", row.Errors);
-                Rows.Add(new ThirdImportRow(row.Line, ThirdImportAction.Reject, null, row.Line.Name, message));
+                Rows.Add(new ThirdImportRow(row.Line, ThirdImportAction.Error, null, row.Line.Name, message));
                 continue;
             }
 

@@ -184,7 +184,7 @@ public static class InventoryWorkbook
             }
 
             // The sheet holding the table is renamed "Inventaire".
-            var workbook = document.Workbook;
+            var workbook = document.WorkbookPart!.Workbook;
             var sheetId = workbookPart.GetIdOfPart(worksheetPart);
             var inventorySheet = workbook.Sheets?.Elements<Sheet>()
                 .FirstOrDefault(s => s.Id?.Value == sheetId);

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using SmartManagement.Application.Ports;
 using SmartManagement.Application.Security;
 using SmartManagement.Infrastructure.Security;

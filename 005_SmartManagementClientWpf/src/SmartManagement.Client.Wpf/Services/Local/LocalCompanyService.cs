@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using SmartManagement.Application;
 using SmartManagement.Application.Commands;
 using SmartManagement.Application.Dto;

@@ -1,3 +1,6 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using System.IO;
 using SmartManagement.Application;
 using SmartManagement.Application.Commands;
 using SmartManagement.Application.Dto;

@@ -102,4 +102,4 @@ public sealed record MailSettings(
     string SenderAddress,   // adresse affichée comme expéditeur : le SMTP doit y être autorisé
     string? SenderName);    // nom affiché à côté de l'adresse expéditeur
 
-public enum MailSecurity { StartTls, SslOnConnect, None }
+// MailSecurity : déclaré dans IMailService.cs (avec Auto).

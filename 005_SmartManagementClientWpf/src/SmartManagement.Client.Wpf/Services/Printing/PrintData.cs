@@ -56,7 +56,7 @@ internal static class PrintData
     /// <summary>Destinataire d'un document (client, fournisseur ou tiers libre).</summary>
     public static Dictionary<string, object?> Third(ThirdDto? third, string code, string name)
     {
-        var address = third?.Addresses.FirstOrDefault(a => a.Type == SmartManagement.Domain.Enums.AddressType.Delivery)
+        var address = third?.Addresses.FirstOrDefault(a => a.Type == SmartManagement.Domain.Enums.AddressType.Shipping)
                       ?? third?.Addresses.FirstOrDefault(a => a.Type == SmartManagement.Domain.Enums.AddressType.Billing)
                       ?? third?.Addresses.FirstOrDefault();
         return new()

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Globalization;
 using SmartManagement.Application.Dto;
 using SmartManagement.Application.Queries;

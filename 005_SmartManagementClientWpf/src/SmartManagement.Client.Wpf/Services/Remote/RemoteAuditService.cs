@@ -1,3 +1,4 @@
+using System.Net.Http;
 using SmartManagement.Application.Dto;
 using SmartManagement.Client.Wpf.Extensions;
 using SmartManagement.Client.Wpf.Services.Interfaces;

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using SmartManagement.Application.Dto;
 using SmartManagement.Application.Queries;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Text;
 using DocumentFormat.OpenXml;
@@ -48,7 +49,7 @@ public static class SpreadsheetCells
         => workbookPart.SharedStringTablePart?.SharedStringTable?
                .Elements<SharedStringItem>().Select(i => i.InnerText).ToArray() ?? Array.Empty<string>();
 
-    public static string Text(Cell cell, string[] strings)
+    public static string Text(this Cell cell, string[] strings)
     {
         if (cell.DataType?.Value == CellValues.SharedString)
             return int.TryParse(cell.CellValue?.Text, out var index) && index >= 0 && index < strings.Length
@@ -64,7 +65,7 @@ public static class SpreadsheetCells
     /// <summary>Code article tel qu'il a été saisi (sans arrondi) : les codes ISBN-13 dépassent les
     /// 15 chiffres significatifs d'un double, qui les altérerait (9 788 189 488 329 → 9 788 189 488 330).
     /// </summary>
-    public static string CodeText(Cell cell, string[] strings)
+    public static string CodeText(this Cell cell, string[] strings)
     {
         var text = Text(cell, strings).Trim();
         // Excel stocke les nombres saisis ainsi : 9788189488329 → « 9.788189488329E+12 ».
@@ -76,7 +77,7 @@ public static class SpreadsheetCells
         return text;
     }
 
-    public static decimal? Number(Cell cell, string text)
+    public static decimal? Number(this Cell cell, string text)
     {
         if (text.Length == 0) return null;
         if (cell?.DataType is null || cell.DataType.Value == CellValues.Number)
@@ -115,7 +116,7 @@ public static class SpreadsheetCells
             CultureInfo.InvariantCulture, out var value) ? value : null;
     }
 
-    public static IEnumerable<(int Index, Cell Cell)> Cells(Row row)
+    public static IEnumerable<(int Index, Cell Cell)> Cells(this Row row)
     {
         var index = 0;
         foreach (var cell in row.Elements<Cell>())

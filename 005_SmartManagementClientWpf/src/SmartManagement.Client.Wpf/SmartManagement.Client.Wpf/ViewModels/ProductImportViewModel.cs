@@ -140,7 +140,7 @@ public sealed partial class ProductImportViewModel : INotifyPropertyChanged
         _file = file;
         _service = service;
         _notifications = notifications;
-        _canImport = access.Can(SecurityModule.Products, AccessRight.Create);
+        _canImport = access.Can(SecurityModule.Products, AccessRight.Modify);
 
         FileName = fileName;
         RowsView = CollectionViewSource.GetDefaultView(Rows);

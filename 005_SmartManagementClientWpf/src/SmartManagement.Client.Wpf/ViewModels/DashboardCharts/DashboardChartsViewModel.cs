@@ -9,6 +9,7 @@ using SmartManagement.Application.Queries;
 using SmartManagement.Client.Wpf.Models;
 using SmartManagement.Client.Wpf.Resources;
 using SmartManagement.Client.Wpf.Services.Interfaces;
+using SmartManagement.Client.Wpf.Services.Printing;
 using SmartManagement.Client.Wpf.ViewModels.Reports;
 using SmartManagement.Domain.Enums;
 using Mitenia.Sdk.Wpf.Utils;
@@ -35,6 +36,36 @@ public sealed class DashboardChartsViewModel : INotifyPropertyChanged
     private string? _errorMessage;
     private bool _applyingPeriod;
     private int _loadVersion;
+
+    public DashboardChartsViewModel(IDashboardService service, IExerciceService exercices, IPrintService print,
+        Action<string, ReportPreset>? openReport = null)
+    {
+        _service = service;
+        _exercices = exercices;
+        _currency = print.Currency;
+        _openReport = openReport;
+        RefreshCommand = new RelayCommand(ExecuteRefresh, CanExecuteRefresh);
+        Periods =
+        [
+            new(DashboardPeriod.Last12Months, "12 derniers mois"),
+            new(DashboardPeriod.CurrentYear, "Année en cours"),
+            new(DashboardPeriod.CurrentQuarter, "Trimestre en cours"),
+            new(DashboardPeriod.Custom, "Période libre")
+        ];
+        ProductMetrics =
+        [
+            new(ProductMetric.Revenue, "Chiffre d'affaires HT"),
+            new(ProductMetric.Quantity, "Quantité vendue"),
+            new(ProductMetric.Margin, "Marge brute")
+        ];
+        ProductCounts = [new(5, "Top 5"), new(10, "Top 10"), new(20, "Top 20")];
+        Kpis = [];
+        _period = Periods[0];
+        (_from, _to) = Range(DashboardPeriod.Last12Months);
+        _productMetric = ProductMetrics[0];
+        _productCount = ProductCounts[1];
+        _ = InitializeAsync();
+    }
 
     public string Caption => "États";
     public string Title => "Tableau de bord";
@@ -314,7 +345,7 @@ public sealed class DashboardChartsViewModel : INotifyPropertyChanged
         [
             DashboardChartStyle.CategoryAxis([.. months.Select(m => MonthLabel(m.Current, months.Count))], 12)
         ];
-        TreasuryAxes = [DashboardChartStyle.ValueAxis(months.SelectMany(m => new[] { m.Current.Collected, m.Current.Disbursed }), minimum: 0)];
+        TreasuryAxes = [DashboardChartStyle.ValueAxis(months.SelectMany(m => new[] { m.Current.Collected, m.Current.Disbursed }), headroom: 0)];
         TreasurySeries =
         [
             DashboardChartStyle.Columns("Encaissements", months.Select(m => m.Current.Collected),
@@ -395,8 +426,8 @@ public sealed class DashboardChartsViewModel : INotifyPropertyChanged
         MonthAxes = [DashboardChartStyle.CategoryAxis(labels, 12)];
         MarginMonthAxes = [DashboardChartStyle.CategoryAxis(labels, 12)];
 
-        SalesAxes = [DashboardChartStyle.ValueAxis(months.SelectMany(m => new[] { m.Current.Sales, m.Current.Purchases, m.Previous.Sales }), minimum: 0)];
-        MarginAxes = [DashboardChartStyle.ValueAxis(months.SelectMany(m => new[] { m.Current.Margin, m.Previous.Margin }), minimum: 0)];
+        SalesAxes = [DashboardChartStyle.ValueAxis(months.SelectMany(m => new[] { m.Current.Sales, m.Current.Purchases, m.Previous.Sales }), headroom: 0)];
+        MarginAxes = [DashboardChartStyle.ValueAxis(months.SelectMany(m => new[] { m.Current.Margin, m.Previous.Margin }), headroom: 0)];
 
         var seriesSales = new List<ISeries>(2)
         {

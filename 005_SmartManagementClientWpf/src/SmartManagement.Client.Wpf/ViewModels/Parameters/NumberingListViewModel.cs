@@ -65,20 +65,20 @@ public sealed class NumberingListViewModel : EditableListViewModel<NumberingRow>
 
     private static string Label(NumberingType type) => type switch
     {
-        NumberingType.Customers => "Clients",
-        NumberingType.Suppliers => "Fournisseurs",
-        NumberingType.Items => "Articles",
-        NumberingType.PriceOffers => DocumentTexts.TypeLabel(DocumentType.PriceOffer),
-        NumberingType.Orders => DocumentTexts.TypeLabel(DocumentType.Order),
-        NumberingType.Deliveries => DocumentTexts.TypeLabel(DocumentType.Delivery),
-        NumberingType.Invoices => DocumentTexts.TypeLabel(DocumentType.Invoice),
-        NumberingType.CreditNotes => DocumentTexts.TypeLabel(DocumentType.CreditNote),
-        NumberingType.PurchaseOrders => DocumentTexts.TypeLabel(DocumentType.PurchaseOrder),
-        NumberingType.PurchaseDeliveries => DocumentTexts.TypeLabel(DocumentType.PurchaseDelivery),
-        NumberingType.PurchaseInvoices => DocumentTexts.TypeLabel(DocumentType.PurchaseInvoice),
-        NumberingType.PurchaseCreditNotes => DocumentTexts.TypeLabel(DocumentType.PurchaseCreditNote),
-        NumberingType.CustomerPayments => "Règlements clients",
-        NumberingType.SupplierPayments => "Règlements fournisseurs",
+        NumberingType.Customer => "Clients",
+        NumberingType.Supplier => "Fournisseurs",
+        NumberingType.Product => "Articles",
+        NumberingType.Quotation => DocumentTexts.TypeLabel(DocumentType.Quotation),
+        NumberingType.CustomerOrder => DocumentTexts.TypeLabel(DocumentType.CustomerOrder),
+        NumberingType.GoodDelivery => DocumentTexts.TypeLabel(DocumentType.GoodDelivery),
+        NumberingType.CustomerInvoice => DocumentTexts.TypeLabel(DocumentType.CustomerInvoice),
+        NumberingType.CustomerCreditNote => DocumentTexts.TypeLabel(DocumentType.CustomerCreditNote),
+        NumberingType.SupplierOrder => DocumentTexts.TypeLabel(DocumentType.SupplierOrder),
+        NumberingType.GoodReceipt => DocumentTexts.TypeLabel(DocumentType.GoodReceipt),
+        NumberingType.SupplierInvoice => DocumentTexts.TypeLabel(DocumentType.SupplierInvoice),
+        NumberingType.SupplierCreditNote => DocumentTexts.TypeLabel(DocumentType.SupplierCreditNote),
+        NumberingType.CustomerPayment => "Règlements clients",
+        NumberingType.SupplierPayment => "Règlements fournisseurs",
         _ => type.ToString()
     };
 }

@@ -55,7 +55,7 @@ public sealed class ReminderListViewModel : INotifyPropertyChanged
         RefreshCommand = new RelayCommand(async _ => await LoadAsync(), _ => !IsLoading);
         PreviewCommand = new RelayCommand(async _ => await PreviewAsync(false), _ => Selected is not null);
         EmailCommand = new RelayCommand(async _ => await PreviewAsync(true), _ => Selected is not null && CanRecord);
-        MarkSentCommand = new RelayCommand(async _ => await RecordAsync(ReminderChannel.NoReminder), _ => Selected is not null && CanRecord);
+        MarkSentCommand = new RelayCommand(async _ => await RecordAsync(ReminderChannel.Letter), _ => Selected is not null && CanRecord);
 
         _ = LoadAsync();
     }
@@ -70,7 +70,7 @@ public sealed class ReminderListViewModel : INotifyPropertyChanged
     /// <summary>L'envoi par e-mail et le marquage comme envoyé enregistrent une
     /// relance : rien ne s'écrit sans le droit d'écriture sur les règlements,
     /// l'aperçu seul de la lettre reste permis.</summary>
-    private bool CanRecord => _access.Can(SecurityModule.Regelements, AccessRight.Write);
+    private bool CanRecord => _access.Can(SecurityModule.Payments, AccessRight.Modify);
 
     public DateTime? AsOf
     {
@@ -249,9 +249,9 @@ public sealed class ReminderListViewModel : INotifyPropertyChanged
 
         var company = _workspace?.CurrentCompany?.Name;
         var draft = new MailDraft(
-            to: third?.Email ?? candidate.Email,
-            subject: ReminderTexts.MailSubject(level, company),
-            body: ReminderTexts.MailBody(level, candidate, _print.Currency, company),
+            To: third?.Email ?? candidate.Email,
+            Subject: ReminderTexts.MailSubject(level, company),
+            Body: ReminderTexts.MailBody(level, candidate, _print.Currency, company),
             [])
         {
             // Only a genuine send records an action — the preview closing with
@@ -283,7 +283,7 @@ public sealed class ReminderListViewModel : INotifyPropertyChanged
                 [.. candidate.Invoices.Select(i => i.DocumentId)],
                 candidate.OverdueAmount,
                 recipient));
-            if (channel == ReminderChannel.NoReminder)
+            if (channel == ReminderChannel.Letter)
             {
                 _notifications.Success($"Relance de niveau {level} enregistrée pour {candidate.ThirdName}.", Title);
             }

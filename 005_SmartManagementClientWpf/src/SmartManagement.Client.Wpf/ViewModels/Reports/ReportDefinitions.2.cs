@@ -94,7 +94,7 @@ public static class ReportDefinitions
                 Dimensions = [Detail, ByThird, ByProduct, ByFamily, ByCommercial, ByMonth],
                 DefaultDimension = "Third",
                 Note = "Factures et avoirs validés (avoirs déduits), montants nets des remises.",
-                LoadAsync = (service, filter, token) => LinesAsync(service, filter, DocumentLinesReportSource.Sales, token)
+                LoadAsync = (service, filter, token) => LinesAsync(service, filter, DocumentLinesReportSource.Invoiced, token)
             },
             ProductStatistics => new ReportDefinition
             {
@@ -120,7 +120,7 @@ public static class ReportDefinitions
                 Note = "Factures et avoirs clients validés. Coût = CMUP de l'article figé à la saisie de la ligne.",
                 LoadAsync = (service, filter, token) => LinesAsync(
                     service, filter with { Side = ThirdType.Customer },
-                    DocumentLinesReportSource.Sales, token)
+                    DocumentLinesReportSource.Invoiced, token)
             },
             Commissions => new ReportDefinition
             {

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SmartManagement.Client.Wpf.Models;
 using SmartManagement.Client.Wpf.Services.Mail;
-using SmartManagement.Client.Wpf.Views.Reports;
 using Serilog;
 
 namespace SmartManagement.Client.Wpf.Views.Mail;

@@ -14,15 +14,15 @@ public sealed class GlobalSearchItem(GlobalSearchResultDto result)
 
     public string KindLabel => Result.Kind switch
     {
-        GlobalSearchKind.Article => "Article",
-        GlobalSearchKind.Tiers => Result.ThirdType == ThirdType.Supplier ? "Fournisseur" : "Client",
+        GlobalSearchKind.Product => "Article",
+        GlobalSearchKind.Third => Result.ThirdType == ThirdType.Supplier ? "Fournisseur" : "Client",
         _ => Result.DocumentType is { } type ? DocumentTexts.TypeLabel(type) : "Pièce"
     };
 
     public string KindColor => Result.Kind switch
     {
-        GlobalSearchKind.Article => "#0F766E",
-        GlobalSearchKind.Tiers => "#1D4ED8",
+        GlobalSearchKind.Product => "#0F766E",
+        GlobalSearchKind.Third => "#1D4ED8",
         _ => "#7C3AED"
     };
 

@@ -15,13 +15,13 @@ public sealed class ModulePermissionRow : INotifyPropertyChanged
 
     public string Label => Module switch
     {
-        SecurityModule.Articles => "Articles",
-        SecurityModule.Tiers => "Tiers",
-        SecurityModule.Pieces => "Pièces",
-        SecurityModule.Reglements => "Règlements",
+        SecurityModule.Products => "Articles",
+        SecurityModule.Thirds => "Tiers",
+        SecurityModule.Documents => "Pièces",
+        SecurityModule.Payments => "Règlements",
         SecurityModule.Stock => "Stock",
-        SecurityModule.Parametres => "Paramètres",
-        SecurityModule.Etats => "États",
+        SecurityModule.Parameters => "Paramètres",
+        SecurityModule.Reports => "États",
         _ => throw new InvalidOperationException()
     };
 

@@ -48,7 +48,7 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
             {
                 InventoryImportRequested?.Invoke(this, EventArgs.Empty);
             }
-        }, _ => access.Can(SecurityModule.StockMovements, AccessRight.Modify));
+        }, _ => access.Can(SecurityModule.Stock, AccessRight.Modify));
         RefreshCommand = new RelayCommand(async _ => await RefreshAsync());
         PickProductCommand = new RelayCommand(item =>
         {
@@ -68,12 +68,12 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
         NewCommand = new RelayCommand(_ =>
         {
             if (_isBusy || IsEditorOpen) return;
-            Type = StockMovementType.StockEntry; ProductId = null; WarehouseId = null; DestinationId = null;
+            Type = StockMovementType.In; ProductId = null; WarehouseId = null; DestinationId = null;
             MovementDate = DateTime.Today; QuantityText = "1"; UnitCostText = "0"; Reference = string.Empty; Description = string.Empty; EditorError = string.Empty; IsEditorOpen = true;
             NewMovementRequested?.Invoke(this, EventArgs.Empty);
-        }, _ => access.Can(SecurityModule.StockMovements, AccessRight.Create));
+        }, _ => access.Can(SecurityModule.Stock, AccessRight.Modify));
         CancelCommand = new RelayCommand(_ => { if (!_isBusy) IsEditorOpen = false; });
-        SaveCommand = new RelayCommand(async _ => await SaveAsync(), _ => access.Can(SecurityModule.StockMovements, AccessRight.Create));
+        SaveCommand = new RelayCommand(async _ => await SaveAsync(), _ => access.Can(SecurityModule.Stock, AccessRight.Modify));
         _ = InitializeAsync();
     }
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -85,12 +85,12 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
     public ObservableCollection<WarehouseDto> Warehouses { get; } = [];
     public IReadOnlyList<OptionItem<StockMovementType>> Types { get; } =
     [
-        new(StockMovementType.StockEntry, "Entrée"), new(StockMovementType.StockExit, "Sortie"), new(StockMovementType.InternalTransfer, "Interne")
+        new(StockMovementType.In, "Entrée"), new(StockMovementType.Out, "Sortie"), new(StockMovementType.Transfer, "Interne")
     ];
     public IReadOnlyList<OptionItem<StockMovementType?>> FilterTypes { get; } =
     [
-        new(null, "Tous les types"), new(StockMovementType.StockEntry, "Entrée"), new(StockMovementType.StockExit, "Sortie"),
-        new(StockMovementType.InternalTransfer, "Interne"), new(StockMovementType.Regulation, "Régularisation")
+        new(null, "Tous les types"), new(StockMovementType.In, "Entrée"), new(StockMovementType.Out, "Sortie"),
+        new(StockMovementType.Transfer, "Interne"), new(StockMovementType.Adjustment, "Régularisation")
     ];
     public OptionItem<StockMovementType?> SelectedFilterType { get; set; } = null!;
     public DateTime? From { get; set; } = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
@@ -139,9 +139,9 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
     private decimal _sourceStock;
     public decimal SourceCmup { get => _sourceCmup; private set => Set(ref _sourceCmup, value); }
     private decimal _sourceCmup;
-    public bool IsTransfer => Type == StockMovementType.InternalTransfer;
-    public bool IsSourceEnabled => Type != StockMovementType.StockEntry;
-    public bool IsDestinationEnabled => Type != StockMovementType.StockExit;
+    public bool IsTransfer => Type == StockMovementType.Transfer;
+    public bool IsSourceEnabled => Type != StockMovementType.In;
+    public bool IsDestinationEnabled => Type != StockMovementType.Out;
     public Guid? SourceWarehouseId
     {
         get => IsSourceEnabled ? WarehouseId : null;
@@ -149,10 +149,10 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
     }
     public Guid? TargetWarehouseId
     {
-        get => Type == StockMovementType.StockEntry ? WarehouseId : IsTransfer ? DestinationId : null;
+        get => Type == StockMovementType.In ? WarehouseId : IsTransfer ? DestinationId : null;
         set
         {
-            if (Type == StockMovementType.StockEntry) { WarehouseId = value; return; }
+            if (Type == StockMovementType.In) { WarehouseId = value; return; }
             if (IsTransfer) DestinationId = value;
         }
     }
@@ -164,7 +164,7 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
     public decimal? DestinationCmupAfter { get => _destinationCmupAfter; private set => Set(ref _destinationCmupAfter, value); }
     public string PreviewError { get => _previewError; private set => Set(ref _previewError, value); }
     private string _previewError = string.Empty;
-    public string WarehouseLabel => Type == StockMovementType.StockEntry ? "Entrepôt destination" : "Entrepôt source";
+    public string WarehouseLabel => Type == StockMovementType.In ? "Entrepôt destination" : "Entrepôt source";
     public int Count => Movements.Count;
     public StockMovementType Type
     {
@@ -177,7 +177,7 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
             Notify(nameof(WarehouseLabel)); UpdateSource();
         }
     }
-    private StockMovementType _type = StockMovementType.StockEntry;
+    private StockMovementType _type = StockMovementType.In;
     public Guid? ProductId
     {
         get => _productId;
@@ -186,7 +186,7 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
     private Guid? _productId;
     public string? SelectedProductLabel => Products.FirstOrDefault(product => product.Id == ProductId)?.Label;
     public Func<string, CancellationToken, Task<IReadOnlyList<DocumentProductItem>>> ProductSearch
-        => async (text, token) => (await _browseService.SearchProductsAsync(new SearchProductsQuery(text, IncludeServices: true), token))
+        => async (text, token) => (await _browseService.SearchProductsAsync(new SearchProductsQuery(text, StockOnly: false), token))
             .Select(product => new DocumentProductItem(product, product.BuyingPrice)).ToArray();
     public ICommand PickProductCommand { get; }
     public Guid? WarehouseId
@@ -253,7 +253,7 @@ public sealed class StockMovementViewModel : INotifyPropertyChanged
             var balance = new InventoryBalance(Guid.NewGuid(), productId, warehouseId);
             balance.UpdateBalance(SourceStock, SourceCmup);
             balance.AdjustReservation(_balances.FirstOrDefault(balance => balance.WarehouseId == warehouseId)?.ReservedQuantity ?? 0m);
-            if (Type == StockMovementType.StockEntry) balance.Receive(quantity, decimal.Round(unitCost, 4, MidpointRounding.AwayFromZero));
+            if (Type == StockMovementType.In) balance.Receive(quantity, decimal.Round(unitCost, 4, MidpointRounding.AwayFromZero));
             else balance.Issue(quantity);
             if (IsTransfer)
             {

@@ -1,3 +1,4 @@
+using System.IO;
 using SmartManagement.Application.Dto;
 
 namespace SmartManagement.Client.Wpf.Models;

@@ -42,20 +42,20 @@ public sealed record ProductImportRow(
     /// <summary>
     /// Indique si la ligne du fichier a été rejetée lors de l'analyse.
     /// </summary>
-    public bool HasError => Action == ProductImportAction.Failed;
+    public bool HasError => Action == ProductImportAction.Error;
 
     /// <summary>
     /// Indique s'il s'agit de la mise à jour d'un produit existant.
     /// </summary>
-    public bool IsUpdate => Action == ProductImportAction.Updated;
+    public bool IsUpdate => Action == ProductImportAction.Update;
 
     /// <summary>
     /// Libellé de l'action retenue, affiché à l'utilisateur.
     /// </summary>
     public string ActionLabel => Action switch
     {
-        ProductImportAction.Created => "Création",
-        ProductImportAction.Updated => "Mise à jour",
+        ProductImportAction.Create => "Création",
+        ProductImportAction.Update => "Mise à jour",
         _ => "Erreur",
     };
 }

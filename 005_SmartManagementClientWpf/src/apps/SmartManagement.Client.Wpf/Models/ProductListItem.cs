@@ -87,7 +87,7 @@ public sealed class ProductListItem
     /// <summary>
     /// Indique si le produit est un produit personnalisé.
     /// </summary>
-    public bool IsCustomized => Product.Category == ProductCategory.Personalized;
+    public bool IsCustomized => Product.Category == ProductCategory.Customized;
 
     /// <summary>
     /// Quantité en stock, nulle si le produit ne suit pas les stocks.

@@ -31,6 +31,11 @@ public sealed class ProductSpecField
     /// Valeur saisie, ou null si le champ n'est pas renseigné.
     /// </summary>
     public decimal? Value { get; set; }
+
+    /// <summary>
+    /// Indique si le champ est renseigné.
+    /// </summary>
+    public bool HasValue => Value is not null;
 }
 
 /// <summary>

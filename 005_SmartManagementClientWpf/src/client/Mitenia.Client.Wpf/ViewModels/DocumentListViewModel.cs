@@ -137,7 +137,7 @@ public sealed class DocumentListViewModel : INotifyPropertyChanged
 
         NewCommand = new RelayCommand(type =>
                 _openCard((type as DocumentType?) ?? DefaultNewType, null, OnCardSaved),
-            _ => access.Can(SecurityModule.DocumentsEditing, AccessRight.Write));
+            _ => access.Can(SecurityModule.Documents, AccessRight.Modify));
 
         OpenCommand = new RelayCommand(item => Open(item as DocumentListItem ?? SelectedItem),
             item => item is DocumentListItem || SelectedItem is not null);
@@ -149,7 +149,7 @@ public sealed class DocumentListViewModel : INotifyPropertyChanged
 
         RegisterPaymentCommand = new RelayCommand(
             async item => await RegisterPaymentAsync(item as DocumentListItem ?? SelectedItem),
-            _ => !IsLoading && access.Can(SecurityModule.SalesAccounting, AccessRight.Action));
+            _ => !IsLoading && access.Can(SecurityModule.Payments, AccessRight.Validate));
 
         GroupInvoiceCommand = new RelayCommand(
             async _ => await GroupInvoiceAsync(),
@@ -309,13 +309,13 @@ public sealed class DocumentListViewModel : INotifyPropertyChanged
     /// </summary>
     private bool CanGroupInvoice => IsLoading is false && _isGrouping is false
         && _selectedItems.Count >= 2
-        && _access.Can(SecurityModule.DocumentsEditing, AccessRight.Action)
+        && _access.Can(SecurityModule.Documents, AccessRight.Validate)
         && _selectedItems[0] is var first
-        && _selectedItems[0].Type is DocumentType.Order or DocumentType.Delivery
-            or DocumentType.SupplierOrder or DocumentType.SupplierDelivery
+        && _selectedItems[0].Type is DocumentType.CustomerOrder or DocumentType.GoodDelivery
+            or DocumentType.SupplierOrder or DocumentType.GoodReceipt
         && _selectedItems.All(item => item.Type == first.Type
             && item.Document.ThirdId == first.Document.ThirdId
-            && DocumentTypeRules.CanTransfer(item.Type, item.Status, IsCustomer ? DocumentType.Invoice : DocumentType.SupplierInvoice));
+            && DocumentTypeRules.CanTransfer(item.Type, item.Status, IsCustomer ? DocumentType.CustomerInvoice : DocumentType.SupplierInvoice));
 
     public void SetSelection(IReadOnlyList<DocumentListItem> items)
     {

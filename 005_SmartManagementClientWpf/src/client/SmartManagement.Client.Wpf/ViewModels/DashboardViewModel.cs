@@ -156,7 +156,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
             ? $"… et {count - low.Products.Count} autre(s)"
             : null;
 
-    public bool CanSeeSalesTrend => _access.Can(SecurityModule.Sales, AccessRight.Read);
+    public bool CanSeeSalesTrend => _access.Can(SecurityModule.Documents, AccessRight.Read);
 
     public bool HasNoAlert => !IsLoading && !HasError && Alerts.Count == 0;
 
@@ -280,7 +280,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
 
         if (dashboard.PendingQuotations is { Count: > 0 } quotations)
         {
-            yield return new DashboardAlert(DashboardAlertLevel.Info,
+            yield return new DashboardAlert(DashboardAlertLevel.Information,
                 $"{quotations.Count}{(quotations.Count >= 8 ? "+" : string.Empty)} devis en attente de réponse",
                 "À relancer ou à transformer en commande");
         }

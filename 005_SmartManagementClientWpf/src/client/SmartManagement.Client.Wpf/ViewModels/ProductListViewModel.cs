@@ -63,16 +63,16 @@ public sealed class ProductListViewModel : INotifyPropertyChanged
             IsLoading = Pager.IsLoading;
             OnListChanged();
         };
-        NewCommand = new RelayCommand(_ => _openCard(null!, OnCardSaved), _ => access.Can(SecurityModule.Produits, AccessRight.Create));
+        NewCommand = new RelayCommand(_ => _openCard(null!, OnCardSaved), _ => access.Can(SecurityModule.Products, AccessRight.Modify));
         OpenCommand = new RelayCommand(
             item => Open(item as ProductListItem ?? SelectedItem),
             item => item is ProductListItem || SelectedItem is not null);
-        DeleteCommand = new RelayCommand(async _ => await DeleteSelectionAsync(), _ => !IsLoading && _selectedItems.Count > 0 && access.Can(SecurityModule.Produits, AccessRight.Delete));
+        DeleteCommand = new RelayCommand(async _ => await DeleteSelectionAsync(), _ => !IsLoading && _selectedItems.Count > 0 && access.Can(SecurityModule.Products, AccessRight.Delete));
         RefreshCommand = new RelayCommand(async _ => await LoadAsync());
         ClearSearchCommand = new RelayCommand(_ => SearchText = string.Empty);
         PrintCommand = new RelayCommand(async _ => await PreviewAsync(), _ => !IsLoading);
         DownloadTemplateCommand = new RelayCommand(_ => TemplateDownloadRequested?.Invoke(this, EventArgs.Empty));
-        ImportCommand = new RelayCommand(_ => ImportRequested?.Invoke(this, EventArgs.Empty), _ => access.Can(SecurityModule.Produits, AccessRight.Create));
+        ImportCommand = new RelayCommand(_ => ImportRequested?.Invoke(this, EventArgs.Empty), _ => access.Can(SecurityModule.Products, AccessRight.Modify));
         _ = LoadAsync();
     }
 

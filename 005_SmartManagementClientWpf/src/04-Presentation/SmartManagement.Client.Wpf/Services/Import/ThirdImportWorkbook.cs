@@ -41,10 +41,10 @@ public static class ThirdImportWorkbook
                 ?.Elements<Row>().ToList() ?? [];
             for (var index = 0; index < rows.Count; index++)
             {
-                var header = rows[index].Cells().Select(cell => (cell.Column, Header: RoleOf(cell.Cell.Text(strings))))
+                var header = rows[index].Cells().Select(cell => (cell.Index, Header: RoleOf(cell.Cell.Text(strings))))
                     .Where(cell => cell.Header != Column.None)
                     .GroupBy(cell => cell.Header)
-                    .ToDictionary(group => group.Key, group => group.First().Column);
+                    .ToDictionary(group => group.Key, group => group.First().Index);
                 if (!header.ContainsKey(Column.Name) || header.Count < 3) continue;
                 var lines = rows.Skip(index + 1)
                     .Select(row => ReadRow(row, header, strings))
@@ -61,7 +61,7 @@ public static class ThirdImportWorkbook
         IReadOnlyDictionary<Column, int> header,
         string[] strings)
     {
-        var cells = row.Cells().GroupBy(cell => cell.Column)
+        var cells = row.Cells().GroupBy(cell => cell.Index)
             .ToDictionary(group => group.Key, group => group.First().Cell);
         string? Text(Column role)
         {

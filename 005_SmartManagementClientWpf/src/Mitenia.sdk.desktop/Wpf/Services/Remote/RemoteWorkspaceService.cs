@@ -45,14 +45,26 @@ internal sealed class RemoteWorkspaceService : IWorkspaceService
         var company = await _http.PostAsync<CreateCompanyCommand, CompanyDto>(
             "api/companies", new CreateCompanyCommand(
                 Name: request.Name.Trim(),
+                LegalStatusId: null,
                 IceNumber: request.IceNumber,
+                RcNumber: null,
+                IfNumber: null,
+                TpNumber: null,
+                CnssNumber: null,
+                Capital: null,
+                BankAccount: null,
+                Mobile: null,
                 Phone: request.Phone,
-                Email: request.Email), cancellationToken);
+                Fax: null,
+                Email: request.Email,
+                LogoPath: null,
+                IsActive: true,
+                Address: null), cancellationToken);
         _scope.Select(company.Id);
 
         await _http.PostAsync<CreateExerciceCommand, ExerciceChangeDto>(
             "api/exercices", new CreateExerciceCommand(request.ExerciceLabel, request.ExerciceStart,
-                request.ExerciceEnd, MakeCurrent: false, ForceReset: false), cancellationToken);
+                request.ExerciceEnd, CloseCurrent: false, CarryOverPending: false), cancellationToken);
 
         CurrentCompany = company;
         CurrentCompanyChanged?.Invoke(this, EventArgs.Empty);

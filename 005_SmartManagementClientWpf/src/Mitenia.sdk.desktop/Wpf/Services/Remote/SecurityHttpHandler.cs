@@ -16,6 +16,14 @@ internal sealed class SecurityHttpHandler : DelegatingHandler
     private readonly ICompanyScopeProvider _scope;
     private readonly SessionRenewal _renewal;
 
+    public SecurityHttpHandler(SecuritySession session, ICompanyScopeProvider scope, SessionRenewal renewal)
+    {
+        _session = session;
+        _scope = scope;
+        _renewal = renewal;
+        InnerHandler = new HttpClientHandler();
+    }
+
     protected override async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage request, CancellationToken cancellationToken)
     {

@@ -1,3 +1,4 @@
+using DocumentFormat.OpenXml;
 using System.Globalization;
 using System.IO;
 using DocumentFormat.OpenXml.Spreadsheet;

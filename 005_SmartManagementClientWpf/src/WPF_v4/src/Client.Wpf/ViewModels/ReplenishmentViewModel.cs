@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using SmartManagement.Application.Commands;
-using SmartManagement.Application.Documents;
 using SmartManagement.Application.Dto;
 using SmartManagement.Application.Security;
 using SmartManagement.Client.Wpf.Models;
@@ -35,7 +34,7 @@ public sealed class ReplenishmentViewModel : System.ComponentModel.INotifyProper
     public ObservableCollection<OptionItem<Guid>> Suppliers { get; }
     public List<CommercialDocumentDto> CreatedOrders { get; }
     public bool IsBusy { get => _isBusy; private set => Set(ref _isBusy, value); }
-    public bool CanCreateOrders => _access.Can(SecurityModule.SupplierOrders, AccessRight.Write);
+    public bool CanCreateOrders => _access.Can(SecurityModule.Documents, AccessRight.Modify);
 
     public string Summary => _isLoaded
         ? (Rows.Count == 0
@@ -94,7 +93,8 @@ public sealed class ReplenishmentViewModel : System.ComponentModel.INotifyProper
                     null, row.Line.ProductId, row.Quantity!.Value, null, 0m)).ToList();
                 var order = await _documents.SaveAsync(new SaveCommercialDocumentCommand(
                     null, DocumentType.SupplierOrder, today, group.Key, "Réapprovisionnement",
-                    lines: lines));
+                    CommercialId: null, ConditionId: null, ShippingModeId: null, ProjectId: null, Notes: null,
+                    Discount: 0m, RetentionRate: 0m, Lines: lines));
                 created.Add(order);
                 CreatedOrders.Add(order);
                 foreach (var row in group)

@@ -59,7 +59,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
     private Guid? _unitId;
     private Guid? _packagingId;
 
-    public bool CanModify => _access.Can(SecurityModule.Stock, AccessRight.Create);
+    public bool CanModify => _access.Can(SecurityModule.Stock, AccessRight.Modify);
 
     public ProductCardViewModel(IProductService productService, INotificationService notifications, IPrintCoordinator print, IBrowseService browseService, ClientAccess access, IParametersService? parameters = null)
     {
@@ -73,7 +73,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
         _browseService = browseService;
         _notifications = notifications;
         _print = print;
-        SaveCommand = new RelayCommand(async _ => await OnSaveAsync(), _ => access.Can(SecurityModule.Stock, AccessRight.Create));
+        SaveCommand = new RelayCommand(async _ => await OnSaveAsync(), _ => access.Can(SecurityModule.Stock, AccessRight.Modify));
         RefreshWarehousesCommand = new RelayCommand(async _ =>
         {
             if (_isSaving)
@@ -292,7 +292,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
     public bool IsWithoutTaxComputed => PriceType != PriceType.WithoutTax;
 
     /// <summary>Prix TTC calculé quand la base de saisie est le HT ou la marge.</summary>
-    public bool IsPriceComputed => PriceType != PriceType.Price;
+    public bool IsPriceComputed => PriceType != PriceType.Ttc;
 
     /// <summary>Marge calculée quand le prix de vente est saisi (HT ou TTC).</summary>
     public bool IsMarginComputed => PriceType != PriceType.Margin;
@@ -300,7 +300,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
     /// <summary>Rappel de méthode sous la base de calcul.</summary>
     public string PricingHint => PriceType switch
     {
-        PriceType.Price => "Vous saisissez le prix TTC : le prix HT en est déduit avec la TVA, puis la marge sur le coût de revient.",
+        PriceType.Ttc => "Vous saisissez le prix TTC : le prix HT en est déduit avec la TVA, puis la marge sur le coût de revient.",
         PriceType.Margin => "Vous saisissez la marge : prix HT = coût de revient × (1 + marge), puis le TTC avec la TVA.",
         _ => "Vous saisissez le prix HT : le TTC est calculé avec la TVA et la marge sur le coût de revient.",
     };
@@ -338,7 +338,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
     public decimal CostPrice => (BuyingPrice ?? 0) + (LogisticsPrice ?? 0);
 
     public decimal? WithoutTaxPrice { get => _withoutTaxPrice; set { if (Set(ref _withoutTaxPrice, value) && PriceType == PriceType.WithoutTax) Recompute(); } }
-    public decimal? Price { get => _price; set { if (Set(ref _price, value) && PriceType == PriceType.Price) Recompute(); } }
+    public decimal? Price { get => _price; set { if (Set(ref _price, value) && PriceType == PriceType.Ttc) Recompute(); } }
     public decimal? Margin { get => _margin; set { if (Set(ref _margin, value) && PriceType == PriceType.Margin) Recompute(); } }
     public decimal Cmup { get => _cmup; private set => Set(ref _cmup, value); }
 
@@ -350,7 +350,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
 
     private decimal? KnownValue => PriceType switch
     {
-        PriceType.Price => Price,
+        PriceType.Ttc => Price,
         PriceType.Margin => Margin,
         _ => WithoutTaxPrice,
     };
@@ -380,7 +380,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
             {
                 Set(ref _withoutTaxPrice, prices.WithoutTaxPrice, nameof(WithoutTaxPrice));
             }
-            if (PriceType != PriceType.Price)
+            if (PriceType != PriceType.Ttc)
             {
                 Set(ref _price, prices.Price, nameof(Price));
             }
@@ -513,7 +513,7 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
     public IReadOnlyList<OptionItem<PriceType>> PriceTypes { get; } =
     [
         new(PriceType.WithoutTax, "Prix HT"),
-        new(PriceType.Price, "Prix TTC"),
+        new(PriceType.Ttc, "Prix TTC"),
         new(PriceType.Margin, "Marge"),
     ];
 
@@ -858,12 +858,12 @@ public sealed class ProductCardViewModel : ICardViewModel, INotifyPropertyChange
                 Observation,
                 tiers,
                 Warehouses.Where(w => w.IsAssigned).Select(w => w.WarehouseId).ToList(),
-                AssignedWarehouses: null,
+                Quantities: null,
                 Warehouses.FirstOrDefault(w => w.IsAssigned && w.IsDefault)?.WarehouseId,
                 PackagingQuantity,
                 PurchaseAccount,
                 SalesAccount,
-                ProductCode: _productId is null ? ManualCode : null);
+                Code: _productId is null ? ManualCode : null);
             var product = _productId is { } productId
                 ? await _productService.UpdateAsync(new UpdateProductCommand(productId, _etag, command))
                 : await _productService.CreateAsync(command);

@@ -41,19 +41,19 @@ internal sealed class LocalWorkspaceService : IWorkspaceService
     {
         var company = await HandleAsync<CreateCompanyCommand, CompanyDto>(new CreateCompanyCommand(
             Name: request.Name.Trim(),
-            ParentCompanyId: null,
+            LegalStatusId: null,
             IceNumber: NullIfEmpty(request.IceNumber),
             IfNumber: null,
             RcNumber: null,
-            PatenteNumber: null,
+            TpNumber: null,
             CnssNumber: null,
-            DefaultVatRate: null,
+            Capital: null,
             BankAccount: null,
-            Currency: null,
-            PhoneNumber: NullIfEmpty(request.Phone),
-            FaxNumber: null,
+            Mobile: null,
+            Phone: NullIfEmpty(request.Phone),
+            Fax: null,
             Email: NullIfEmpty(request.Email),
-            WebSite: null,
+            LogoPath: null,
             IsActive: true,
             Address: null), cancellationToken);
 
@@ -64,7 +64,7 @@ internal sealed class LocalWorkspaceService : IWorkspaceService
         {
             await HandleAsync<CreateExerciceCommand, ExerciceChangeDto>(new CreateExerciceCommand(
                 request.ExerciceLabel, request.ExerciceStart, request.ExerciceEnd,
-                MakeActive: false, Close: false), cancellationToken);
+                CarryOverPending: false, CloseCurrent: false), cancellationToken);
         }
         catch
         {
