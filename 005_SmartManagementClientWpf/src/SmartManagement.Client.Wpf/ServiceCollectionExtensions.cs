@@ -37,6 +37,7 @@ namespace SmartManagement.Client.Wpf
             services.AddSingleton<IMailService, MailService>();
             services.AddSingleton<IMailCoordinator, MailCoordinator>();
             services.AddSingleton<UpdateCoordinator>();
+            services.AddSingleton<LicenseCoordinator>();
             services.AddSingleton<IUpdateService, UpdateService>();
             services.AddSingleton<IPrintCoordinator, PrintCoordinator>();
             services.AddSingleton<IPaymentDialogCoordinator, PaymentDialogCoordinator>();
