@@ -20,6 +20,13 @@ public partial class DocumentListView : UserControl
         ThirdColumn.Header = viewModel.ThirdHeader;
     }
 
+    private void NewType_Click(object sender, RoutedEventArgs e)
+    {
+        var type = ((MenuItem)sender).Tag;
+        if (_viewModel.NewCommand.CanExecute(type))
+            _viewModel.NewCommand.Execute(type);
+    }
+
     private void ItemsGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         => _viewModel.SetSelection(ItemsGrid.SelectedItems.OfType<DocumentListItem>().ToList());
 
