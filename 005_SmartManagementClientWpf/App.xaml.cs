@@ -89,13 +89,14 @@ public partial class App : System.Windows.Application
         try
         {
             ConnectionSettings connection;
+            ServiceProvider services;
             while (true)
             {
                 connection = ConnectionSettings.Load();
-                await UseServicesAsync(connection);
+                services = await UseServicesAsync(connection);
 
-                var login = new LoginWindow(_services!.GetRequiredService<IAccountService>(),
-                    _services.GetRequiredService<SecuritySession>(),
+                var login = new LoginWindow(services.GetRequiredService<IAccountService>(),
+                    services.GetRequiredService<SecuritySession>(),
                     connection.Describe(_configuration.GetConnectionString("SmartManagement") ?? string.Empty));
                 if (login.ShowDialog() == true)
                     break;
@@ -106,7 +107,6 @@ public partial class App : System.Windows.Application
                 }
             }
 
-            var services = _services;
             services.GetRequiredService<SessionRenewal>().Enabled = connection.Mode == ClientMode.Remote;
 
             var company = await OpenCompanyAsync(services.GetRequiredService<IWorkspaceService>(),
@@ -144,10 +144,10 @@ public partial class App : System.Windows.Application
     /// Services de la connexion : ceux de la session précédente s'ils servent la même connexion
     /// (une base en mémoire ne se perd qu'à la fermeture), sinon composés à nouveau.
     /// </summary>
-    private async Task UseServicesAsync(ConnectionSettings connection)
+    private async Task<ServiceProvider> UseServicesAsync(ConnectionSettings connection)
     {
         if (_services is not null && connection == _connection)
-            return;
+            return _services;
 
         _services?.Dispose();
         _services = null;
@@ -155,9 +155,9 @@ public partial class App : System.Windows.Application
         var services = new ServiceCollection();
         services.AddSingleton(_configuration);
         services.AddSingleton<SecuritySession>();
-        services.AddSingleton<CompanyScope>();
-        services.AddSingleton<ICompanyScopeProvider>(sp => sp.GetRequiredService<CompanyScope>());
-        services.AddSingleton<ICompanyScopeSelector>(sp => sp.GetRequiredService<CompanyScope>());
+        services.AddSingleton<ClientCompanyScope>();
+        services.AddSingleton<ICompanyScopeProvider>(sp => sp.GetRequiredService<ClientCompanyScope>());
+        services.AddSingleton<ICompanyScopeSelector>(sp => sp.GetRequiredService<ClientCompanyScope>());
         services.AddSingleton(_activator);
         services.AddSingleton<LicenseManager>();
         if (connection.Mode == ClientMode.Local)
@@ -175,6 +175,7 @@ public partial class App : System.Windows.Application
             await provider.InitializeInfrastructureAsync();
         _services = provider;
         _connection = connection;
+        return provider;
     }
 
     /// <summary>
