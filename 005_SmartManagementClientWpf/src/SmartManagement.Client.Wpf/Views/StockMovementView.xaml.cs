@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using SmartManagement.Client.Wpf.ViewModels;
 
@@ -12,7 +13,7 @@ public partial class StockMovementView : UserControl
     {
         InitializeComponent();
         DataContext = viewModel;
-        viewModel.NewMovementRequested += (_, _) => ProductPicker.FocusSearch();
+        viewModel.NewMovementRequested += (_, _) => Dispatcher.InvokeAsync(ProductPicker.FocusSearch, DispatcherPriority.Input);
         viewModel.InventoryExportRequested += async (_, warehouse) =>
         {
             var dialog = new SaveFileDialog
