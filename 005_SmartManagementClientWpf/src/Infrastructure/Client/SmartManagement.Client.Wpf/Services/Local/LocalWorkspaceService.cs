@@ -39,26 +39,37 @@ internal sealed class LocalWorkspaceService : IWorkspaceService
 
     public async Task<CompanyDto> CreateAsync(NewCompanyRequest request, CancellationToken cancellationToken = default)
     {
-        var company = await HandleAsync<CreateCompanyCommand, CompanyDto>(new CreateCompanyCommand(
-            Name: request.Name.Trim(),
-            LegalStatusId: null,
-            IceNumber: NullIfEmpty(request.IceNumber),
-            IfNumber: null,
-            RcNumber: null,
-            TpNumber: null,
-            CnssNumber: null,
-            Capital: null,
-            BankAccount: null,
-            Mobile: null,
-            Phone: NullIfEmpty(request.Phone),
-            Fax: null,
-            Email: NullIfEmpty(request.Email),
-            LogoPath: null,
-            IsActive: true,
-            Address: null), cancellationToken);
+        // Created outside the open dossier, as the API creates it (without X-Company-Id): the handler would otherwise
+        // give the new company the open dossier's id.
+        var previous = CurrentCompany;
+        _scopeSelector.Select(Guid.Empty);
+        CompanyDto company;
+        try
+        {
+            company = await HandleAsync<CreateCompanyCommand, CompanyDto>(new CreateCompanyCommand(
+                Name: request.Name.Trim(),
+                LegalStatusId: null,
+                IceNumber: NullIfEmpty(request.IceNumber),
+                IfNumber: null,
+                RcNumber: null,
+                TpNumber: null,
+                CnssNumber: null,
+                Capital: null,
+                BankAccount: null,
+                Mobile: null,
+                Phone: NullIfEmpty(request.Phone),
+                Fax: null,
+                Email: NullIfEmpty(request.Email),
+                LogoPath: null,
+                IsActive: true,
+                Address: null), cancellationToken);
+        }
+        finally
+        {
+            _scopeSelector.Select(previous?.Id ?? Guid.Empty);
+        }
 
         // Select the new tenant while creating its fiscal year (the exercice is tenant-scoped).
-        var previous = CurrentCompany;
         _scopeSelector.Select(company.Id);
         try
         {
