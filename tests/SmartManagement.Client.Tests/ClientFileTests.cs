@@ -21,13 +21,15 @@ namespace SmartManagement.Client.Tests;
 /// <summary>The client's file jobs on files the tests make: import workbooks, inventory, exports, mail settings, print data.</summary>
 public class ClientFileTests
 {
-    /// <summary>A local client signed in, with a company of its own open and a 20 % VAT rate.</summary>
+    /// <summary>A local client signed in, with a company of its own (legal mentions filled in) open and a 20 % VAT rate.</summary>
     internal static async Task<ClientHarness> OpenLocalAsync()
     {
         var client = await ClientHarness.StartAsync(ClientMode.Local);
         var workspace = client.Get<IWorkspaceService>();
         var company = await workspace.CreateAsync(new NewCompanyRequest("Atlas Négoce", "001234567000089", "0522000000",
             "contact@atlas.ma", "2026", new DateTime(2026, 1, 1), new DateTime(2026, 12, 31)));
+        await client.Get<ICompanyService>().UpdateAsync(new UpdateCompanyCommand(company.Id, company.Name, null, company.IceNumber,
+            "4521", "12345678", "34567890", null, null, null, null, company.Phone, null, company.Email, null, null));
         await workspace.OpenAsync(company.Id);
         await client.Get<IParametersService>().SaveItemAsync(new SaveReferenceDataItemCommand(null, "Vat", "TVA20", "TVA 20 %", 20m));
         return client;

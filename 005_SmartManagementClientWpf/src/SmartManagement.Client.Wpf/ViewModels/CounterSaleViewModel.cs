@@ -292,6 +292,7 @@ public sealed class CounterSaleViewModel : INotifyPropertyChanged
             Product = product,
             Reference = product.Reference ?? product.Code,
             Designation = product.Designation,
+            Quantity = 1,
             UnitId = product.UnitId,
             UnitLabel = product.UnitId is { } unitId ? _units.GetValueOrDefault(unitId) : null,
             ChecksStock = true,
