@@ -30,7 +30,7 @@ public class ClientViewModelTests
         var card = new DocumentCardViewModel(client.Get<IDocumentService>(), new Notes(), print, client.Get<IThirdService>(),
             DocumentType.CustomerInvoice, _ => { }, client.Get<IPaymentDialogCoordinator>(), client.Get<IBrowseService>(),
             client.Get<ClientAccess>(), client.Get<IWorkspaceService>());
-        Assert.True(SpinWait.SpinUntil(() => card.VatRates.Count > 0, 5000));
+        await Until(() => card.VatRates.Count > 0);
 
         foreach (var product in (await card.ProductSearch("", default)).OrderByDescending(p => p.Product.Designation))
             card.AddProductCommand.Execute(product);
@@ -56,7 +56,7 @@ public class ClientViewModelTests
         var (notes, print) = (new Notes(), new CapturedPrint());
         var counter = new CounterSaleViewModel(client.Get<ICounterService>(), client.Get<IDocumentService>(), client.Get<IBrowseService>(),
             notes, client.Get<ClientAccess>(), print, (_, _, _) => { }) { PrintAfterSale = true };
-        Assert.True(SpinWait.SpinUntil(() => counter.PaymentMethodId is not null, 5000));
+        await Until(() => counter.PaymentMethodId is not null);
         var pen = (await counter.ProductSearch("Stylo", default)).Single();
 
         counter.AddProductCommand.Execute(pen);
@@ -99,6 +99,13 @@ public class ClientViewModelTests
         row.IsDirty = false;
         row.Id = Guid.NewGuid();
         Assert.False(row.IsDirty);
+    }
+
+    /// <summary>Waits for what a view model loads on its own when it is built.</summary>
+    private static async Task Until(Func<bool> loaded)
+    {
+        for (var i = 0; i < 250 && !loaded(); i++) await Task.Delay(20);
+        Assert.True(loaded());
     }
 
     /// <summary>Notifications kept in memory (the client's own ones need the WPF dispatcher).</summary>

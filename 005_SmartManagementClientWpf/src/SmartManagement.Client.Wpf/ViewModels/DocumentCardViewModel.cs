@@ -261,7 +261,8 @@ public sealed partial class DocumentCardViewModel : ICardViewModel, System.Compo
 		}
 
 		// Achat : le prix pré-rempli est celui saisi sur l’article ; vente : tarifs dégressifs selon la famille du client.
-		var line = new DocumentLineRow { ProductId = product.Id, Product = product, Reference = product.Reference ?? product.Code, Designation = product.Designation, Quantity = 1m, UnitId = product.UnitId, UnitLabel = product.UnitId is { } unit ? _units.GetValueOrDefault(unit) : null, ChecksStock = IsCustomer, VatId = product.VatId };
+		var line = new DocumentLineRow { ProductId = product.Id, Product = product, Reference = product.Reference ?? product.Code, Designation = product.Designation, UnitId = product.UnitId, UnitLabel = product.UnitId is { } unit ? _units.GetValueOrDefault(unit) : null, ChecksStock = IsCustomer, VatId = product.VatId };
+		line.Quantity = 1m;
 		line.SetListPrice(PriceOf(product, 1m));
 
 		if (IsCustomer) line.SetAutoDiscount(DiscountOf(product));
