@@ -107,7 +107,8 @@ public partial class App : System.Windows.Application
                 }
             }
 
-            services.GetRequiredService<SessionRenewal>().Enabled = connection.Mode == ClientMode.Remote;
+            // Les deux modes renouvellent la session : en local, les handlers sont décorés pour cela.
+            services.GetRequiredService<SessionRenewal>().Enabled = true;
 
             var company = await OpenCompanyAsync(services.GetRequiredService<IWorkspaceService>(),
                 services.GetRequiredService<SecuritySession>().Account.IsAdmin);
