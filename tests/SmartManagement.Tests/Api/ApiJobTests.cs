@@ -185,6 +185,57 @@ public class ApiJobTests
     }
 
     [Fact]
+    public async Task Paged_lists_search_and_sort_the_whole_file_and_show_the_city()
+    {
+        await using var api = await ApiHarness.StartAsync();
+        await api.Product("Stylo", 10);
+        await api.Product("Cahier", 20);
+        foreach (var (name, city) in new[] { ("Client Beta", "Casablanca"), ("Client Alpha", "Rabat") })
+            await api.Post("api/thirds", new { type = 1, name, category = 0, isExempt = false, addresses = new[] { new { label = "Siège", line1 = "1 rue", city, country = "Maroc", type = 0 } } });
+        var customer = (await api.Get("api/thirds/page?type=Customer&search=Alpha")).GetProperty("items")[0].Id();
+        var quotations = new[] { await api.Document(0, customer), await api.Document(0, customer) };
+
+        Assert.Equal(["Stylo"], (await api.Get("api/products/page?search=Sty")).GetProperty("items").EnumerateArray().Select(p => p.Text("designation")));
+        foreach (var (descending, designations) in new[] { (false, new[] { "Cahier", "Stylo" }), (true, ["Stylo", "Cahier"]) })
+            Assert.Equal(designations, (await api.Get($"api/products/page?sortBy=Designation&descending={descending}")).GetProperty("items").EnumerateArray().Select(p => p.Text("designation")));
+        var byCity = (await api.Get("api/thirds/page?type=Customer&sortBy=City&descending=true")).GetProperty("items").EnumerateArray();
+        Assert.Equal(["Client Alpha:Rabat", "Client Beta:Casablanca"], byCity.Select(t => $"{t.Text("name")}:{t.GetProperty("addresses")[0].Text("city")}"));
+        var found = (await api.Get($"api/documents/page?side=Customer&search={quotations[1].Text("number")}")).GetProperty("items");
+        Assert.Equal(quotations[1].Id(), Assert.Single(found.EnumerateArray()).Id());
+    }
+
+    [Fact]
+    public async Task A_cancelled_payment_no_longer_settles_its_invoice()
+    {
+        await using var api = await ApiHarness.StartAsync();
+        var (customer, invoice) = await api.ValidatedInvoiceAsync();
+        var cash = await api.Post("api/payment-methods", new { name = "Espèces", isActive = true });
+        var payment = await api.Post("api/payments", new { type = 0, number = "ENC-1", date = DateTime.Today, thirdId = customer.Id(), exerciceId = invoice.GetProperty("exerciceId").GetGuid(), paymentMethodId = cash.Id(), amount = 50 });
+        await api.Post($"api/payments/{payment.Id()}/validate");
+        await api.Post($"api/payments/{payment.Id()}/allocations", new { documentId = invoice.Id(), amount = 40 });
+        await api.Post($"api/payments/{payment.Id()}/cancel");
+        Assert.Equal(40m, (await api.Get($"api/documents/{invoice.Id()}/payments")).Number("remainingAmount"));
+        Assert.Equal(1, (await api.Get($"api/documents/{invoice.Id()}")).GetProperty("status").GetInt32());
+    }
+
+    [Fact]
+    public async Task Order_backlog_names_the_salesperson_and_values_what_is_left_to_deliver()
+    {
+        await using var api = await ApiHarness.StartAsync();
+        var seller = await api.Post("api/accounts", new { userName = "vendeur", fullName = "Karim Vendeur", isAdmin = false, isSalesperson = true, isActive = true, companies = Array.Empty<object>() });
+        var customer = await api.Third(1, "Client");
+        var box = await api.Product("Carton", 80);
+        await api.StockIn(box.Id(), 30);
+        var order = await api.Post("api/documents", new { type = 1, date = ApiHarness.Today, thirdId = customer.Id(), commercialId = seller.Id(), discount = 0, retentionRate = 0, lines = new[] { new { productId = box.Id(), quantity = 30 } } });
+        await api.Post($"api/documents/{order.Id()}/status", new { action = 0 });
+        var delivery = await api.Post($"api/documents/{order.Id()}/transfer", new { target = 2 });
+        await api.Post("api/documents", new { id = delivery.Id(), type = 2, date = ApiHarness.Today, thirdId = customer.Id(), discount = 0, retentionRate = 0, lines = new[] { new { id = delivery.GetProperty("lines")[0].Id(), productId = box.Id(), quantity = 20 } } });
+        await api.Post($"api/documents/{delivery.Id()}/status", new { action = 0 });
+        var row = Assert.Single((await api.Post("api/reports/order-backlog", new { filter = new { side = 1, from = ApiHarness.Today, to = ApiHarness.Today } })).EnumerateArray());
+        Assert.Equal(("Karim Vendeur", 800m), (row.Text("commercialName"), row.Number("remainingAmount")));
+    }
+
+    [Fact]
     public async Task Reports_dashboard_and_accounting_count_the_validated_invoice()
     {
         await using var api = await ApiHarness.StartAsync();

@@ -450,7 +450,7 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
                 Name(families, row.FamilyId),
                 row.Quantity,
                 deliveredQuantity,
-                Round(row.WithoutTaxAmount * (1 - row.Discount / 100m)));
+                Round(row.WithoutTaxAmount * (1 - row.Discount / 100m) * (row.Quantity - deliveredQuantity) / row.Quantity));
         }).ToList();
     }
 
@@ -476,7 +476,7 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
         IEnumerable<Guid?> ids, CancellationToken cancellationToken)
     {
         var wanted = ids.OfType<Guid>().Distinct().ToList();
-        return await context.Set<UserEntity>().Where(x => x.CompanyId == companyScope.CurrentCompanyId && wanted.Contains(x.Id))
+        return await context.Set<UserEntity>().Where(x => wanted.Contains(x.Id))
             .ToDictionaryAsync(user => user.Id, user => user.FullName ?? user.UserName, cancellationToken)
             .ConfigureAwait(false);
     }

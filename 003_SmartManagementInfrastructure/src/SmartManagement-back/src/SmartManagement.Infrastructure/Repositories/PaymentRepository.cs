@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using SmartManagement.Application.Dto;
 using SmartManagement.Application.Ports;
 using SmartManagement.Domain.Entities;
+using SmartManagement.Domain.Enums;
 using SmartManagement.Domain.Exceptions;
 using SmartManagement.Infrastructure.Mapping;
 using SmartManagement.Infrastructure.Models;
@@ -57,7 +58,7 @@ public sealed class PaymentRepository : IPaymentRepository
                           join payment in _context.Payments.AsNoTracking() on a.PaymentId equals payment.Id
                           join method in _context.PaymentMethods.AsNoTracking() on payment.PaymentMethodId equals method.Id into methods
                           from method in methods.DefaultIfEmpty()
-                          where a.DocumentId == documentId
+                          where a.DocumentId == documentId && payment.Status != (int)PaymentStatus.Cancelled
                           select new
             {
                 Id = a.PaymentId,
