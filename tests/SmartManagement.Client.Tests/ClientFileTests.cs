@@ -26,8 +26,7 @@ public class ClientFileTests
     {
         var client = await ClientHarness.StartAsync(ClientMode.Local);
         var workspace = client.Get<IWorkspaceService>();
-        var company = await workspace.CreateAsync(new NewCompanyRequest("Atlas Négoce", "001234567000089", "0522000000",
-            "contact@atlas.ma", "2026", new DateTime(2026, 1, 1), new DateTime(2026, 12, 31)));
+        var company = await client.CreateCompanyAsync("Atlas Négoce");
         await client.Get<ICompanyService>().UpdateAsync(new UpdateCompanyCommand(company.Id, company.Name, null, company.IceNumber,
             "4521", "12345678", "34567890", null, null, null, null, company.Phone, null, company.Email, null, null));
         await workspace.OpenAsync(company.Id);

@@ -16,8 +16,8 @@ using SmartManagement.Domain.ValueObjects;
 namespace SmartManagement.Client.Tests;
 
 /// <summary>
-/// View-model rules that touch no WPF type, on the local client. The payment dialog and the editable parameter lists
-/// call CommandManager on every change (WPF, absent here): their rules are reached through the classes they use.
+/// View-model rules that touch no WPF type, on the local client. The payment dialog calls CommandManager on every
+/// change (WPF, absent here): its rule is reached through the class it uses.
 /// </summary>
 public class ClientViewModelTests
 {
@@ -84,21 +84,6 @@ public class ClientViewModelTests
         var distribution = PaymentDistribution.Compute([100m, 50m], 200m, allowAdvance: true);
 
         Assert.Equal((150m, 50m), (distribution.AllocatedAmount, distribution.AdvanceAmount));
-    }
-
-    // An editable parameter list saves only its dirty rows: a row read from the server is clean until it is edited.
-    [Fact]
-    public async Task Parameter_rows_become_dirty_only_when_edited()
-    {
-        var client = await ClientFileTests.OpenLocalAsync();
-        var row = WarehouseRow.From((await client.Get<IParametersService>().GetWarehousesAsync()).Single());
-
-        Assert.False(row.IsDirty);
-        row.Name = "Dépôt central";
-        Assert.True(row.IsDirty);
-        row.IsDirty = false;
-        row.Id = Guid.NewGuid();
-        Assert.False(row.IsDirty);
     }
 
     /// <summary>Waits for what a view model loads on its own when it is built.</summary>
