@@ -41,7 +41,8 @@ public partial class Program
 
         Serilog.Formatting.Display.MessageTemplateTextFormatter? templateFormatter =
             new(
-                "[{@t:HH:mm:ss} {@l:u3}] {@m}{#if @x is not null}{@x}{#end}");
+                "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}",
+                null);
         Serilog.Formatting.Json.JsonFormatter? jsonFormatter = new();
         _ = builder.Services.AddSerilog((_, loggerConfiguration) =>
             _ = loggerConfiguration.ReadFrom.Configuration(builder.Configuration)
@@ -49,12 +50,12 @@ public partial class Program
                 .WriteTo.Console(templateFormatter)
                 .WriteTo.File(
                     templateFormatter,
-                    "Logs/log-.txt",
+                    Path.Combine(builder.Environment.ContentRootPath, "Logs", "log-.txt"),
                     rollingInterval: Serilog.RollingInterval.Day,
                     restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Information)
                 .WriteTo.File(
                     jsonFormatter,
-                    "Logs/error-.txt",
+                    Path.Combine(builder.Environment.ContentRootPath, "Logs", "error-.txt"),
                     rollingInterval: Serilog.RollingInterval.Day,
                     restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Error));
 
