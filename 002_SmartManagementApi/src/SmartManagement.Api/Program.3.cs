@@ -200,10 +200,13 @@ public partial class Program
             // non-safelisted (Retry-After, X-Pagination-*).
             app.Use(async (ctx, next) =>
             {
+                ctx.Response.Headers.AccessControlAllowOrigin = "*";
+                ctx.Response.Headers.AccessControlExposeHeaders =
+                    "Retry-After, X-Pagination-Total, X-Pagination-Page, X-Pagination-PageSize";
                 if (ctx.Request.Method == "OPTIONS")
                 {
-                    ctx.Response.Headers.AccessControlExposeHeaders =
-                        "Retry-After, X-Pagination-Total, X-Pagination-Page, X-Pagination-PageSize";
+                    ctx.Response.Headers.AccessControlAllowMethods = ctx.Request.Headers.AccessControlRequestMethod;
+                    ctx.Response.Headers.AccessControlAllowHeaders = ctx.Request.Headers.AccessControlRequestHeaders;
                     ctx.Response.StatusCode = StatusCodes.Status204NoContent;
                     return;
                 }
