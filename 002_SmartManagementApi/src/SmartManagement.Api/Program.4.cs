@@ -225,7 +225,12 @@ try
     });
     builder.Services.AddAuthentication("SessionToken")
         .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, SmartManagement.Api.Security.SessionTokenAuthenticationHandler>("SessionToken", _ => { });
-    builder.Services.AddAuthorization();
+    builder.Services.AddAuthorization(options =>
+    {
+        options.FallbackPolicy = new Microsoft.AspNetCore.Authorization.AuthorizationPolicyBuilder()
+            .RequireAuthenticatedUser()
+            .Build();
+    });
     builder.Services.AddSingleton<SmartManagement.Api.Security.ISessionTokenService, SmartManagement.Api.Security.SessionTokenService>();
     builder.Services.AddOpenApi();
 
@@ -345,7 +350,7 @@ try
     if (app.Environment.IsDevelopment())
     {
         app.UseDeveloperExceptionPage();
-        app.MapOpenApi();
+        app.MapOpenApi().AllowAnonymous();
     }
     else
     {
@@ -390,8 +395,7 @@ try
                         statusCode: StatusCodes.Status409Conflict,
                         extensions: new Dictionary<string, object?>
                         {
-                            ["code"] = "DATABASE_CONSTRAINT",
-                            ["raw"] = message
+                            ["code"] = "DATABASE_CONSTRAINT"
                         }).ExecuteAsync(context);
                     return;
                 }
@@ -415,7 +419,7 @@ try
     app.MapHealthChecks("/health/live", new Microsoft.AspNetCore.Diagnostics.HealthChecks.HealthCheckOptions
     {
         Predicate = _ => false
-    });
+    }).AllowAnonymous();
     app.MapHealthChecks("/health/ready", new Microsoft.AspNetCore.Diagnostics.HealthChecks.HealthCheckOptions
     {
         Predicate = check => check.Tags.Contains("ready"),
@@ -440,7 +444,7 @@ try
 
             await context.Response.WriteAsJsonAsync(response);
         }
-    });
+    }).AllowAnonymous();
 
     app.MapPost("/api/backup", async (
         CreateBackupRequest request,
@@ -488,6 +492,7 @@ try
         return Microsoft.AspNetCore.Http.TypedResults.Ok(result);
     })
     .WithName("AuthenticateUser")
+    .AllowAnonymous()
     .RequireRateLimiting("auth")
     .Produces<AuthResult>(StatusCodes.Status200OK)
     .ProducesValidationProblem();
