@@ -225,6 +225,7 @@ public sealed class StockPostingRepository : IStockPostingRepository
         string ecart = documentId is null
             ? "Mouvement de pièce inscrit manuellement"
             : $"Mouvement généré par la pièce {reference}";
+        decimal coutMouvement = unitCost;
         if (type == StockMovementType.Transfer)
         {
             Guid les2 = destinationId ?? throw new DomainException("Choisissez l'entrepôt d'arrivée.");
@@ -238,16 +239,22 @@ public sealed class StockPostingRepository : IStockPostingRepository
             }
             InventoryBalanceEntity depart = Balance(warehouseId);
             decimal cmupDepart = depart.AverageCost;
+            coutMouvement = cmupDepart;
             Move(depart, b => b.Issue(quantity));
             Move(Balance(les2), b => b.Receive(quantity, cmupDepart));
         }
         else
         {
-            Move(Balance(warehouseId), type == StockMovementType.In ? b => b.Receive(quantity, unitCost) : b => b.Issue(quantity));
+            InventoryBalanceEntity solde = Balance(warehouseId);
+            if (type == StockMovementType.Out && documentId is null)
+            {
+                coutMouvement = solde.AverageCost;
+            }
+            Move(solde, type == StockMovementType.In ? b => b.Receive(quantity, unitCost) : b => b.Issue(quantity));
         }
         RefreshProductStock(product, balances);
 
-        StockMovement movement = new(companyId, date, type, productId, warehouseId, quantity, unitCost, documentId, string.IsNullOrWhiteSpace(reason) ? ecart : reason, destinationId, reference, reversesId);
+        StockMovement movement = new(companyId, date, type, productId, warehouseId, quantity, coutMouvement, documentId, string.IsNullOrWhiteSpace(reason) ? ecart : reason, destinationId, reference, reversesId);
         dbContext.StockMovements.Add(movement.ToEntity());
         return movement;
     }
