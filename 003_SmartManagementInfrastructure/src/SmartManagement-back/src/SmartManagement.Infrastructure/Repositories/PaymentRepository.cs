@@ -84,7 +84,7 @@ public sealed class PaymentRepository : IPaymentRepository
         var rows = await (from p in _context.Payments.AsNoTracking()
                           join method in _context.PaymentMethods.AsNoTracking() on p.PaymentMethodId equals method.Id into methods
                           from method in methods.DefaultIfEmpty()
-                          where p.ThirdId == thirdId
+                          where p.ThirdId == thirdId && p.Status != (int)PaymentStatus.Cancelled
                           select new
             {
                 p.Id,
