@@ -22,7 +22,7 @@ public sealed class PaymentTermRepository : IPaymentTermRepository
     public async Task<PaymentTerm?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
         PaymentTermEntity? entity = await _context.PaymentTerms.AsNoTracking()
-            .FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
+            .FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId, cancellationToken);
 
         return entity == null ? null : entity.ToDomain();
     }
@@ -41,7 +41,7 @@ public sealed class PaymentTermRepository : IPaymentTermRepository
 
     public async Task<bool> TryDeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        PaymentTermEntity? entity = await _context.PaymentTerms.FirstOrDefaultAsync(x => x.Id == id, cancellationToken).ConfigureAwait(false);
+        PaymentTermEntity? entity = await _context.PaymentTerms.FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId, cancellationToken).ConfigureAwait(false);
         if (entity == null)
         {
             return true;
