@@ -18,7 +18,7 @@ public sealed class ExerciceRepository : IExerciceRepository
 
     public async Task<Exercice?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        var entity = await _context.Exercices.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
+        var entity = await _context.Exercices.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId, cancellationToken);
         return entity?.ToDomain();
     }
 
