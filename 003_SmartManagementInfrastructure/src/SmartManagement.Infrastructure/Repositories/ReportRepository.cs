@@ -163,7 +163,7 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
                 Credited = document.ParentId != null && CreditNoteTypes.Contains(document.DocumentType)
                     ? document.TotalAmount - document.VatAmount * document.RetentionRate / 100m
                     : context.Set<CommercialDocumentEntity>()
-                        .Where(x => x.ParentId == document.Id && CreditNoteTypes.Contains(x.DocumentType) && x.Status != (int)DocumentStatus.Cancelled)
+                        .Where(x => x.ParentId == document.Id && CreditNoteTypes.Contains(x.DocumentType) && !DraftOrCancelled.Contains(x.Status))
                         .Sum(x => x.TotalAmount - x.VatAmount * x.RetentionRate / 100m),
             })
             .Where(x => !outstanding || x.Paid + x.Credited < x.TotalAmount)
