@@ -23,6 +23,7 @@ public sealed class RoleRepository : IRoleRepository
     public async Task<Role?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
         var entity = await _context.Roles
+            .AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId, cancellationToken);
 
         if (entity is null)
