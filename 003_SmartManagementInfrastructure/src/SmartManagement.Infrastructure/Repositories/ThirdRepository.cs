@@ -13,7 +13,7 @@ public sealed class ThirdRepository : IThirdRepository
     private readonly SmartManagementDbContext _context;
     private readonly ICompanyScopeProvider _companyScope;
     public ThirdRepository(SmartManagementDbContext context, ICompanyScopeProvider companyScope) { _context = context; _companyScope = companyScope; }
-    public async Task<Third?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default) => (await _context.Thirds.AsNoTracking().Include(x => x.Addresses).FirstOrDefaultAsync(x => x.Id == id, cancellationToken))?.ToDomain();
+    public async Task<Third?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default) => (await _context.Thirds.AsNoTracking().Include(x => x.Addresses).FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId, cancellationToken))?.ToDomain();
     public async Task<IReadOnlyList<Third>> ListAsync(CancellationToken cancellationToken = default) { var rows = await ScopedThirds().ToListAsync(cancellationToken); var result = new List<Third>(); result.AddRange(rows.Select(x => x.ToDomain())); return result; }
     public async Task<IReadOnlyList<Third>> ListByTypeAsync(ThirdType type, CancellationToken cancellationToken = default) { var query = ScopedThirds().Where(x => x.Type == (int)type); var rows = await query.ToListAsync(cancellationToken); var response = new List<Third>(); response.AddRange(rows.Select(x => x.ToDomain())); return response; }
     public async Task SaveAsync(Third third, CancellationToken cancellationToken = default)
