@@ -19,7 +19,7 @@ public sealed class NumberingPolicyRepository : INumberingPolicyRepository
 
     public async Task<NumberingPolicy?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        var entity = await _context.NumberingPolicies.FindAsync(new object[] { id }, cancellationToken);
+        var entity = await _context.NumberingPolicies.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
         return entity == null ? null : EntityMappers.ToDomain(entity);
     }
 
