@@ -373,7 +373,7 @@ public sealed class CommercialDocument : CompanyScopedAggregateRoot
     {
         if (!Type.IsFiscal())
             return;
-        if (Status is not (DocumentStatus.Validated or DocumentStatus.PartiallyPaid or DocumentStatus.Paid or DocumentStatus.Refunded))
+        if (Status is not (DocumentStatus.Validated or DocumentStatus.PartiallyPaid or DocumentStatus.Paid or DocumentStatus.PaidByCredit or DocumentStatus.Refunded))
             return;
         if (Status == DocumentStatus.Refunded && !Type.IsInvoice()) return;
 
