@@ -192,7 +192,9 @@ public class Payment : CompanyScopedAggregateRoot
         AllocatedAmount -= allocation.Amount;
         _allocations.Remove(allocation);
 
-        Status = AllocatedAmount <= 0
+        Status = Status == PaymentStatus.Cancelled
+            ? PaymentStatus.Cancelled
+            : AllocatedAmount <= 0
             ? PaymentStatus.Validated
             : AllocatedAmount >= Amount
                 ? PaymentStatus.FullyAllocated
