@@ -52,6 +52,7 @@ public sealed class ReportViewModel : INotifyPropertyChanged
     private bool _isLoading;
     private CancellationTokenSource? _loading;
     private string _loadedFilters = string.Empty;
+    private ReportFilter? _loadedFilter;
 
     /// <summary>Choix du côté de l'état : clients ou fournisseurs.</summary>
     public IReadOnlyList<OptionItem<ThirdType>> Sides { get; } =
@@ -267,6 +268,7 @@ public sealed class ReportViewModel : INotifyPropertyChanged
             }
             _rows = loaded;
             _loadedFilters = FiltersLabel(filter);
+            _loadedFilter = filter;
             Build();
         }
         catch (OperationCanceledException) when (loading.IsCancellationRequested)
@@ -546,10 +548,10 @@ public sealed class ReportViewModel : INotifyPropertyChanged
     /// sont recherchés d'après les identifiants du filtre. Un libellé introuvable n'est pas affiché.</summary>
     private async Task<string> FiltersAsync()
     {
-        var thirdFilter = ThirdId is null ? null : await ResolveLabelAsync(ThirdSearch, ThirdId);
-        var productFilter = ProductId is null || !AllowsProductFilter
+        var thirdFilter = _loadedFilter?.ThirdId is { } thirdId ? await ResolveLabelAsync(ThirdSearch, thirdId) : null;
+        var productFilter = _loadedFilter?.ProductId is not { } productId
             ? null
-            : await ResolveLabelAsync(ProductSearch, ProductId);
+            : await ResolveLabelAsync(ProductSearch, productId);
         return string.Join(" – ",
             new[] { _loadedFilters, thirdFilter, productFilter }.Where(f => !string.IsNullOrEmpty(f)));
     }
