@@ -97,8 +97,11 @@ public static class PendingEditCommitter
             if (!focusedTextBox.IsReadOnly)
             {
                 var binding = focusedTextBox.GetBindingExpression(TextBox.TextProperty);
-                binding?.UpdateSource();
-                return;
+                if (binding is not null)
+                {
+                    binding.UpdateSource();
+                    return;
+                }
             }
         }
 
