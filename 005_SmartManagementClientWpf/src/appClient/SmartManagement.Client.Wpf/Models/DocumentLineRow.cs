@@ -124,14 +124,14 @@ public sealed class DocumentLineRow : INotifyPropertyChanged
 
     public void SetListPrice(decimal price)
     {
-        if (!Set(ref _unitPrice, price)) return;
+        if (!Set(ref _unitPrice, price, nameof(UnitPrice))) return;
         OnAmountChanged();
     }
 
     public void SetAutoDiscount(LineDiscount discount)
     {
         DiscountSource = discount.Source;
-        if (!Set(ref _discountRate, discount.Rate > 0m ? discount.Rate : null)) return;
+        if (!Set(ref _discountRate, discount.Rate > 0m ? discount.Rate : null, nameof(DiscountRate))) return;
         OnAmountChanged();
     }
 
