@@ -29,7 +29,7 @@ public sealed class CreateCompanyCommandHandler : IHandler<CreateCompanyCommand,
 
         var existing = await _repository.GetByIdAsync(_companyScope.CurrentCompanyId, cancellationToken);
         var id = existing is null ? Guid.NewGuid() : _companyScope.CurrentCompanyId;
-        var code = await _repository.NextCodeAsync(CodePrefix, cancellationToken);
+        var code = existing is null ? await _repository.NextCodeAsync(CodePrefix, cancellationToken) : existing.Code;
         var company = new Company(
             input.Name,
             code,
