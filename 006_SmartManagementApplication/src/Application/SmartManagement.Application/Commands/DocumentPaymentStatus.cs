@@ -13,7 +13,7 @@ internal static class DocumentPaymentStatus
     public static async Task<IReadOnlyDictionary<Guid, decimal>> CreditedByInvoiceAsync(IDocumentRepository documents, Guid thirdId, CancellationToken cancellationToken)
     {
         var credits = (await documents.ListByTypeAndThirdAsync([DocumentType.CustomerCreditNote, DocumentType.SupplierCreditNote], thirdId, cancellationToken))
-            .Where(credit => credit.Status != DocumentStatus.Cancelled && credit.ParentId is not null);
+            .Where(credit => credit.Status is not (DocumentStatus.Draft or DocumentStatus.Cancelled) && credit.ParentId is not null);
 
         return credits.GroupBy(credit => credit.ParentId!.Value).ToDictionary(group => group.Key, group => group.Sum(credit => credit.Totals.NetToPay));
     }
