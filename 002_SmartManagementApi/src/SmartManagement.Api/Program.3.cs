@@ -28,7 +28,7 @@ public partial class Program
             Log.Logger = new LoggerConfiguration()
                 .WriteTo.Console(formatProvider: System.Globalization.CultureInfo.InvariantCulture)
                 .WriteTo.File(
-                    path: "Logs/smartmanagement-.log",
+                    path: Path.Combine(AppContext.BaseDirectory, "Logs", "smartmanagement-.log"),
                     rollingInterval: RollingInterval.Day,
                     retainedFileCountLimit: 30,
                     outputTemplate:
