@@ -27,6 +27,7 @@ public class ApiJobTests
     {
         await using var api = await ApiHarness.StartAsync();
         var company = (await api.Get("api/companies"))[0];
+        Assert.Equal(company.Text("code"), (await api.Post("api/companies", ApiHarness.NewCompany("Atlas SARL"))).Text("code"));
         await api.Put($"api/companies/{company.Id()}", new { id = company.Id(), name = "Atlas SA", isActive = true, iceNumber = "001234567000089" });
         await api.Third(1, "Client Alpha");
         var backup = await api.Post("api/companies/backup");
@@ -154,6 +155,8 @@ public class ApiJobTests
         var count = await api.Post("api/stock-inventory/regularizations", new { warehouseId = warehouse, date = DateTime.Today, lines = new[] { new { productCode = pen.Text("code"), countedQuantity = 45 } } });
         Assert.Equal(1, count.GetProperty("countedLines").GetInt32());
         Assert.Equal(45m, (await api.Get($"api/products/{pen.Id()}/inventory-balances"))[0].Number("onHandQuantity"));
+        await api.Post("api/stock-movements", new { date = DateTime.Today, type = 2, productId = pen.Id(), warehouseId = warehouse, quantity = 5, unitCost = 9m, reason = "Casse" });
+        Assert.Equal(4m, (await api.Get("api/stock-movements?type=Out")).EnumerateArray().Single(m => m.Text("description") == "Casse").Number("unitCost"));
         await api.Get("api/stock-replenishment");
     }
 
@@ -282,7 +285,10 @@ public class ApiJobTests
         await using var api = await ApiHarness.StartAsync();
         var (customer, invoice) = await api.ValidatedInvoiceAsync();
         var cash = await api.Post("api/payment-methods", new { name = "Espèces", isActive = true });
+        await api.Post($"api/documents/{invoice.Id()}/transfer", new { target = 4, date = ApiHarness.Today });
         Assert.Equal(40m, Assert.Single((await api.Get($"api/open-items/{customer.Id()}")).EnumerateArray()).Number("outstandingAmount"));
+        var filter = new { side = 1, from = ApiHarness.Today, to = ApiHarness.Today };
+        Assert.Equal(40m, Assert.Single((await api.Post("api/reports/invoices", new { filter, scope = 1 })).EnumerateArray()).Number("remainingAmount"));
         var settled = await api.Post("api/payments/settle", new { side = 1, thirdId = customer.Id(), date = ApiHarness.Today, paymentMethodId = cash.Id(), documentIds = new[] { invoice.Id() }, manualAmount = 10 });
         var exercice = (await api.Get("api/exercices"))[0].Id();
         var payment = await api.Post("api/payments", new { type = 0, number = "ENC-1", date = DateTime.Today, thirdId = customer.Id(), exerciceId = exercice, paymentMethodId = cash.Id(), amount = 15 });
@@ -291,6 +297,7 @@ public class ApiJobTests
         Assert.Equal(25m, (await api.Get($"api/documents/{invoice.Id()}/payments")).Number("remainingAmount"));
         await api.Delete($"api/payments/{payment.Id()}/allocations/{allocated.GetProperty("allocations")[0].Id()}");
         Assert.Equal("Cancelled", (await api.Post($"api/payments/{payment.Id()}/cancel")).Text("status"));
+        Assert.DoesNotContain(payment.Id(), (await api.Get($"api/documents/{invoice.Id()}/payments")).GetProperty("availablePayments").EnumerateArray().Select(p => p.GetProperty("paymentId").GetGuid()));
         Assert.Equal(settled.Text("number"), (await api.Get($"api/payments/{settled.Id()}")).Text("number"));
         Assert.Equal(2, (await api.Get($"api/payments?thirdId={customer.Id()}")).GetArrayLength());
     }

@@ -25,6 +25,10 @@ public class PaymentStockNumberingTests
         payment.CancelAllocation(payment.Allocations[0].Id);
         Assert.Equal(40m, payment.AllocatedAmount);
         Assert.Equal(PaymentStatus.PartiallyAllocated, payment.Status);
+
+        payment.Cancel();
+        payment.CancelAllocation(payment.Allocations[0].Id);
+        Assert.Equal(PaymentStatus.Cancelled, payment.Status);
     }
 
     [Fact]
