@@ -107,12 +107,12 @@ public sealed class BrowseRepository : IBrowseRepository
         else if (side == ThirdType.Customer)
         {
             var types = DocumentTypeRules.OfSide(ThirdType.Customer).Select(documentType => (int)documentType).ToArray();
-            documents = documents.Where(document => types.Contains((int)document.DocumentType));
+            documents = documents.Where(document => types.Contains(document.DocumentType));
         }
         else if (side == ThirdType.Supplier)
         {
             var types = DocumentTypeRules.OfSide(ThirdType.Supplier).Select(documentType => (int)documentType).ToArray();
-            documents = documents.Where(document => types.Contains((int)document.DocumentType));
+            documents = documents.Where(document => types.Contains(document.DocumentType));
         }
 
         if (status is { } documentStatus)

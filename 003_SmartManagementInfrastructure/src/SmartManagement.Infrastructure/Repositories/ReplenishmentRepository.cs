@@ -87,7 +87,7 @@ public sealed class ReplenishmentRepository : IReplenishmentRepository
             product.MaximumStock,
             product.PackagingQuantity,
             product.BuyingPrice,
-            lastSupplier.TryGetValue(product.Id, out var supplierId) ? supplierId : (Guid?)null,
+            lastSupplier.TryGetValue(product.Id, out var supplierId) ? supplierId : null,
             SuggestedQuantity: 0m)).ToList();
     }
 

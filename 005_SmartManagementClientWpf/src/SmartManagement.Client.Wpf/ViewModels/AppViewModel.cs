@@ -474,7 +474,7 @@ public class AppViewModel : ViewModelBase
                 var card = ActivatorUtilities.CreateInstance<ThirdCardViewModel>(_serviceProvider, type);
                 if (third is not null)
                     card.Load(third);
-                return ((ICardViewModel)card, new ThirdCardView(card));
+                return (card, new ThirdCardView(card));
             },
             recent: (id, title) => new RecentItem(GlobalSearchKind.Third, id, title, DateTime.Now, ThirdType: type),
             iconPath: IconPath(type == ThirdType.Customer ? "Customer_Icon.png" : "Provider_Icon.png"));
@@ -497,7 +497,7 @@ public class AppViewModel : ViewModelBase
                 var card = ActivatorUtilities.CreateInstance<ProductCardViewModel>(_serviceProvider);
                 if (product is not null)
                     card.Load(product);
-                return ((ICardViewModel)card, new ProductCardView(card));
+                return (card, new ProductCardView(card));
             },
             recent: (id, title) => new RecentItem(GlobalSearchKind.Product, id, title, DateTime.Now),
             iconPath: IconPath("Product_Icon.png"));
@@ -699,7 +699,7 @@ public class AppViewModel : ViewModelBase
                 var card = ActivatorUtilities.CreateInstance<DocumentCardViewModel>(_serviceProvider, type, documentSaved);
                 if (id.HasValue)
                     card.Open(id.Value);
-                return ((ICardViewModel)card, new DocumentCardView(card));
+                return (card, new DocumentCardView(card));
             },
             recent: (documentId, title) => new RecentItem(GlobalSearchKind.Document, documentId, title, DateTime.Now, DocumentType: type),
             iconPath: IconPath("Invoice_Icon.png"));

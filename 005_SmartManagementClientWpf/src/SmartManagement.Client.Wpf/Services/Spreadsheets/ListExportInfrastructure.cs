@@ -102,7 +102,7 @@ public static class SpreadsheetCells
             ? (lastComma > lastDot ? ',' : '.')
             : lastComma >= 0 && kept.Count(c => c == ',') == 1 ? ','
             : lastDot >= 0 && kept.Count(c => c == '.') == 1 ? '.'
-            : (char?)null;
+            : null;
 
         var builder = new StringBuilder();
         foreach (var character in kept)
