@@ -406,13 +406,13 @@ internal static class EntityMappers
     public static User ToDomain(this UserEntity e) =>
         new(e.Id, e.CompanyId, e.UserName, e.PasswordHash, e.RoleId);
 
-    public static UserEntity ToEntity(this User e) => new()
+    public static UserEntity ToEntity(this User d) => new()
     {
-        Id = e.Id,
-        CompanyId = e.CompanyId,
-        UserName = e.UserName,
-        PasswordHash = e.PasswordHash,
-        RoleId = e.RoleId
+        Id = d.Id,
+        CompanyId = d.CompanyId,
+        UserName = d.UserName,
+        PasswordHash = d.PasswordHash,
+        RoleId = d.RoleId
     };
 
     // ─── Commercial documents ────────────────────────────────────────────────

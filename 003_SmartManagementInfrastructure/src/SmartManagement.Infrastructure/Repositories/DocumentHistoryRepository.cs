@@ -34,7 +34,7 @@ public sealed class DocumentHistoryRepository : IDocumentHistoryRepository
         var scope = _context.CommercialDocuments.AsNoTracking()
             .Where(d => d.CompanyId == companyId && d.ThirdId == thirdId);
 
-        var byId = await scope
+        var documents = await scope
             .Select(d => new
             {
                 d.Id,
@@ -49,7 +49,7 @@ public sealed class DocumentHistoryRepository : IDocumentHistoryRepository
             .ConfigureAwait(false);
 
         var links = new Dictionary<Guid, List<Guid>>();
-        foreach (var d in byId)
+        foreach (var d in documents)
         {
             if (d.ParentId is { } parentId)
             {
@@ -77,7 +77,7 @@ public sealed class DocumentHistoryRepository : IDocumentHistoryRepository
 
         return
         [
-            .. byId.Where(d => reached.Contains(d.Id))
+            .. documents.Where(d => reached.Contains(d.Id))
                 .Select(d => new DocumentHistoryItemDto(
                     d.Id,
                     (DocumentType)d.DocumentType,

@@ -48,8 +48,8 @@ public sealed class NumberingPolicyRepository : INumberingPolicyRepository
     {
         var entity = EntityMappers.ToEntity(policy);
 
-        var existing = await _context.NumberingPolicies.AsNoTracking().AnyAsync(x => x.Id == entity.Id, cancellationToken);
-        if (existing)
+        var exists = await _context.NumberingPolicies.AsNoTracking().AnyAsync(x => x.Id == entity.Id, cancellationToken);
+        if (exists)
         {
             _context.NumberingPolicies.Update(entity);
         }

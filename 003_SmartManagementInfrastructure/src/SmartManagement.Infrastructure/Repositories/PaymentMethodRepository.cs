@@ -39,8 +39,8 @@ public sealed class PaymentMethodRepository : IPaymentMethodRepository
     {
         var entity = EntityMappers.ToEntity(method);
 
-        var existing = await _context.PaymentMethods.AsNoTracking().AnyAsync(x => x.Id == entity.Id, cancellationToken);
-        if (existing)
+        var exists = await _context.PaymentMethods.AsNoTracking().AnyAsync(x => x.Id == entity.Id, cancellationToken);
+        if (exists)
         {
             _context.PaymentMethods.Update(entity);
         }

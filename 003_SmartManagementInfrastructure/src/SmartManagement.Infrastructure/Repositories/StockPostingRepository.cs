@@ -222,26 +222,26 @@ public sealed class StockPostingRepository : IStockPostingRepository
             dbContext.Entry(entity).CurrentValues.SetValues(balance.ToEntity());
         }
 
-        string ecart = documentId is null
+        string motifParDefaut = documentId is null
             ? "Mouvement de pièce inscrit manuellement"
             : $"Mouvement généré par la pièce {reference}";
         decimal coutMouvement = unitCost;
         if (type == StockMovementType.Transfer)
         {
-            Guid les2 = destinationId ?? throw new DomainException("Choisissez l'entrepôt d'arrivée.");
-            if (product.Warehouses.All(w => w.WarehouseId != les2))
+            Guid arrivee = destinationId ?? throw new DomainException("Choisissez l'entrepôt d'arrivée.");
+            if (product.Warehouses.All(w => w.WarehouseId != arrivee))
             {
                 dbContext.ProductWarehouses.Add(new ProductWarehouseEntity
                 {
                     ProductId = product.Id,
-                    WarehouseId = les2
+                    WarehouseId = arrivee
                 });
             }
             InventoryBalanceEntity depart = Balance(warehouseId);
             decimal cmupDepart = depart.AverageCost;
             coutMouvement = cmupDepart;
             Move(depart, b => b.Issue(quantity));
-            Move(Balance(les2), b => b.Receive(quantity, cmupDepart));
+            Move(Balance(arrivee), b => b.Receive(quantity, cmupDepart));
         }
         else
         {
@@ -254,7 +254,7 @@ public sealed class StockPostingRepository : IStockPostingRepository
         }
         RefreshProductStock(product, balances);
 
-        StockMovement movement = new(companyId, date, type, productId, warehouseId, quantity, coutMouvement, documentId, string.IsNullOrWhiteSpace(reason) ? ecart : reason, destinationId, reference, reversesId);
+        StockMovement movement = new(companyId, date, type, productId, warehouseId, quantity, coutMouvement, documentId, string.IsNullOrWhiteSpace(reason) ? motifParDefaut : reason, destinationId, reference, reversesId);
         dbContext.StockMovements.Add(movement.ToEntity());
         return movement;
     }

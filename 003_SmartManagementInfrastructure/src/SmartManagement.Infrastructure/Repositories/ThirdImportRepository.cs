@@ -19,18 +19,18 @@ public sealed class ThirdImportRepository : IThirdImportRepository
     {
         var companyId=_companyScope.CurrentCompanyId;const int chunkSize=300;
         var distinctKeys=keys.Where(x=>!string.IsNullOrWhiteSpace(x)).Select(x=>x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        var idCodes=new List<Guid>();var codesOnly=new List<string>();
-        foreach(var k in distinctKeys){if(Guid.TryParse(k,out var gid))idCodes.Add(gid);else codesOnly.Add(k);}
+        var thirdIds=new List<Guid>();var codesOnly=new List<string>();
+        foreach(var k in distinctKeys){if(Guid.TryParse(k,out var gid))thirdIds.Add(gid);else codesOnly.Add(k);}
         var otherTypeCodes=new List<string>();
         if(codesOnly.Count>0)
         {
             var wanted=new HashSet<string>(codesOnly.Select(Normalize),StringComparer.Ordinal);
             var catalog=await _context.Thirds.AsNoTracking().Where(x=>x.CompanyId==companyId).OrderBy(x=>x.Code).Select(x=>new{x.Id,x.Type,x.Code,x.Name}).ToListAsync(cancellationToken).ConfigureAwait(false);
-            idCodes.AddRange(catalog.Where(x=>x.Type==(int)type&&(wanted.Contains(Normalize(x.Code))||wanted.Contains(Normalize(x.Name))||wanted.Contains(Normalize(x.Code+" — "+x.Name)))).Select(x=>x.Id));
+            thirdIds.AddRange(catalog.Where(x=>x.Type==(int)type&&(wanted.Contains(Normalize(x.Code))||wanted.Contains(Normalize(x.Name))||wanted.Contains(Normalize(x.Code+" — "+x.Name)))).Select(x=>x.Id));
             otherTypeCodes=catalog.Where(x=>x.Type!=(int)type&&wanted.Contains(Normalize(x.Code))).Select(x=>x.Code).ToList();
         }
         var thirdsList=new List<ThirdEntity>();
-        foreach(var idBatch in idCodes.Distinct().Chunk(chunkSize))
+        foreach(var idBatch in thirdIds.Distinct().Chunk(chunkSize))
         {
             var batchThirds=await _context.Thirds.AsNoTracking()
                 .Where(x=>x.CompanyId==companyId && x.Type==(int)type && idBatch.Contains(x.Id))

@@ -55,20 +55,20 @@ public static class DocxHtmlConverter
             Bottom = Math.Max(layout.Bottom, 8 + FooterLineMm * (footer.Count + (pageNumbers ? 1 : 0))),
         };
 
-        var body = WmlToHtmlConverter.ConvertToHtml(document,
+        var html = WmlToHtmlConverter.ConvertToHtml(document,
             new WmlToHtmlConverterSettings(title));
 
-        var ns = body.Name.Namespace;
-        var head = body.Element(ns + "head") ?? new XElement(ns + "head");
-        var xmlBody = body.Element(ns + "body") ?? new XElement(ns + "body");
+        var ns = html.Name.Namespace;
+        var head = html.Element(ns + "head") ?? new XElement(ns + "head");
+        var body = html.Element(ns + "body") ?? new XElement(ns + "body");
 
         // Accents correctement décodés dans tous les cas.
         head.AddFirst(new XElement(ns + "meta", new XAttribute("charset", "utf-8")));
         head.Add(new XElement(ns + "style", Css(layout, footer, pageNumbers)));
 
-        KeepEmptyParagraphs(xmlBody);
+        KeepEmptyParagraphs(body);
 
-        var page = new XElement(ns + "div", new XAttribute("class", "sm-page"), xmlBody.Nodes());
+        var page = new XElement(ns + "div", new XAttribute("class", "sm-page"), body.Nodes());
         if (footer.Count > 0)
         {
             // Pied de page affiché à l'écran : les paragraphes de texte du pied de page.
@@ -76,10 +76,10 @@ public static class DocxHtmlConverter
                 string.Join("\n", footer)));
         }
 
-        xmlBody.RemoveNodes();
-        xmlBody.Add(page);
+        body.RemoveNodes();
+        body.Add(page);
 
-        return new HtmlReport($"<!DOCTYPE html>{body.ToString(SaveOptions.DisableFormatting)}", layout);
+        return new HtmlReport($"<!DOCTYPE html>{html.ToString(SaveOptions.DisableFormatting)}", layout);
     }
 
     // Un paragraphe tout blanc devient un paragraphe `<p><span></span></p>`

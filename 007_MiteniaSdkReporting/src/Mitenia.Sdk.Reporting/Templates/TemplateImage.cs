@@ -68,7 +68,7 @@ internal static class TemplateImage
     /// Without a given width the image keeps its natural size, at most 16cm wide.</summary>
     private static (long Cx, long Cy) Fit(int width, int height, string? size)
     {
-        double natural = Math.Max(width, 1) * EmuPerPixel;
+        double naturalWidth = Math.Max(width, 1) * EmuPerPixel;
         double naturalHeight = Math.Max(height, 1) * EmuPerPixel;
         double maxWidth = MaxDefaultWidth;
         double maxHeight = double.PositiveInfinity;
@@ -82,29 +82,29 @@ internal static class TemplateImage
                 maxHeight = ph;
             }
         }
-        double scale = Math.Min(maxWidth / natural, maxHeight / naturalHeight);
+        double scale = Math.Min(maxWidth / naturalWidth, maxHeight / naturalHeight);
         if (!explicitlyPinned)
         {
             scale = Math.Min(scale, 1); // natural size at most
         }
-        return ((long)(natural * scale), (long)(naturalHeight * scale));
+        return ((long)(naturalWidth * scale), (long)(naturalHeight * scale));
     }
 
     internal static bool Dimension(string text, out double emu)
     {
-        var value = double.TryParse(
+        var valid = double.TryParse(
             text.Replace(',', '.').Replace("cm", ""),
             NumberStyles.Float,
             CultureInfo.InvariantCulture,
             out var parsed) && parsed > 0;
         emu = parsed * EmuPerCm;
-        return value;
+        return valid;
     }
 
     private static W.Drawing Drawing(string relationshipId, long cx, long cy, uint id) =>
-        new(Object(relationshipId, cx, cy, id));
+        new(Inline(relationshipId, cx, cy, id));
 
-    private static Wp.Inline Object(string relationshipId, long cx, long cy, uint id) =>
+    private static Wp.Inline Inline(string relationshipId, long cx, long cy, uint id) =>
         new(
             new Wp.Extent { Cx = cx, Cy = cy },
             new Wp.EffectExtent { LeftEdge = 0, TopEdge = 0, RightEdge = 0, BottomEdge = 0 },

@@ -271,9 +271,9 @@ public sealed class WordTemplateEngine
 
         private void Replace(Paragraph paragraph, OpenXmlPart part, TemplateScope scope)
         {
-            foreach (var body in paragraph.Descendants<Paragraph>().ToList())
+            foreach (var nested in paragraph.Descendants<Paragraph>().ToList())
             {
-                Replace(body, part, scope);
+                Replace(nested, part, scope);
             }
 
             // Normalisation : un marqueur peut enjamber plusieurs Text d'un même paragraphe (mise en forme,
