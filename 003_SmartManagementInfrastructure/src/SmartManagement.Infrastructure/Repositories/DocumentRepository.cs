@@ -34,13 +34,11 @@ public sealed class DocumentRepository : IDocumentRepository
 
     public async Task<string?> GetNumberAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        var number = await _context.CommercialDocuments.AsNoTracking()
+        return await _context.CommercialDocuments.AsNoTracking()
             .Where(x => x.Id == id && x.CompanyId == _companyScope.CurrentCompanyId)
             .Select(x => x.Number)
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
-
-        return number;
     }
 
     public async Task<IReadOnlyList<CommercialDocumentSummaryDto>> ListSummariesAsync(ThirdType side, CancellationToken cancellationToken = default)

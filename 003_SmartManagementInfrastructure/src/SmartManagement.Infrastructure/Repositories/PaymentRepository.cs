@@ -88,7 +88,7 @@ public sealed class PaymentRepository : IPaymentRepository
                           select new
             {
                 p.Id,
-                Number = p.Number.ToString(),
+                p.Number,
                 p.Date,
                 Method = method == null ? string.Empty : method.Name,
                 p.IsAdvance,

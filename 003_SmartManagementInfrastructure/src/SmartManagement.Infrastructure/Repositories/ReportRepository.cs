@@ -218,12 +218,11 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
         var side = filter.Side;
         var types = InvoiceTypes(side);
         var creditType = side == ThirdType.Customer ? DocumentType.CustomerCreditNote : DocumentType.SupplierCreditNote;
-        int[] statuses = ValidatedPayments;
         var allocatedBefore = new DateTimeOffset(before);
 
         var payments = context.Set<PaymentEntity>()
             .Where(x => x.CompanyId == companyScope.CurrentCompanyId)
-            .Where(x => statuses.Contains(x.Status))
+            .Where(x => ValidatedPayments.Contains(x.Status))
             .Where(x => x.Date <= before);
         if (filter.ThirdId is { } thirdId)
         {
@@ -294,11 +293,10 @@ public sealed class ReportRepository(SmartManagementDbContext context, ICompanyS
         ReportFilter filter, CancellationToken cancellationToken = default)
     {
         var (start, end) = Bounds(filter);
-        int[] statuses = ValidatedPayments;
 
         var payments = context.Set<PaymentEntity>()
             .Where(x => x.CompanyId == companyScope.CurrentCompanyId)
-            .Where(x => statuses.Contains(x.Status))
+            .Where(x => ValidatedPayments.Contains(x.Status))
             .Where(x => x.Date >= start && x.Date <= end);
 
         if (filter.ThirdId is { } thirdId)
