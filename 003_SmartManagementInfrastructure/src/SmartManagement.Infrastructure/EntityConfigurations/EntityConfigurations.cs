@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using SmartManagement.Domain.Entities;
 using SmartManagement.Infrastructure.Models;
 
 namespace SmartManagement.Infrastructure.EntityConfigurations;
@@ -29,8 +30,8 @@ internal sealed class ProductEntityTypeConfiguration : IEntityTypeConfiguration<
         builder.Property(x => x.Reference).HasMaxLength(100);
         builder.Property(x => x.Designation).HasMaxLength(200);
         builder.Property(x => x.BarCode).HasMaxLength(50);
-        builder.Property(x => x.PurchaseAccount).HasMaxLength(20);
-        builder.Property(x => x.SalesAccount).HasMaxLength(20);
+        builder.Property(x => x.PurchaseAccount).HasMaxLength(Product.AccountMaxLength);
+        builder.Property(x => x.SalesAccount).HasMaxLength(Product.AccountMaxLength);
         builder.Property(x => x.Etag).IsRowVersion();
         builder.HasIndex(x => new { x.CompanyId, x.Code });
         builder.HasMany(x => x.PriceTiers).WithOne().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Cascade);
@@ -97,7 +98,7 @@ internal sealed class ExerciceEntityTypeConfiguration : IEntityTypeConfiguration
     public void Configure(EntityTypeBuilder<ExerciceEntity> builder)
     {
         builder.HasKey(x => x.Id);
-        builder.Property(x => x.Label).HasMaxLength(100);
+        builder.Property(x => x.Label).HasMaxLength(Exercice.MaxLabelLength);
     }
 }
 
@@ -137,7 +138,7 @@ internal sealed class NumberingPolicyEntityTypeConfiguration : IEntityTypeConfig
     public void Configure(EntityTypeBuilder<NumberingPolicyEntity> builder)
     {
         builder.HasKey(x => x.Id);
-        builder.Property(x => x.Prefix).HasMaxLength(20);
+        builder.Property(x => x.Prefix).HasMaxLength(NumberingPolicy.MaxPrefixLength);
     }
 }
 

@@ -29,7 +29,7 @@ public sealed class LookupRepository(SmartManagementDbContext context, ICompanyS
 
     public async Task<IReadOnlyList<LookupItemDto>> ListRootThirdsAsync(ThirdType type, CancellationToken cancellationToken = default)
         => await context.Thirds.AsNoTracking()
-            .Where(x => x.CompanyId == companyScope.CurrentCompanyId && x.Type == (int)type && x.Category == 0)
+            .Where(x => x.CompanyId == companyScope.CurrentCompanyId && x.Type == (int)type && x.Category == (int)ThirdCategory.Root)
             .OrderBy(x => x.Name)
             .Select(x => new LookupItemDto(x.Id, x.Code + " — " + x.Name))
             .ToListAsync(cancellationToken);
@@ -53,7 +53,7 @@ public sealed class LookupRepository(SmartManagementDbContext context, ICompanyS
         IQueryable<Models.ThirdEntity> query = context.Thirds.AsNoTracking().Where(third => third.CompanyId == companyScope.CurrentCompanyId && third.Type == (int)type);
 
         if (rootOnly)
-            query = query.Where(third => third.Category == 0);
+            query = query.Where(third => third.Category == (int)ThirdCategory.Root);
 
         if (excludeId.HasValue)
             query = query.Where(third => third.Id != excludeId.Value);
@@ -75,7 +75,7 @@ public sealed class LookupRepository(SmartManagementDbContext context, ICompanyS
     public async Task<IReadOnlyList<DocumentProductDto>> SearchProductsAsync(string? search, Guid? id = null, bool exactBarcode = false, CancellationToken cancellationToken = default, IReadOnlyList<Guid>? ids = null, bool stockOnly = false)
     {
         IReadOnlyList<string> words = (exactBarcode || ids is { Count: > 0 }) ? [] : SearchWords.Split(search?.Trim() ?? string.Empty);
-        IQueryable<ProductEntity> query = context.Products.AsNoTracking().Include(x => x.PriceTiers).Where(x => x.CompanyId == companyScope.CurrentCompanyId && x.Status != 2);
+        IQueryable<ProductEntity> query = context.Products.AsNoTracking().Include(x => x.PriceTiers).Where(x => x.CompanyId == companyScope.CurrentCompanyId && x.Status != (int)ProductStatus.Archived);
         if (ids is { Count: > 0 })
             query = query.Where(x => ids.Contains(x.Id));
         else if (stockOnly)
@@ -84,7 +84,7 @@ public sealed class LookupRepository(SmartManagementDbContext context, ICompanyS
         else if (exactBarcode) query = query.Where(x => x.BarCode == search);
         else if (ids is not { Count: > 0 })
         {
-            query = query.Where(x => x.Status == 0);
+            query = query.Where(x => x.Status == (int)ProductStatus.Active);
             foreach (string word in words) query = query.Where(x => x.Code.Contains(word) || x.Reference.Contains(word) || x.Designation.Contains(word));
         }
         List<ProductEntity> products = await query.OrderBy(x => x.Designation).ToListAsync(cancellationToken).ConfigureAwait(false);
@@ -109,7 +109,7 @@ public sealed class LookupRepository(SmartManagementDbContext context, ICompanyS
     {
         List<ProductEntity> products = await context.Products.AsNoTracking()
             .Include(x => x.PriceTiers)
-            .Where(x => x.CompanyId == companyScope.CurrentCompanyId && x.Status != 2)
+            .Where(x => x.CompanyId == companyScope.CurrentCompanyId && x.Status != (int)ProductStatus.Archived)
             .OrderBy(x => x.Designation)
             .ToListAsync(cancellationToken);
         List<DocumentProductDto> items = [];

@@ -49,12 +49,12 @@ public sealed class ReplenishmentRepository : IReplenishmentRepository
 
         // The supplier of the most recent purchase per product, by document date, read from the purchase lines.
         var lastPurchases = await (
-            from item in _context.CommercialDocumentLines.AsNoTracking()
-            join transfer in _context.CommercialDocuments.AsNoTracking() on item.DocumentId equals transfer.Id
-            where transfer.CompanyId == _companyScope.CurrentCompanyId
-                  && PurchaseTypes.Contains(transfer.DocumentType)
-                  && productIds.Contains(item.ProductId)
-            select new { item.ProductId, transfer.ThirdId, transfer.Date })
+            from line in _context.CommercialDocumentLines.AsNoTracking()
+            join document in _context.CommercialDocuments.AsNoTracking() on line.DocumentId equals document.Id
+            where document.CompanyId == _companyScope.CurrentCompanyId
+                  && PurchaseTypes.Contains(document.DocumentType)
+                  && productIds.Contains(line.ProductId)
+            select new { line.ProductId, document.ThirdId, document.Date })
             .ToListAsync(cancellationToken).ConfigureAwait(false);
 
         var lastSupplier = lastPurchases
@@ -94,7 +94,7 @@ public sealed class ReplenishmentRepository : IReplenishmentRepository
     /// <inheritdoc />
     public async Task<IReadOnlyList<LookupItemDto>> ListSuppliersAsync(CancellationToken cancellationToken = default) =>
         await _context.Thirds.AsNoTracking()
-            .Where(third => third.CompanyId == _companyScope.CurrentCompanyId && third.Type == 2)
+            .Where(third => third.CompanyId == _companyScope.CurrentCompanyId && third.Type == (int)ThirdType.Supplier)
             .OrderBy(third => third.Name)
             .Select(third => new LookupItemDto(third.Id, third.Code + " — " + third.Name))
             .ToListAsync(cancellationToken).ConfigureAwait(false);

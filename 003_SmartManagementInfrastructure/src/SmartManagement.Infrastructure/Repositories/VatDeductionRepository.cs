@@ -11,8 +11,8 @@ namespace SmartManagement.Infrastructure.Repositories;
 /// </summary>
 public sealed class VatDeductionRepository : IVatDeductionRepository
 {
-    private static readonly int[] SupplierPayments = [2, 3];
-    private static readonly int[] ValidatedPayments = [1, 2, 3];
+    private static readonly int[] SupplierPayments = [(int)PaymentType.SupplierPayment, (int)PaymentType.SupplierAdvance];
+    private static readonly int[] ValidatedPayments = [(int)PaymentStatus.Validated, (int)PaymentStatus.PartiallyAllocated, (int)PaymentStatus.FullyAllocated];
 
     private SmartManagementDbContext _context;
     private ICompanyScopeProvider _companyScope;
@@ -25,7 +25,7 @@ public sealed class VatDeductionRepository : IVatDeductionRepository
 
     public async Task<IReadOnlyList<VatDeductionPaymentDto>> ListSupplierAllocationsAsync(DateOnly from, DateOnly to, CancellationToken cancellationToken = default)
     {
-        List<VatDeductionPaymentDto> rows = (await (
+        return (await (
                 from item in _context.PaymentAllocations.AsNoTracking()
                 join document in _context.CommercialDocuments on item.DocumentId equals document.Id
                 join payment in _context.Payments on item.PaymentId equals payment.Id
@@ -45,8 +45,6 @@ public sealed class VatDeductionRepository : IVatDeductionRepository
             .Select(item => new VatDeductionPaymentDto(item.DocumentId, DateOnly.FromDateTime(item.Date), item.MethodName, item.Amount))
             .Where(item => item.PaymentDate >= from && item.PaymentDate <= to)
             .ToList();
-
-        return rows;
     }
 
     public async Task<IReadOnlyDictionary<Guid, VatDeductionSupplierDto>> GetSuppliersAsync(IEnumerable<Guid> ids, CancellationToken cancellationToken = default)
@@ -57,10 +55,9 @@ public sealed class VatDeductionRepository : IVatDeductionRepository
             return new Dictionary<Guid, VatDeductionSupplierDto>();
         }
 
-        Dictionary<Guid, VatDeductionSupplierDto> result = await _context.Thirds.AsNoTracking()
+        return await _context.Thirds.AsNoTracking()
             .Where(item => set.Contains(item.Id))
             .Select(item => new VatDeductionSupplierDto(item.Id, item.Name, item.TaxIdentifier, item.Ice))
             .ToDictionaryAsync(item => item.Id, cancellationToken).ConfigureAwait(false);
-        return result;
     }
 }
