@@ -54,9 +54,9 @@ public sealed class GroupCommercialDocumentsCommandHandler(
             exercices, companyScope.CurrentCompanyId, date, cancellationToken);
 
         var target = DocumentTypeRules.Side(sources[0].Type) == ThirdType.Customer ? DocumentType.CustomerInvoice : DocumentType.SupplierInvoice;
-        var reference = await DocumentSupport.ReserveNumberAsync(numberingPolicies, companyScope.CurrentCompanyId, target, cancellationToken);
+        var number = await DocumentSupport.ReserveNumberAsync(numberingPolicies, companyScope.CurrentCompanyId, target, cancellationToken);
 
-        var group = CommercialDocument.GroupIntoInvoice(sources, reference, date, exercice.Id);
+        var group = CommercialDocument.GroupIntoInvoice(sources, number, date, exercice.Id);
         group.SetDetails(group.Reference, commercialId, group.ConditionId, group.ShippingModeId, group.ProjectId, group.Notes);
         group.SetCreatedBy(companyScope.CurrentUserId);
         await repository.SaveAsync([.. sources, group], cancellationToken);

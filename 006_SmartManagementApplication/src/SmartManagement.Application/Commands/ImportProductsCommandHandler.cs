@@ -53,9 +53,8 @@ public sealed class ImportProductsCommandHandler(
 
         // Numérotation des articles : seuls les codes explicitement fournis sont conservés ; un code au
         // format de la numérotation automatique est remplacé par un nouveau numéro.
-        var numbering = await CodeSupport.PolicyAsync(
+        var policy = await CodeSupport.PolicyAsync(
             numberingPolicyRepository, companyScope.CurrentCompanyId, NumberingType.Product, "ART", cancellationToken);
-        var policy = numbering;
         foreach (var row in rows.Where(row => row.Action == ProductImportAction.Create && row.Code is not null && policy.IsGeneratedFormat(row.Code)))
         {
             row.Messages.Add("Le code « " + row.Code + " » a le format de la numérotation automatique : un nouveau code sera généré.");
@@ -334,8 +333,8 @@ public sealed class ImportProductsCommandHandler(
             var warehouse = FindWarehouse(line.Warehouse, errors);
             var purchaseAccount = Clean(line.PurchaseAccount);
             var salesAccount = Clean(line.SalesAccount);
-            if (purchaseAccount?.Length > 20 || salesAccount?.Length > 20)
-                errors.Add($"Un compte comptable ne doit pas dépasser {20} caractères.");
+            if (purchaseAccount?.Length > Product.AccountMaxLength || salesAccount?.Length > Product.AccountMaxLength)
+                errors.Add($"Un compte comptable ne doit pas dépasser {Product.AccountMaxLength} caractères.");
 
             if (line.BuyingPrice is < 0) errors.Add("Le prix d'achat ne peut pas être négatif.");
             if (line.SellingPrice is < 0) errors.Add("Le prix de vente ne peut pas être négatif.");

@@ -6,7 +6,7 @@ namespace SmartManagement.Application.Commands;
 
 /// <summary>
 /// Réserve le prochain numéro (REG/REGF) d'un règlement et fait avancer le compteur,
-/// comme pour une pièce commerciale (RG30).
+/// comme pour une pièce commerciale.
 /// </summary>
 internal static class PaymentSupport
 {

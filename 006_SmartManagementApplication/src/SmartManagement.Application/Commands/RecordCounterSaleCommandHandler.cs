@@ -49,8 +49,8 @@ public sealed class RecordCounterSaleCommandHandler(
             throw new DomainException("Choisissez un mode de paiement actif du dossier.");
         }
 
-        // No client is a valid counter sale (the commission brief's "vente comptoir
-        // anonyme permanente"): the dedicated anonymous customer takes it. A client
+        // No client is a valid counter sale ("vente comptoir anonyme
+        // permanente"): the dedicated anonymous customer takes it. A client
         // that exists but is not this dossier's one is still rejected.
         Third third;
         var anonymous = command.ThirdId is null;
@@ -138,7 +138,7 @@ public sealed class RecordCounterSaleCommandHandler(
         }
 
         // First use in this dossier: the caisse brings its own customer, named so
-        // the brief's "client comptoir anonyme" is findable and unambiguous.
+        // that "client comptoir anonyme" is findable and unambiguous.
         var code = await ThirdSupport.ReserveCodeAsync(policies, companyId, ThirdType.Customer, cancellationToken);
         var created = new Third(companyId, ThirdType.Customer, code, CounterCustomerName);
         created.SetObservation("Client des ventes comptoir anonymes (créé par la caisse).");

@@ -1,6 +1,6 @@
 namespace SmartManagement.Application.Dto;
 
-// DashboardMonthFiguresDto : voir backoffice/.../Dashboard/DashboardDto.cs (avec année, mois et marge).
+// DashboardMonthFiguresDto : voir DashboardDto.cs (avec année, mois et marge).
 
 /// <summary>Indicateurs calculés sur une période : marge (CA lignes − coût),
 /// taux de marge (null sans CA lignes) et panier moyen (null sans

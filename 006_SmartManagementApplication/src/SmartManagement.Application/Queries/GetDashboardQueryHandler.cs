@@ -72,8 +72,8 @@ public sealed class GetDashboardQueryHandler(
             new ReportFilter(ThirdType.Customer, since, today),
             InvoicesReportScope.Invoicing, cancellationToken);
 
-        var thisMonth = issued.Where(r => r.Date >= monthStart).Sum(r => r.WithoutTaxAmount);
-        var exercise = exerciceStart is { } s ? issued.Where(r => r.Date >= s).Sum(r => r.WithoutTaxAmount) : 0m;
+        var monthRevenue = issued.Where(r => r.Date >= monthStart).Sum(r => r.WithoutTaxAmount);
+        var exerciceRevenue = exerciceStart is { } s ? issued.Where(r => r.Date >= s).Sum(r => r.WithoutTaxAmount) : 0m;
 
         var due = await _reports.GetInvoicesAsync(
             new ReportFilter(ThirdType.Customer, null, today),
@@ -84,8 +84,8 @@ public sealed class GetDashboardQueryHandler(
         var (openOrderCount, openOrderAmount) = await _dashboard.GetOpenCustomerOrdersAsync(cancellationToken);
 
         return new DashboardSalesDto(
-            MonthRevenue: thisMonth,
-            ExerciceRevenue: exercise,
+            MonthRevenue: monthRevenue,
+            ExerciceRevenue: exerciceRevenue,
             ExerciceLabel: exercice?.Label,
             Receivables: due.Sum(r => r.RemainingAmount),
             OverdueCount: overdue.Count,

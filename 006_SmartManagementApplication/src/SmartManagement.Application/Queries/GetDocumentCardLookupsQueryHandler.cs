@@ -40,18 +40,18 @@ public sealed class GetDocumentCardLookupsQueryHandler : IHandler<GetDocumentCar
         var projects = await _lookups.ListReferenceDataAsync("Project", cancellationToken);
         var taxTypes = await _lookups.ListRatedReferenceDataAsync("OtherTax", cancellationToken);
         var chargeTypes = await _lookups.ListRatedReferenceDataAsync("OtherCharge", cancellationToken);
-        List<PromotionDto> activePromotions;
+        List<PromotionDto> recentPromotions;
         if (query.Side == ThirdType.Customer)
         {
             var today = DateOnly.FromDateTime(DateTime.Today);
             var promotions = await _promotions.ListAsync(null, cancellationToken);
-            activePromotions = promotions
+            recentPromotions = promotions
                 .Where(promotion => promotion.EndDate >= today.AddYears(-1))
                 .Select(PromotionMapping.ToDto).ToList();
         }
         else
         {
-            activePromotions = [];
+            recentPromotions = [];
         }
         IReadOnlyDictionary<Guid, int>? termDays = _terms is null
             ? null
@@ -68,7 +68,7 @@ public sealed class GetDocumentCardLookupsQueryHandler : IHandler<GetDocumentCar
             projects,
             taxTypes,
             chargeTypes,
-            activePromotions,
+            recentPromotions,
             termDays);
     }
 }

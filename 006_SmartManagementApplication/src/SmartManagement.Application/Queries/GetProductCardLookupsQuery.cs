@@ -26,7 +26,7 @@ public sealed class GetProductCardLookupsQueryHandler : IHandler<GetProductCardL
         var vatRates = await _lookups.ListVatRatesAsync(cancellationToken);
         var units = await _lookups.ListReferenceDataAsync("Unit", cancellationToken);
         var packagings = await _lookups.ListReferenceDataAsync("Packaging", cancellationToken);
-        var customerCategories = await _lookups.ListReferenceDataAsync("ThirdFamily", cancellationToken);
+        var customerFamilies = await _lookups.ListReferenceDataAsync("ThirdFamily", cancellationToken);
 
         return new ProductCardLookupsDto(
             families,
@@ -34,6 +34,6 @@ public sealed class GetProductCardLookupsQueryHandler : IHandler<GetProductCardL
             units,
             packagings,
             Array.Empty<LookupItemDto>(),
-            customerCategories);
+            customerFamilies);
     }
 }
