@@ -104,7 +104,7 @@ public class AppViewModel : ViewModelBase
 
     public string CustomersMenuItemLabel { get; }
     public string SuppliersMenuItemLabel { get; }
-    public string ProducsMenuItemLabel { get; }
+    public string ProductsMenuItemLabel { get; }
     public string SalesMenuItemLabel { get; }
     public string PurchasesMenuItemLabel { get; }
     public string CustomersPartsMenuItemLabel { get; }
@@ -167,7 +167,7 @@ public class AppViewModel : ViewModelBase
 
         CustomersMenuItemLabel = "Clients";
         SuppliersMenuItemLabel = "Fournisseurs";
-        ProducsMenuItemLabel = "Produits";
+        ProductsMenuItemLabel = "Produits";
         SalesMenuItemLabel = "Ventes";
         PurchasesMenuItemLabel = "Achats";
         CustomersPartsMenuItemLabel = "Pièces clients";
@@ -200,7 +200,7 @@ public class AppViewModel : ViewModelBase
             "Accueil",
             HomeTabKey,
             false,
-            $"/{AssmblyName};component/Icons/Home_Icon.png");
+            $"/{AssemblyName};component/Icons/Home_Icon.png");
         SelectedTab = tab;
         ShowCompany();
         RefreshExerciceSummaryAsync();
@@ -391,7 +391,7 @@ public class AppViewModel : ViewModelBase
     /// <summary>
     /// Chemin d'une icône embarquée dans l'application.
     /// </summary>
-    private static string IconPath(string fileName) => $"/{AssmblyName};component/Icons/{fileName}";
+    private static string IconPath(string fileName) => $"/{AssemblyName};component/Icons/{fileName}";
 
     /// <summary>
     /// Fenêtre « À propos » : l'environnement y est présenté par rubriques, dans l'ordre de lecture.
@@ -614,14 +614,12 @@ public class AppViewModel : ViewModelBase
     /// </summary>
     private IReadOnlyList<FavoriteShortcut> FavoriteCandidates()
     {
-        var candidates = ViewRegistry
+        return ViewRegistry
             .Where(view => CanOpenMenu(view.Key))
             .Select(view => new FavoriteShortcut(view.Key, view.Value.Title))
             .DistinctBy(view => view.Title)
             .OrderBy(view => view.Title, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-
-        return candidates;
     }
 
     private void InitializeNavigation()
@@ -987,7 +985,7 @@ public class AppViewModel : ViewModelBase
         }
     }
 
-    private static string AssmblyName => typeof(AppViewModel).Assembly.GetName().Name!;
+    private static string AssemblyName => typeof(AppViewModel).Assembly.GetName().Name!;
 
     private bool CanOpenMenu(object? parameter)
     {

@@ -24,7 +24,7 @@ namespace SmartManagement.Client.Wpf.ViewModels;
 /// chargées depuis le serveur.</summary>
 public sealed partial class DocumentCardViewModel : ICardViewModel, System.ComponentModel.INotifyPropertyChanged
 {
-	private const long MaxAttachmentBytes = 10 * 1024 * 1024;
+	private const long MaxAttachmentBytes = DocumentAttachment.MaxSize;
 
 	private readonly IDocumentService _documentService;
 	private readonly INotificationService _notifications;
@@ -943,14 +943,14 @@ public sealed partial class DocumentCardViewModel : ICardViewModel, System.Compo
 		IsBusy = true;
 		try
 		{
-			var query = new SaveCommercialDocumentCommand(
+			var command = new SaveCommercialDocumentCommand(
 			_documentId, Type, DateOnly.FromDateTime(Date!.Value), ThirdId!.Value, Reference, CommercialId, ConditionId, ShippingModeId, ProjectId, Notes, Discount ?? 0m, RetentionRate ?? 0m,
 				Lines.Select(l => new SaveCommercialDocumentLine(l.Id, l.ProductId, l.Quantity!.Value, l.UnitPrice ?? 0m, l.DiscountRate ?? 0m, l.VatId, l.Designation, l.Reference)).ToArray(),
 				Taxes.Select(t => new SaveDocumentTaxLine(t.Id, t.TaxTypeId!.Value, t.ProductId == DocumentTaxRow.WholeDocument ? null : t.ProductId, t.Rate!.Value)).ToArray(),
 				Charges.Select(c => new SaveDocumentChargeLine(c.Id, c.ChargeTypeId!.Value, c.Rate, c.Amount ?? 0m, c.VatId)).ToArray(),
 			_etag, IsCreditNote ? ReturnsStock : null);
 
-			var document = await _documentService.SaveAsync(query);
+			var document = await _documentService.SaveAsync(command);
 			await ApplyAsync(document);
 			if (notify) _notifications.Success($"{Title} {document.Number} enregistré(e).", Title);
 

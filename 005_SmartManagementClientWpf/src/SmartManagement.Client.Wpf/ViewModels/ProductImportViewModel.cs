@@ -249,12 +249,12 @@ public sealed partial class ProductImportViewModel : INotifyPropertyChanged
             .ToDictionary(group => group.Key, group => group.First());
 
         Rows.Clear();
-        foreach (var file in _file.Lines)
+        foreach (var fileLine in _file.Lines)
         {
-            var line = file.Line;
-            if (!file.IsValid || !decisions.TryGetValue(line.RowNumber, out var decision))
+            var line = fileLine.Line;
+            if (!fileLine.IsValid || !decisions.TryGetValue(line.RowNumber, out var decision))
             {
-                var messages = file.IsValid ? ["Ligne non vérifiée."] : file.Errors;
+                var messages = fileLine.IsValid ? ["Ligne non vérifiée."] : fileLine.Errors;
                 Rows.Add(new ProductImportRow(line, ProductImportAction.Error, null, line.Designation, string.Join(" ", messages)));
                 continue;
             }

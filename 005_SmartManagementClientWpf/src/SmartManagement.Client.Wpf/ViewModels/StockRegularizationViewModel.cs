@@ -94,13 +94,13 @@ public sealed class StockRegularizationViewModel : INotifyPropertyChanged
     {
         get
         {
-            if (_file.WarehouseId is not { } fileWarehouse)
+            if (_file.WarehouseId is not { } fileWarehouseId)
                 return "Le fichier ne précise pas d'entrepôt : choisissez celui qui a été inventorié.";
-            var fileName = Warehouses.FirstOrDefault(w => w.Id == fileWarehouse);
-            if (fileName is null)
+            var fileWarehouse = Warehouses.FirstOrDefault(w => w.Id == fileWarehouseId);
+            if (fileWarehouse is null)
                 return "L'entrepôt du fichier n'existe pas dans ce dossier : choisissez celui qui a été inventorié.";
-            return WarehouseId is { } current && current != fileWarehouse
-                ? $"Attention : le fichier a été édité pour l'entrepôt {fileName.Code} - {fileName.Name}."
+            return WarehouseId is { } current && current != fileWarehouseId
+                ? $"Attention : le fichier a été édité pour l'entrepôt {fileWarehouse.Code} - {fileWarehouse.Name}."
                 : string.Empty;
         }
     }

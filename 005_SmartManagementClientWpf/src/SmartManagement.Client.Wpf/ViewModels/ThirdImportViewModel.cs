@@ -207,7 +207,7 @@ public sealed class ThirdImportViewModel : INotifyPropertyChanged
     /// erreurs purement locales si le résultat est absent.</summary>
     private void Fill(ThirdImportResultDto? result)
     {
-        var lines = result?.Lines
+        var verdicts = result?.Lines
             .GroupBy(line => line.RowNumber)
             .ToDictionary(group => group.Key, group => group.First())
             ?? [];
@@ -215,7 +215,7 @@ public sealed class ThirdImportViewModel : INotifyPropertyChanged
         Rows.Clear();
         foreach (var row in _file.Lines)
         {
-            if (!row.IsValid || !lines.TryGetValue(row.Line.RowNumber, out var verdict))
+            if (!row.IsValid || !verdicts.TryGetValue(row.Line.RowNumber, out var verdict))
             {
                 var message = row.IsValid
                     ? "Ligne non vérifiée."

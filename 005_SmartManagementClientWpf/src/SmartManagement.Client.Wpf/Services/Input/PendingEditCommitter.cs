@@ -43,8 +43,8 @@ public static class PendingEditCommitter
         // Enter commits a single-line TextBox; a multiline one (AcceptsReturn) uses it
         // for a new line.
         if (key == Key.Enter &&
-            Keyboard.FocusedElement is TextBox multiline &&
-            !multiline.AcceptsReturn)
+            Keyboard.FocusedElement is TextBox textBox &&
+            !textBox.AcceptsReturn)
         {
             Commit();
             return;

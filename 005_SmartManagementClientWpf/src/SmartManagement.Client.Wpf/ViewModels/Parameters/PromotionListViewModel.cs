@@ -82,9 +82,9 @@ public sealed class PromotionListViewModel : EditableListViewModel<PromotionRow>
                 row.Name,
                 DateOnly.FromDateTime(row.StartDate!.Value),
                 DateOnly.FromDateTime(row.EndDate!.Value),
-                Anonymous(row.ProductId),
-                Anonymous(row.ProductFamilyId),
-                Anonymous(row.CustomerFamilyId),
+                NullIfEmpty(row.ProductId),
+                NullIfEmpty(row.ProductFamilyId),
+                NullIfEmpty(row.CustomerFamilyId),
                 row.DiscountRate!.Value),
             cancellationToken: default);
         row.Id = saved.Id;
@@ -108,5 +108,5 @@ public sealed class PromotionListViewModel : EditableListViewModel<PromotionRow>
         }
     }
 
-    internal static Guid? Anonymous(Guid id) => id == Guid.Empty ? null : id;
+    internal static Guid? NullIfEmpty(Guid id) => id == Guid.Empty ? null : id;
 }

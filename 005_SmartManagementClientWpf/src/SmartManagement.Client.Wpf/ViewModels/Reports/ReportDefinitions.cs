@@ -399,8 +399,8 @@ public static class ReportDefinitions
             };
             values["Echeance"] = invoice.DueDate.ToDateTime(TimeOnly.MinValue);
             values["Retard"] = delay;
-            foreach (string brackets in new[] { "NonEchu", "J30", "J60", "J90", "Plus90" })
-                values[brackets] = brackets == column ? invoice.RemainingAmount : 0m;
+            foreach (string bracket in new[] { "NonEchu", "J30", "J60", "J90", "Plus90" })
+                values[bracket] = bracket == column ? invoice.RemainingAmount : 0m;
             values["_Tranche"] = label;
             values["_TrancheOrdre"] = order;
             return invoice.IsAdvance
