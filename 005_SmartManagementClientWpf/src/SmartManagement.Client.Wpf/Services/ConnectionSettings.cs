@@ -33,15 +33,15 @@ public sealed record ConnectionSettings(ClientMode Mode, string ApiBaseUrl)
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(KeyPath);
             if (key is null) return Default;
 
-            int modeValue = Enum.TryParse<ClientMode>(key.GetValue(ModeValue) as string, out var mode)
-                ? (int)mode
-                : (int)ClientMode.Local;
+            ClientMode modeValue = Enum.TryParse<ClientMode>(key.GetValue(ModeValue) as string, out var mode)
+                ? mode
+                : ClientMode.Local;
             string? url = key.GetValue(ApiBaseUrlValue) as string;
             bool isHttpUrl = Uri.TryCreate(url, UriKind.Absolute, out Uri? uri)
                              && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 
             return new ConnectionSettings(
-                (ClientMode)modeValue,
+                modeValue,
                 isHttpUrl ? url! : DefaultApiBaseUrl);
         }
         catch (Exception ex) when (ex is System.Security.SecurityException

@@ -140,9 +140,9 @@ public sealed class ExerciceDialogViewModel : INotifyPropertyChanged
         {
             return null;
         }
-        if (Label.Trim().Length > 100)
+        if (Label.Trim().Length > Exercice.MaxLabelLength)
         {
-            return $"Le libellé ne peut pas dépasser {100} caractères.";
+            return $"Le libellé ne peut pas dépasser {Exercice.MaxLabelLength} caractères.";
         }
         if (StartDate is null || EndDate is null)
         {

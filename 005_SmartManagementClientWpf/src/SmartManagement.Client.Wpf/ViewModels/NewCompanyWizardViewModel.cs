@@ -125,7 +125,7 @@ public sealed class NewCompanyWizardViewModel : INotifyPropertyChanged
             return null;
         }
 
-        if (Label.Trim().Length > 100) return $"Le libellé ne peut pas dépasser {100} caractères.";
+        if (Label.Trim().Length > Exercice.MaxLabelLength) return $"Le libellé ne peut pas dépasser {Exercice.MaxLabelLength} caractères.";
         if (StartDate is null || EndDate is null) return "Saisissez la date de début et la date de fin de l'exercice.";
         return EndDate <= StartDate ? "La date de fin doit être postérieure à la date de début." : null;
     }

@@ -46,7 +46,6 @@ public sealed class StockMovementsViewModel : ListViewModel
 
     public async Task SaveAsync()
     {
-        var userId = Users.Count == 0 ? Guid.Empty : Users[0].Value;
         var productId = Form.SelectedProductId;
         if (productId == Guid.Empty || Form.SourceWarehouseId == Guid.Empty) throw new InvalidOperationException("Choisissez un article et un magasin source.");
         await _api.CreateAsync(new CreateStockMovementCommand(DateTime.Today, Form.MovementType, productId, Form.SourceWarehouseId, Form.Quantity, Form.UnitCost, null, Form.Comment, Form.DestinationWarehouseId == Guid.Empty ? null : Form.DestinationWarehouseId, Form.Reference));

@@ -3,6 +3,7 @@ using SmartManagement.Client.Wpf.Services;
 using SmartManagement.Client.Wpf.Services.Interfaces;
 using SmartManagement.Client.Wpf.Services.Notifications;
 using SmartManagement.Application.Commands;
+using SmartManagement.Domain.Entities;
 using SmartManagement.Domain.Enums;
 
 namespace SmartManagement.Client.Wpf.ViewModels.Parameters;
@@ -46,8 +47,8 @@ public sealed class NumberingListViewModel : EditableListViewModel<NumberingRow>
         var prefix = row.Prefix.Trim();
         if (prefix.Length == 0)
             return $"{row.Label} : saisissez un préfixe.";
-        if (prefix.Length > 20)
-            return $"{row.Label} : le préfixe est limité à 20 caractères.";
+        if (prefix.Length > NumberingPolicy.MaxPrefixLength)
+            return $"{row.Label} : le préfixe est limité à {NumberingPolicy.MaxPrefixLength} caractères.";
         return null;
     }
 

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using SmartManagement.Application.Commands;
 using SmartManagement.Application.Dto;
 using SmartManagement.Application.Queries;
+using SmartManagement.Domain.Entities;
 using SmartManagement.Client.Wpf.Coordinators;
 using SmartManagement.Client.Wpf.Models;
 using SmartManagement.Client.Wpf.Services;
@@ -48,7 +49,7 @@ public sealed class ReminderListViewModel : INotifyPropertyChanged
         _access = access;
         _workspace = workspace;
 
-        Levels = new List<OptionItem<int>>(Enumerable.Range(1, 3)
+        Levels = new List<OptionItem<int>>(Enumerable.Range(1, PaymentReminder.MaxLevel)
             .Select(l => new OptionItem<int>(l, ReminderTexts.LevelLabel(l))));
         _level = Levels[0];
 

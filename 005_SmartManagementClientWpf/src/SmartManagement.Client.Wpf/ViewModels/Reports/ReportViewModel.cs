@@ -421,7 +421,7 @@ public sealed class ReportViewModel : INotifyPropertyChanged
     /// (avec ou sans début, « situation au… » pour la situation dans le temps).</summary>
     private string FiltersLabel(ReportFilter filter)
     {
-        var drafts = new List<string?>
+        var fields = new List<string?>
         {
             (filter.From, filter.To) switch
             {
@@ -433,7 +433,6 @@ public sealed class ReportViewModel : INotifyPropertyChanged
             },
             filter.CommercialId is null ? null : $"Commercial : {Commercial.Label}"
         };
-        var fields = drafts;
         if (filter.ThirdId is not null)
         {
             fields.Add($"{ThirdHeader} filtré");
