@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using Mitenia.Sdk.Reporting;
 using SmartManagement.Application.Commands;
+using SmartManagement.Application.Security;
 using SmartManagement.Client.Wpf.Coordinators;
 using SmartManagement.Client.Wpf.Models;
 using SmartManagement.Client.Wpf.Services;
@@ -76,6 +77,16 @@ public class ClientViewModelTests
     }
 
     // The payment dialog spreads what is paid over the selected invoices with PaymentDistribution.
+    [Fact]
+    public async Task Granting_all_rights_gives_each_module_every_right()
+    {
+        var client = await ClientFileTests.OpenLocalAsync();
+        var accounts = new AccountManagementViewModel(client.Get<IAccountService>(), client.Get<IWorkspaceService>(), new Notes());
+        var row = new CompanyPermissionRow(Guid.NewGuid(), "Atlas Négoce") { Allowed = true };
+        accounts.GrantAllRightsCommand.Execute(row);
+        Assert.Equal("Tous les droits", row.RightsSummary);
+    }
+
     [Fact]
     public void Payment_allocation_keeps_an_overpayment_only_as_an_advance()
     {

@@ -54,7 +54,7 @@ public sealed class AccountManagementViewModel : INotifyPropertyChanged
         NewCommand = new(_ => { _selected = null; Load(null); }, _ => !_busy);
         SaveCommand = new(async _ => await SaveAsync(), _ => !_busy);
         ResetPasswordCommand = new(async _ => await ResetAsync(), _ => !_busy && _id.HasValue);
-        GrantAllRightsCommand = new(row => ((CompanyPermissionRow)row).ApplyRights(AccessRight.Read | AccessRight.Modify | AccessRight.Modify | AccessRight.Delete), row => !_busy && row is CompanyPermissionRow c && c.Allowed);
+        GrantAllRightsCommand = new(row => ((CompanyPermissionRow)row).ApplyRights(AccessRight.Read | AccessRight.Modify | AccessRight.Validate | AccessRight.Delete), row => !_busy && row is CompanyPermissionRow c && c.Allowed);
         GrantReadOnlyCommand = new(row => ((CompanyPermissionRow)row).ApplyRights(AccessRight.Read), row => !_busy && row is CompanyPermissionRow c && c.Allowed);
         ClearRightsCommand = new(row => ((CompanyPermissionRow)row).ApplyRights(AccessRight.None), row => !_busy && row is CompanyPermissionRow c && c.Allowed);
     }
