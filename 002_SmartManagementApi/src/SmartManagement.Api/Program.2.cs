@@ -41,8 +41,7 @@ public partial class Program
 
         Serilog.Formatting.Display.MessageTemplateTextFormatter? templateFormatter =
             new(
-                "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}",
-                null);
+                "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}");
         Serilog.Formatting.Json.JsonFormatter? jsonFormatter = new();
         _ = builder.Services.AddSerilog((_, loggerConfiguration) =>
             _ = loggerConfiguration.ReadFrom.Configuration(builder.Configuration)
