@@ -26,6 +26,10 @@ public class ClientJobTests
         Assert.Equal($"{ClientHarness.Today.Year}", Assert.Single(await client.Get<IExerciceService>().GetExercicesAsync()).Label);
         await companies.UpdateAsync(new UpdateCompanyCommand(atlas.Id, "Atlas SA", null, atlas.IceNumber, null, "1234567", null, null, null, null, null, null, null, null, null, null));
         Assert.Equal(["Atlas SA", "Beta SARL", "Gamma SARL"], (await companies.GetCompaniesAsync()).Select(c => c.Name).Order());
+        var year = ClientHarness.Today.Year;
+        await Assert.ThrowsAnyAsync<Exception>(() => workspace.CreateAsync(new NewCompanyRequest(
+            "Delta SARL", "001234567000089", "", "", $"{year}", new DateTime(year, 12, 31), new DateTime(year, 1, 1))));
+        Assert.Equal(atlas.Id, client.Get<ICompanyScopeProvider>().CurrentCompanyId);
     }
 
     [Theory, InlineData(ClientMode.Remote), InlineData(ClientMode.Local)]

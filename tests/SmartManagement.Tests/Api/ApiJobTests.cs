@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using System.Text.Json;
 
@@ -292,6 +293,12 @@ public class ApiJobTests
         var settled = await api.Post("api/payments/settle", new { side = 1, thirdId = customer.Id(), date = ApiHarness.Today, paymentMethodId = cash.Id(), documentIds = new[] { invoice.Id() }, manualAmount = 10 });
         var exercice = (await api.Get("api/exercices"))[0].Id();
         var payment = await api.Post("api/payments", new { type = 0, number = "ENC-1", date = DateTime.Today, thirdId = customer.Id(), exerciceId = exercice, paymentMethodId = cash.Id(), amount = 15 });
+        var own = (await api.Get("api/companies")).EnumerateArray().Single().Id();
+        api.Open(null);
+        api.Open((await api.Post("api/companies", ApiHarness.NewCompany("Autre SARL"))).Id());
+        var stranger = await api.Third(1, "Client Autre");
+        api.Open(own);
+        Assert.Contains("dossier", await api.Refused(HttpStatusCode.BadRequest, HttpMethod.Post, "api/payments", new { type = 0, number = "ENC-2", date = DateTime.Today, thirdId = stranger.Id(), exerciceId = exercice, paymentMethodId = cash.Id(), amount = 15 }));
         await api.Post($"api/payments/{payment.Id()}/validate");
         var allocated = await api.Post($"api/payments/{payment.Id()}/allocations", new { documentId = invoice.Id(), amount = 5 });
         Assert.Equal(25m, (await api.Get($"api/documents/{invoice.Id()}/payments")).Number("remainingAmount"));

@@ -62,9 +62,18 @@ internal sealed class RemoteWorkspaceService : IWorkspaceService
                 Address: null), cancellationToken);
         _scope.Select(company.Id);
 
-        await _http.PostAsync<CreateExerciceCommand, ExerciceChangeDto>(
-            "api/exercices", new CreateExerciceCommand(request.ExerciceLabel, request.ExerciceStart,
-                request.ExerciceEnd, CloseCurrent: false, CarryOverPending: false), cancellationToken);
+        try
+        {
+            await _http.PostAsync<CreateExerciceCommand, ExerciceChangeDto>(
+                "api/exercices", new CreateExerciceCommand(request.ExerciceLabel, request.ExerciceStart,
+                    request.ExerciceEnd, CloseCurrent: false, CarryOverPending: false), cancellationToken);
+        }
+        catch
+        {
+            // If the exercice cannot be created, leave the user on the previously open dossier.
+            if (CurrentCompany is not null) _scope.Select(CurrentCompany.Id);
+            throw;
+        }
 
         CurrentCompany = company;
         CurrentCompanyChanged?.Invoke(this, EventArgs.Empty);
